@@ -1,4 +1,3 @@
-using SeldeTor.Input;
 using UnityEngine;
 
 namespace SeldeTor

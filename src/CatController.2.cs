@@ -10,7 +10,6 @@ namespace SeldeTor
     /// Passenger transport on moving mechanisms only applies while Walking.
     /// </summary>
     public enum PlayerMovementMode { Walking, Mantling, Zipline, Car, Climbing }
-    public enum SessionState { Ready, Running, Paused, Won, GarlandLost, Caught }
 
     public interface ICatStageAction
     {

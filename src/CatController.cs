@@ -310,7 +310,7 @@ namespace SeldeTor
         }
 
         public void BeginScript()
-        { if (pursuing || IgnoresDistractions) return; distraction = null; Enter(stageActions && stageActions.IsCarChase ? CatState.PrepareCarChase : (CurrentScriptedAction != null ? CatState.PrepareShare : CatState.ApproachVictim)); }
+        { if (pursuing || IgnoresDistractions) return; distraction = null; Enter(stageActions && stageActions.IsCarChase ? CatState.Distracted : CatState.Scripted); }
         public void EndScript() { if (!pursuing) ReturnToGarland(); }
 
         public void FocusGarland()

@@ -103,7 +103,7 @@ namespace SeldeTor.Level02
         /// budget. Other props need to be idle, out of cooldown and within uses and budget. A main
         /// prop that is still open may also use its recovery.
         /// </summary>
-        public bool IsReady => session && session.IsRunning && session.Player.Mode == PlayerMode.Foot
+        public bool IsReady => session && session.IsRunning && session.Player.Mode == PlayerMovementMode.Walking
             && ((kind == CatHelperInteractionKind.RobotVacuum && mover && mover.Active)
             || (!engaged && !Prepared && cooldown <= 0f
             && ((uses < maximumUses && totalRemaining > 0f) || (IsMain && requiredRecoveryAvailable))

@@ -57,7 +57,7 @@ namespace SeldeTor.Presentation
         /// Other scripts can check this so the same Escape press is not handled twice in one frame.
         /// </summary>
         public bool ConsumedEscapeThisFrame { get { return escapeFrame == Time.frameCount; } }
-        public bool WantsRoomPreview { get { return IsShowing && session.State == SessionState.Ready; } }
+        public bool WantsRoomPreview { get { return IsShowing && session.State == SessionState.Menu; } }
         public Camera PreviewCamera { get { return previewCamera; } }
         public CozySettings Settings { get { return preferences; } }
         public event Action EnterLevelRequested;
@@ -135,7 +135,7 @@ namespace SeldeTor.Presentation
             {
                 // Returning to Ready resets the back target, so Back never leads to a stale Pause
                 // or Result page.
-                case SessionState.Ready: page = Page.Main; backPage = Page.Main; break;
+                case SessionState.Menu: page = Page.Main; backPage = Page.Main; break;
                 case SessionState.Running: page = Page.None; break;
                 case SessionState.Paused: page = Page.Pause; break;
                 // Every state other than Ready, Running and Paused is treated as an end state;

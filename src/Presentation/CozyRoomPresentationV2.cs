@@ -159,7 +159,7 @@ namespace SeldeTor.Presentation
             // Waits two frames so scene objects have run their own startup before being checked.
             yield return null; yield return null;
             GameSession session = FindAnyObjectByType<GameSession>(); CozyMenuController m = FindAnyObjectByType<CozyMenuController>(); ComicSequenceController comic=FindAnyObjectByType<ComicSequenceController>(); RoomComicFlow flow=FindAnyObjectByType<RoomComicFlow>();
-            Check("Main menu first; timer stopped; intro closed", session && m && comic && flow && session.State == SessionState.MainMenu && session.Remaining==300 && m.CurrentPage == CozyMenuController.Page.Main && !comic.IsShowing && m.PreviewCamera.enabled);
+            Check("Main menu first; timer stopped; intro closed", session && m && comic && flow && session.State == SessionState.Menu && session.Remaining==300 && m.CurrentPage == CozyMenuController.Page.Main && !comic.IsShowing && m.PreviewCamera.enabled);
             // Without these objects the later checks would throw, so the report is written right
             // away with what has been recorded.
             if (!session || !m || !comic || !flow) { Finish(); yield break; }
@@ -190,7 +190,7 @@ namespace SeldeTor.Presentation
             Check("Pause restarts menu music without unpausing world sounds", menuMusic && menuMusic.PlayingInMenu && AudioListener.pause);
             m.Execute(CozyMenuController.Command.MainMenu);
             yield return null;
-            Check("Return to main resets round", session.State == SessionState.MainMenu && session.Remaining == 300 && m.CurrentPage == CozyMenuController.Page.Main);
+            Check("Return to main resets round", session.State == SessionState.Menu && session.Remaining == 300 && m.CurrentPage == CozyMenuController.Page.Main);
             session.Restart(); yield return null;
             Check("Retry resets physical objects and garland", session.IsRunning && session.Garland.Health == 3 && !jar.Opened && !jar.Pushed && session.Player.Mode == PlayerMovementMode.Walking);
             Finish();

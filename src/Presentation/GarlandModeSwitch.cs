@@ -14,7 +14,7 @@ namespace SeldeTor.Presentation {
         /// Ready only while the session runs, the player is in Human mode and the garland still has
         /// health above zero.
         /// </summary>
-        public bool IsReady => session.IsRunning && session.Player.Mode == SanityMode.Human && garland.Health > 0;
+        public bool IsReady => session.IsRunning && session.Player.Mode == PlayerMovementMode.Walking && garland.Health > 0;
         /// <summary>
         /// Reach is strictly less than 0.25 units from the interaction point to the eye.
         /// </summary>

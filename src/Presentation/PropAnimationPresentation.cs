@@ -34,7 +34,7 @@ namespace SeldeTor.Presentation{
   /// Resets on Setup, or when remaining time jumps up by more than 0.5 s while running. A normal
   /// countdown never triggers it.
   /// </summary>
-  void SessionChanged(){if(!session)return;if(session.State==SessionState.Setup||(session.IsRunning&&session.Remaining>lastRemaining+.5f))ResetPose();lastRemaining=session.Remaining;}
+  void SessionChanged(){if(!session)return;if(session.State==SessionState.Menu||(session.IsRunning&&session.Remaining>lastRemaining+.5f))ResetPose();lastRemaining=session.Remaining;}
   /// <summary>
   /// landing = 10 puts the zipline well past its 0.3 s landing window.
   /// </summary>

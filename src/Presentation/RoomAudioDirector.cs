@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SeldeTor.Champions;
 using UnityEngine;
 
 namespace SeldeTor.Presentation
@@ -58,7 +57,7 @@ namespace SeldeTor.Presentation
         {
             // Remaining only counts down during a run, so a jump of more than half a second means
             // a restart. Ready or a restart silences every source and clears the play counts.
-            if (session.State == SessionState.Ready || (session.IsRunning && session.Remaining > lastRemaining + 0.5f))
+            if (session.State == SessionState.Menu || (session.IsRunning && session.Remaining > lastRemaining + 0.5f))
             {
                 effects.Stop(); 
                 mouseSource.Stop(); 

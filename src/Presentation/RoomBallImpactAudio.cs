@@ -1,4 +1,3 @@
-using SeldeTor.Champions;
 using UnityEngine;
 
 namespace SeldeTor.Presentation

@@ -1,4 +1,3 @@
-using SeldeTor.Champions;
 using UnityEngine;
 
 namespace SeldeTor.Presentation
@@ -43,7 +42,7 @@ namespace SeldeTor.Presentation
         {
             // Same restart rule as the other room objects: Ready, or Remaining rising by more than
             // 0.5 s.
-            if (session.State == SessionState.Ready || (session.IsRunning && session.Remaining > lastRemaining + 0.5f)) ResetLevelObject();
+            if (session.State == SessionState.Menu || (session.IsRunning && session.Remaining > lastRemaining + 0.5f)) ResetLevelObject();
             lastRemaining = session.Remaining;
         }
 

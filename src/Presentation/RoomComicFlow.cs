@@ -99,7 +99,7 @@ namespace SeldeTor.Presentation
             // A running session cancels any comic. At Ready the comic is cancelled only when it is
             // not the intro of a level being entered.
             if (session.IsRunning && sequence && sequence.IsShowing) { enteringLevel = false; sequence.CancelImmediate(); }
-            if (session.State == SessionState.Ready && sequence && sequence.IsShowing && !enteringLevel) sequence.CancelImmediate();
+            if (session.State == SessionState.Menu && sequence && sequence.IsShowing && !enteringLevel) sequence.CancelImmediate();
             // The ending plays once, on the transition into Won, unless suppressed.
             if (playEnding && !suppressed && session.State == SessionState.Won && previous != SessionState.Won && sequence)
                 sequence.BeginEnding(null);
@@ -125,7 +125,7 @@ namespace SeldeTor.Presentation
             // another state disables it.
             if (gameplayInput) gameplayInput.enabled = !blocked && (session.IsRunning || session.State == SessionState.Paused);
             if (credits) credits.enabled = false;
-            bool showMenu = menu && session.State == SessionState.Ready;
+            bool showMenu = menu && session.State == SessionState.Menu;
             if (menu && menu.PreviewCamera) menu.PreviewCamera.enabled = showMenu;
             if (session.Player && session.Player.View)
                 session.Player.View.GetComponent<Camera>().enabled = !showMenu;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using SeldeTor.Champions;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -53,7 +52,7 @@ namespace SeldeTor.Presentation
             var record = FindAnyObjectByType<RoomTurntable>();
             var jar = FindAnyObjectByType<RoomCatnipJar>();
             Check("Standalone starts in the saved 300-second room",
-                s && s.State == SessionState.Ready && s.Duration == 300f && s.Player && s.Cat && s.Garland && s.Distractions.Length == 5, "Scene/session references after Start");
+                s && s.State == SessionState.Menu && s.Duration == 300f && s.Player && s.Cat && s.Garland && s.Distractions.Length == 5, "Scene/session references after Start");
             // Stops early and still writes the report when a core object is missing.
             if (!s || !hud || !record || !jar) { Finish(); yield break; }
 
@@ -67,7 +66,7 @@ namespace SeldeTor.Presentation
                 float deadline = Time.realtimeSinceStartup + 15f;
                 while (comic.IsShowing && Time.realtimeSinceStartup < deadline) yield return null;
             }
-            Check("Comic finishes at Ready without starting the timer", comic && !comic.IsShowing && s.State == SessionState.Ready && s.Remaining == 300f && hud.GetComponent<Canvas>().enabled,
+            Check("Comic finishes at Ready without starting the timer", comic && !comic.IsShowing && s.State == SessionState.Menu && s.Remaining == 300f && hud.GetComponent<Canvas>().enabled,
                 "Queued public advances verify built art and unscaled sequence; real clicks checked separately in Editor"); 
             Check("First-person camera, grey cat rig and four furniture grips", Camera.main && Camera.main.transform.parent == s.Player.transform && !Camera.main.orthographic && s.Cat.GetComponentInChildren<Animator>().avatar.isValid && FindObjectsByType<RoomSurfaceClimb>(FindObjectsSortMode.None).Length == 4,
                 "Actual player components");

@@ -44,7 +44,7 @@ namespace SeldeTor.Presentation {
         void Changed(){
             // If Remaining rises by more than 0.5 while running, this is treated as a level
             // restart.
-            if(session.State==SessionState.MainMenu||session.State==SessionState.Caught||session.State==SessionState.GarlandLost||session.State==SessionState.Won||(session.IsRunning&&session.Remaining>lastRemaining+0.5f))ResetLevelObject();
+            if(session.State==SessionState.Menu||session.State==SessionState.Caught||session.State==SessionState.GarlandLost||session.State==SessionState.Won||(session.IsRunning&&session.Remaining>lastRemaining+0.5f))ResetLevelObject();
             lastRemaining=session.Remaining;
         }
         public bool TryActivate(Vector3 eye){

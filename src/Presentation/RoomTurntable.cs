@@ -51,8 +51,8 @@ namespace SeldeTor.Presentation {
         void Changed() {
             // Resets on the first running change after the main menu, or when Remaining jumps up
             // (a restart).
-            if (session.IsRunning && (previous == SessionState.MainMenu || session.Remaining > lastRemaining + 0.5f)) ResetLevelObject();
-            if (session.State == SessionState.MainMenu) { music.Stop(); vinyl.Stop(); }
+            if (session.IsRunning && (previous == SessionState.Menu || session.Remaining > lastRemaining + 0.5f)) ResetLevelObject();
+            if (session.State == SessionState.Menu) { music.Stop(); vinyl.Stop(); }
             previous = session.State; lastRemaining = session.Remaining;
         }
         void Update() {

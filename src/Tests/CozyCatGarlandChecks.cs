@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using SeldeTor.Cat;
-using SeldeTor.Items;
 using SeldeTor.Presentation;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
@@ -361,7 +359,7 @@ namespace SeldeTor.Tests
                 if (!attack.IsChewing) yield break;
                 RigShots("05-real-mouth-chew-before-interruption");
                 yield return Freeze("Chewing");
-                var toy = session.Distractions.FirstOrDefault(d => d.Kind == DistractionKind.Toy && d.IsReady);
+                var toy = session.Distractions.FirstOrDefault(d => d.Kind == DistractionKind.Mouse && d.IsReady);
                 // If no ready toy exists, activated is false and nothing is activated.
                 bool activated = toy && toy.TryActivate(toy.InteractionPosition);
                 // The distraction is read one frame after activation.
@@ -395,7 +393,7 @@ namespace SeldeTor.Tests
                 // SequenceEqual compares renderer references in order, so the originals must be
                 // reused, not recreated.
                 Assert("Restart restores health, mode, original25MPB references and geometry",
-                    session.Garland.Health == 3 && session.Garland.Mode == GarlandHealthDisplay.ThreePartBulbs &&
+                    session.Garland.Health == 3 && session.Garland.Mode == 0 &&
                     originalRenderers.SequenceEqual(session.Garland.Bulbs) &&
                     homes.Select((p, i) => Vector3.Distance(p, sequence.Sockets[i].position))
                         .Max() < 0.00001f);
@@ -431,7 +429,7 @@ namespace SeldeTor.Tests
                 }
                 Assert("Public Restart midair restores NavMesh, spawn, AI and garland",
                     midair && session.Cat.Movement.Agent.enabled && session.Cat.Movement.Agent.isOnNavMesh &&
-                    session.Cat.State == CatState.ObserveGarland && attack.Phase == CatAttackPhase.Idle &&
+                    session.Cat.State == CatState.ObserveGarland && attack.Phase == GarlandAttackPhase.None &&
                     !attack.IsBusy && session.Garland.Health == 3 &&
                     Vector3.Distance(session.Cat.transform.position, spawn) < 0.03f,
                     "state=" + session.Cat.State + "; phase=" + attack.Phase + "; health=" + session.Garland.Health +

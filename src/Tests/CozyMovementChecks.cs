@@ -246,7 +246,7 @@ namespace SeldeTor.Tests
             mouse = InputSystem.AddDevice<Mouse>("Cozy movement neutral mouse");
             // Restricts the action asset to the two virtual devices, so a physical keyboard or
             // mouse cannot add input during the checks.
-            actions.devices = new[] { keyboard, mouse };
+            actions.devices = new InputDevice[] { keyboard, mouse };
             // Every frame advances Time.time by exactly 1/60 s regardless of real frame rate.
             // Wait(0.16f) is therefore about 10 frames and a 1.45 s walk about 87 frames on any
             // machine.

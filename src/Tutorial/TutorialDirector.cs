@@ -1,5 +1,4 @@
 using System;
-using SeldeTor.Follower;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -1,0 +1,107 @@
+// Stand-in for UnityEngine.Rect (engine 2D rectangle value type).
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    public struct Rect : IEquatable<Rect>, IFormattable
+    {
+        float m_XMin;
+        float m_YMin;
+        float m_Width;
+        float m_Height;
+
+        public Rect(float x, float y, float width, float height)
+        {
+            m_XMin = x;
+            m_YMin = y;
+            m_Width = width;
+            m_Height = height;
+        }
+
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+
+        public float x { get => m_XMin; set => m_XMin = value; }
+        public float y { get => m_YMin; set => m_YMin = value; }
+        public float width { get => m_Width; set => m_Width = value; }
+        public float height { get => m_Height; set => m_Height = value; }
+
+        public Vector2 position
+        {
+            get => new Vector2(m_XMin, m_YMin);
+            set { m_XMin = value.x; m_YMin = value.y; }
+        }
+
+        public Vector2 size
+        {
+            get => new Vector2(m_Width, m_Height);
+            set { m_Width = value.x; m_Height = value.y; }
+        }
+
+        public Vector2 center
+        {
+            get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
+            set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
+        }
+
+        public float xMin
+        {
+            get => m_XMin;
+            set { float oldMax = xMax; m_XMin = value; m_Width = oldMax - m_XMin; }
+        }
+
+        public float yMin
+        {
+            get => m_YMin;
+            set { float oldMax = yMax; m_YMin = value; m_Height = oldMax - m_YMin; }
+        }
+
+        public float xMax
+        {
+            get => m_XMin + m_Width;
+            set => m_Width = value - m_XMin;
+        }
+
+        public float yMax
+        {
+            get => m_YMin + m_Height;
+            set => m_Height = value - m_YMin;
+        }
+
+        public Vector2 min
+        {
+            get => new Vector2(xMin, yMin);
+            set { xMin = value.x; yMin = value.y; }
+        }
+
+        public Vector2 max
+        {
+            get => new Vector2(xMax, yMax);
+            set { xMax = value.x; yMax = value.y; }
+        }
+
+        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+
+        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
+
+        public static bool operator ==(Rect lhs, Rect rhs) => lhs.Equals(rhs);
+        public static bool operator !=(Rect lhs, Rect rhs) => !lhs.Equals(rhs);
+
+        public bool Equals(Rect other) => m_XMin.Equals(other.m_XMin) && m_YMin.Equals(other.m_YMin) && m_Width.Equals(other.m_Width) && m_Height.Equals(other.m_Height);
+        public override bool Equals(object other) => other is Rect r && Equals(r);
+        public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);
+
+        public override string ToString() => ToString(null, null);
+        public string ToString(string format) => ToString(format, null);
+
+        public string ToString(string format, IFormatProvider formatProvider)
+        {
+            if (string.IsNullOrEmpty(format))
+                format = "F2";
+            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
+            return $"(x:{m_XMin.ToString(format, formatProvider)}, y:{m_YMin.ToString(format, formatProvider)}, width:{m_Width.ToString(format, formatProvider)}, height:{m_Height.ToString(format, formatProvider)})";
+        }
+    }
+}
