@@ -1,16 +1,25 @@
 using System;
 using System.IO;
+using System.Linq;
+using SeldeTor.Presentation;
+using SeldeTor.Scenes;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.StandIn;
 using Xunit;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SeldeTor.Tests
 {
-    /// <summary>Each test starts a fresh engine with its own PlayerPrefs folder.</summary>
+    /// <summary>Each test starts a fresh engine with its own PlayerPrefs folder, and drives the game as the player host does.</summary>
     public abstract class GameTest : IDisposable
     {
         protected readonly string DataPath = Path.Combine(Path.GetTempPath(), "seldetor-tests", Guid.NewGuid().ToString("N"));
+        protected Keyboard Keyboard;
+        protected Mouse Mouse;
 
         protected GameTest()
         {
@@ -20,6 +29,55 @@ namespace SeldeTor.Tests
 
         /// <summary>Ends the program and starts it again on the same saved data.</summary>
         protected void RestartProgram() => Loop.Reset();
+
+        /// <summary>Starts build index 0 as the player host does.</summary>
+        protected void Boot()
+        {
+            GameBuild.Register();
+            Keyboard = InputSystem.AddDevice<Keyboard>();
+            Mouse = InputSystem.AddDevice<Mouse>();
+            BuildSettings.StartFirstScene();
+            Frames(3);
+        }
+
+        protected static T Find<T>() where T : Object => Object.FindAnyObjectByType<T>();
+        protected static GameSession Session => Find<GameSession>();
+        protected static CozyMenuController Menu => Find<CozyMenuController>();
+
+        protected static void Frames(int count) { for (int i = 0; i < count; i++) Loop.Step(); }
+        protected static void Seconds(float seconds) => Loop.Run(seconds);
+
+        protected static void Click(string text)
+        {
+            Assert.True(Ui.Click(text), "nothing on screen to click: " + text);
+            Frames(2);
+        }
+
+        protected static bool Shows(string text) => Ui.Shown().Contains(text);
+
+        protected void Press(params Key[] keys)
+        {
+            InputSystem.QueueStateEvent(Keyboard, new KeyboardState(keys));
+            Frames(1);
+            InputSystem.QueueStateEvent(Keyboard, new KeyboardState());
+            Frames(1);
+        }
+
+        protected void Hold(float seconds, params Key[] keys)
+        {
+            InputSystem.QueueStateEvent(Keyboard, new KeyboardState(keys));
+            Seconds(seconds);
+            InputSystem.QueueStateEvent(Keyboard, new KeyboardState());
+            Frames(1);
+        }
+
+        /// <summary>Records the tutorial as done and enters the living room from the Levels page.</summary>
+        protected void EnterLivingRoom()
+        {
+            LevelProgress.MarkCompleted(0);
+            Click("Играть");
+            Click("Гостиная");
+        }
 
         public void Dispose()
         {
