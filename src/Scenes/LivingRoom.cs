@@ -33,6 +33,15 @@ namespace SeldeTor.Scenes
         CozySettings settings;
         CozyMenuController menu;
         RoomComicFlow flow;
+        ComicSequenceController sequence;
+        LevelPlanUI plan;
+
+        /// <summary>The room's furniture, toys and props (LivingRoom.Props.cs).</summary>
+        partial void Props();
+        /// <summary>The cat's rig, its garland attack and stage actions, the garland's break sequence, the director's zones (LivingRoom.Cat.cs).</summary>
+        partial void CatParts();
+        /// <summary>The comic, the room plan, audio, the credits and the menu's and HUD's dressing (LivingRoom.Presentation.cs).</summary>
+        partial void Presentation();
 
         public static void Build() => new LivingRoom().Make();
 
@@ -49,8 +58,11 @@ namespace SeldeTor.Scenes
             Player();
             Garland();
             Cat();
+            Props();
+            CatParts();
             Hud();
             Menu();
+            Presentation();
             Flow();
             Finish();
             Bake(world, 0.1f, 0.46f);
@@ -184,6 +196,8 @@ namespace SeldeTor.Scenes
             flow.hudRaycaster = hudCanvas.GetComponent<GraphicRaycaster>();
             flow.gameplayInput = input;
             flow.menu = menu;
+            flow.sequence = sequence;
+            flow.plan = plan;
             LevelSceneRouter router = Node("Level router", core.transform).AddComponent<LevelSceneRouter>();
             router.levelId = 1;
             router.flow = flow;
