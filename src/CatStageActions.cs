@@ -126,7 +126,7 @@ namespace SeldeTor
             if (!car.Driving || carRemaining <= 0 || lostCar > 1.2f) { Finish(); return; }
             cat.Movement.GoTo(car.Position, true);
             // Within 0.23 units the cat stops and faces the car instead of pushing into it.
-            if (Vector3.Distance(cat.transform.position, car.Position) < 0.23f) { cat.Movement.Stop(); cat.Movement.Face(car.Position); }
+            if (Vector3.Distance(cat.transform.position, car.Position) < 0.23f) { cat.Movement.Stop(); cat.Movement.Face(car.Position); car.PawStop(); }
         }
 
         public void ResolveAnimatedPawContact(Vector3 visibleContact) { }

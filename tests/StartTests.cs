@@ -102,6 +102,7 @@ namespace SeldeTor.Tests
         public void TheTimerWinsTheLevelAndRecordsIt()
         {
             EnterLivingRoom();
+            Session.Cat.enabled = false; // nothing else here keeps the cat off the garland for 300 s
             Seconds(301);
             Assert.Equal(SessionState.Won, Session.State);
             Assert.True(LevelProgress.IsCompleted(1));
@@ -112,6 +113,7 @@ namespace SeldeTor.Tests
         public void TheResultPageOffersARetry()
         {
             EnterLivingRoom();
+            Session.Cat.enabled = false; // nothing else here keeps the cat off the garland for 300 s
             Seconds(301);
             Assert.Equal(Page.Result, Menu.CurrentPage);
             Assert.True(Shows("Гирлянда спасена"));
@@ -125,6 +127,7 @@ namespace SeldeTor.Tests
         {
             Assert.False(Shows("05:00"));
             EnterLivingRoom();
+            Session.Cat.enabled = false; // nothing else here keeps the cat off the garland for 300 s
             Assert.True(Shows("05:00"));
             Seconds(61);
             Assert.True(Shows("03:59"));

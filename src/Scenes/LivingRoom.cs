@@ -15,7 +15,7 @@ namespace SeldeTor.Scenes
     {
         public static readonly Vector3 PlayerSpawn = new Vector3(-1.2f, 0, -1.5f);
         public static readonly Vector3 CatSpawn = new Vector3(0.5f, 0, 0.7f);
-        public static readonly Vector3 GarlandCenter = new Vector3(0, 1.15f, 1.92f);
+        public static readonly Vector3 GarlandCenter = new Vector3(0, 1.3f, 1.92f);
 
         GameObject world, core, catRoot, hudRoot, menuRoot;
         readonly List<CatDistraction> distractions = new List<CatDistraction>();

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AnimationCurve and Keyframe: keys in time order (a clip's length comes from them); nothing evaluates them.
+// Stand-in for UnityEngine.AnimationCurve and Keyframe: keys in time order (a clip's length comes from them), evaluated linearly.
 using System;
 using System.Linq;
 
@@ -29,6 +29,17 @@ namespace UnityEngine
             set => m_Keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray();
         }
         public int length => m_Keys.Length;
+
+        /// <summary>The value at time, straight between keys and held beyond the first and the last (tangents are not kept).</summary>
+        public float Evaluate(float time)
+        {
+            if (m_Keys.Length == 0) return 0f;
+            int next = Array.FindIndex(m_Keys, k => k.time > time);
+            if (next < 0) return m_Keys[m_Keys.Length - 1].value;
+            if (next == 0) return m_Keys[0].value;
+            Keyframe a = m_Keys[next - 1], b = m_Keys[next];
+            return Mathf.Lerp(a.value, b.value, (time - a.time) / (b.time - a.time));
+        }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             timeStart == timeEnd

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Animator: keeps layer 0's current state (a controller clip), its time and the parameters; nothing is posed.
+// Stand-in for UnityEngine.Animator: keeps layer 0's current state (a controller clip), its time and the parameters; the state's clip poses the transforms it names (no blending).
 using System.Collections.Generic;
 using System.Text;
 
@@ -118,7 +118,9 @@ namespace UnityEngine
         public void Update(float deltaTime)
         {
             Initialize();
-            if (state) stateTime += deltaTime * speedValue;
+            if (!state) return;
+            stateTime += deltaTime * speedValue;
+            state.SampleAnimation(gameObject, stateTime);
         }
 
         public static int StringToHash(string name)
