@@ -71,12 +71,21 @@ namespace SeldeTor.Tests
             Frames(1);
         }
 
-        /// <summary>Records the tutorial as done and enters the living room from the Levels page.</summary>
+        /// <summary>Records the tutorial as done and enters the living room from the Levels page, through the intro and the plan.</summary>
         protected void EnterLivingRoom()
         {
             LevelProgress.MarkCompleted(0);
             Click("Играть");
             Click("Гостиная");
+            ReadComic(9);
+            Click("Начать");
+        }
+
+        /// <summary>Reads through the comic on screen as a person does: Space for each of its steps, then waits until it closes.</summary>
+        protected void ReadComic(int steps)
+        {
+            for (int i = 0; i < steps; i++) Press(Key.Space);
+            for (int i = 0; i < 600 && Find<ComicSequenceController>().IsShowing; i++) Frames(1);
         }
 
         public void Dispose()

@@ -113,6 +113,7 @@ namespace SeldeTor.Tests
         {
             EnterLivingRoom();
             Seconds(301);
+            ReadComic(4);
             Assert.Equal(Page.Result, Menu.CurrentPage);
             Assert.True(Shows("Гирлянда спасена"));
             Click("Сыграть снова");

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SeldeTor.Localization;
 using SeldeTor.Presentation;
 using UnityEngine;
 using UnityEngine.UI;
@@ -19,6 +20,8 @@ namespace SeldeTor.Scenes
 
         readonly List<CozyMenuController.ButtonBinding> bindings = new List<CozyMenuController.ButtonBinding>();
         CozyMenuController.View menuView;
+        ScrollRect creditsScroll;
+        Text creditsText;
 
         static readonly Vector2 Center = new Vector2(0.5f, 0.5f);
 
@@ -61,6 +64,8 @@ namespace SeldeTor.Scenes
             Label("Resolution label", page, "Разрешение", 26, Center, new Vector2(-300, -120), new Vector2(420, 44));
             view.resolution = Dropdown("Resolution", page, Center, new Vector2(120, -120));
             view.displayStatus = Label("Display status", page, "", 22, Center, new Vector2(0, -180), new Vector2(900, 40));
+            Label("Language label", page, "Язык", 26, Center, new Vector2(-300, -240), new Vector2(420, 44));
+            Add<LanguageSelector>(Dropdown("Language", page, Center, new Vector2(120, -240)).gameObject);
             Bind(page, "Назад", Command.Back, new Vector2(0, -400));
             view.settings = page.gameObject;
 
@@ -84,7 +89,14 @@ namespace SeldeTor.Scenes
 
             RectTransform credits = Page(surface, "Credits");
             Label("Title", credits, "Авторы", 56, Center, new Vector2(0, 420), new Vector2(900, 90));
-            Label("Text", credits, CreditsText, 22, Center, new Vector2(0, 120), new Vector2(1500, 460));
+            RectTransform viewport = Place("Scroll", credits, Center, new Vector2(0, 120), new Vector2(1500, 460));
+            creditsScroll = viewport.gameObject.AddComponent<ScrollRect>();
+            creditsScroll.horizontal = false;
+            creditsScroll.viewport = viewport;
+            creditsScroll.content = Rect("Content", viewport, new Vector2(0, 1), Vector2.one);
+            creditsScroll.content.pivot = new Vector2(0.5f, 1);
+            creditsScroll.content.sizeDelta = new Vector2(0, 460);
+            creditsText = Text(Fill("Text", creditsScroll.content), CreditsText, 22, TextAnchor.UpperCenter);
             Bind(credits, "Модель и автор на Sketchfab", Command.ModelCredit, new Vector2(-440, -200));
             Bind(credits, "Лицензия CC BY 4.0", Command.ModelLicence, new Vector2(0, -200));
             Bind(credits, "Звуки", Command.SoundCredit, new Vector2(440, -200));

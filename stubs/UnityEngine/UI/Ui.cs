@@ -34,7 +34,8 @@ namespace UnityEngine.StandIn
         /// Clicks the active, interactable Button or Toggle whose label Text shows this text, or picks the Dropdown
         /// option with this text: pointer enter, press (selection), click and exit reach the handlers under the
         /// control's centre as the event system sends them, so a control covered by another UI element is not reached.
-        /// Otherwise queues a click on the IMGUI button with this label for the next GUI pass. Returns whether one was clicked.
+        /// Otherwise clicks whatever takes clicks under a shown Text with this text (a click-through overlay's hint), or
+        /// queues a click on the IMGUI button with this label for the next GUI pass. Returns whether one was clicked.
         /// </summary>
         public static bool Click(string text)
         {
@@ -48,8 +49,11 @@ namespace UnityEngine.StandIn
                     if (option < 0) continue;
                 }
                 else if (!control.GetComponentsInChildren<Text>().Any(t => t.isActiveAndEnabled && Matches(t.text, text, t.supportRichText))) continue;
-                if (Press(control, option)) return true;
+                if (Press(control.transform, control, option)) return true;
             }
+            foreach (Text t in Object.Live<Text>(false).ToArray())
+                if (t.isActiveAndEnabled && t.GetComponentInParent<Selectable>() == null && GraphicRaycaster.UnderEnabledCanvases(t.transform)
+                    && CanvasGroup.AlphaAt(t.transform) > 0 && Matches(t.text, text, t.supportRichText) && Press(t.transform, null, -1)) return true;
             foreach (GuiPass.Entry e in GuiPass.Last)
                 if (e.button && Matches(e.text, text, false)) { GuiPass.QueueClick(e.text); return true; }
             return false;
@@ -113,14 +117,16 @@ namespace UnityEngine.StandIn
             return root;
         }
 
-        static bool Press(Selectable control, int option)
+        /// <summary>Clicks at the centre of the rect: the control (when given) must be what takes the click there.</summary>
+        static bool Press(Transform at, Selectable control, int option)
         {
-            if (!(control.transform is RectTransform rt)) return false;
+            if (!(at is RectTransform rt)) return false;
             Canvas root = RootCanvas(rt);
             Camera cam = root != null && root.renderMode == RenderMode.WorldSpace ? root.worldCamera : null;
             Vector2 point = RectTransformUtility.ScreenRect(rt, cam).center;
             Graphic hit = GraphicRaycaster.Topmost(point);
-            if (hit == null || Dispatch.Handler<IPointerClickHandler>(hit.gameObject) != control.gameObject) return false;
+            GameObject target = hit != null ? Dispatch.Handler<IPointerClickHandler>(hit.gameObject) : null;
+            if (target == null || control != null && target != control.gameObject) return false;
 
             EventSystem events = EventSystem.current;
             var data = new PointerEventData(events) { button = PointerEventData.InputButton.Left, position = point };
@@ -130,7 +136,7 @@ namespace UnityEngine.StandIn
             if (events != null)
             {
                 if (Dispatch.Handler<ISelectHandler>(hit.gameObject) != events.currentSelectedGameObject) events.SetSelectedGameObject(null);
-                if (control.IsInteractable()) events.SetSelectedGameObject(control.gameObject);
+                if (control != null && control.IsInteractable()) events.SetSelectedGameObject(control.gameObject);
             }
             Dispatch.ExecuteHierarchy<IPointerClickHandler>(hit.gameObject, h => h.OnPointerClick(data));
             if (option >= 0 && control is Dropdown dropdown && dropdown.expanded)

@@ -1,0 +1,122 @@
+using System.Linq;
+using SeldeTor.Localization;
+using SeldeTor.Presentation;
+using UnityEngine;
+using UnityEngine.UI;
+using static SeldeTor.Scenes.SceneKit;
+
+namespace SeldeTor.Scenes
+{
+    /// <summary>What the player sees and hears around the round: the comic, the room plan, the audio and the menu's and HUD's dressing.</summary>
+    public sealed partial class LivingRoom
+    {
+        partial void Presentation()
+        {
+            Comic();
+            plan = Node("Room plan", menuRoot.transform).AddComponent<LevelPlanUI>();
+            plan.plan = Sprite("Room plan", 480, 270);
+            plan.paw = Sprite("Start paw", 184, 150);
+            plan.font = Resources.Load<Font>(GameLocalization.FontResourcePath);
+            Sounds();
+            Dressing();
+        }
+
+        /// <summary>The comic's modal over everything but the plan: a click shield, the safe area, a page of four panels, the hint and the dots.</summary>
+        void Comic()
+        {
+            Canvas canvas = Canvas("Comic canvas", menuRoot.transform, 200);
+            RectTransform modal = Fill("Comic", canvas.transform);
+            Image shield = Image(Fill("Input shield", modal), new Color(0.02f, 0.02f, 0.03f, 0.96f));
+            RectTransform safe = Fill("Safe area", modal);
+            RectTransform page = Fill("Page", safe);
+            RectTransform stage = Rect("Stage", page, Vector2.zero, Vector2.one, new Vector2(80, 120), new Vector2(-80, -60));
+            var panels = new ComicSequenceController.PanelView[4];
+            for (int i = 0; i < panels.Length; i++)
+            {
+                RectTransform root = Fill("Panel " + (i + 1), stage);
+                Image(root, Color.white);
+                panels[i] = new ComicSequenceController.PanelView { root = root, fade = root.gameObject.AddComponent<CanvasGroup>(), art = Image(Fill("Art", root), Color.white) };
+            }
+            Text hint = Label("Hint", safe, "", 24, new Vector2(0.5f, 0), new Vector2(0, 40), new Vector2(600, 40));
+            RectTransform progress = Place("Progress", safe, new Vector2(0.5f, 0), new Vector2(0, 84), new Vector2(160, 10));
+            Image[] dots = Enumerable.Range(1, 9).Select(i => Image(Place("Dot " + i, progress, Center, Vector2.zero, new Vector2(8, 8)), Color.white)).ToArray();
+            sequence = canvas.gameObject.AddComponent<ComicSequenceController>();
+            sequence.Configure(shield, modal.gameObject.AddComponent<CanvasGroup>(), page.gameObject.AddComponent<CanvasGroup>(), safe, stage, panels,
+                hint, dots, Sprites("Intro", 9, 360, 240), Sprites("Ending", 4, 240, 320));
+        }
+
+        static Sprite[] Sprites(string name, int count, int width, int height) =>
+            Enumerable.Range(1, count).Select(i => Sprite(name + " " + i, width, height)).ToArray();
+
+        /// <summary>
+        /// The soundscape and the toys' director on one object (so the director plays the toy sounds), and the menu's music
+        /// with its own source, a copy of the record player's clip.
+        /// </summary>
+        void Sounds()
+        {
+            GameObject node = Node("Room audio", core.transform);
+            RoomAudioDirector toys = node.AddComponent<RoomAudioDirector>();
+            toys.session = session;
+            toys.ball = Clip("Ball impact", 0.3f);
+            toys.foodPour = Clip("Food pour", 1.2f);
+            toys.effects = Source(node, "Effects", null);
+            toys.mouseSource = Source(node, "Wind-up mouse", toys.mouse = Clip("Wind-up mouse", 1.5f));
+            toys.eatingSource = Source(node, "Eating", toys.eating = Clip("Eating", 2));
+            Wire(node.AddComponent<ProductionSoundscape>(), "session", session, "footsteps", new[] { Clip("Step 1", 0.4f), Clip("Step 2", 0.4f) },
+                "softImpact", Clip("Soft impact", 0.3f), "click", Clip("Click", 0.1f), "garlandSnap", Clip("Garland snap", 0.6f),
+                "meow", Clip("Meow", 0.8f), "foodMeow", Clip("Food meow", 0.9f), "purr", Clip("Purr", 2));
+            Add<PawMenuMusic>(menu.gameObject).Configure(session, menu, settings, world.GetComponentInChildren<RoomTurntable>(true), Add<AudioSource>(menu.gameObject));
+        }
+
+        static AudioSource Source(GameObject owner, string name, AudioClip loop)
+        {
+            AudioSource source = Node(name, owner.transform).AddComponent<AudioSource>();
+            source.playOnAwake = false;
+            source.spatialBlend = 1;
+            source.clip = loop;
+            source.loop = loop != null;
+            return source;
+        }
+
+        /// <summary>The menu's lights, wash, 1080p layout, credits scroll, button corners and captions, and the ornaments.</summary>
+        void Dressing()
+        {
+            RectTransform canvas = (RectTransform)menu.transform;
+            RectTransform lights = Fill("Menu lights", canvas);
+            lights.SetAsFirstSibling();
+            Image[] groups = Enumerable.Range(0, 3).Select(i => Image(Rect("Lights " + (i + 1), lights, new Vector2(i / 3f, 0.93f), new Vector2((i + 1) / 3f, 1)), Color.white)).ToArray();
+            foreach (Image group in groups) group.raycastTarget = false;
+            Add<PawMenuBackground>(menu.gameObject).Configure(menu, lights.gameObject, canvas, groups);
+            GameObject[] pages = { menuView.main, menuView.levels, menuView.settings, menuView.controls, menuView.pause, menuView.result, menuView.credits };
+            Add<PawMenuLayout>(menu.gameObject).Configure(canvas, pages.Select(p => (RectTransform)p.transform).ToArray());
+            RectTransform wash = Fill("Wash", menuView.surface.transform);
+            wash.SetAsFirstSibling();
+            wash.gameObject.AddComponent<PawMenuWash>();
+            Add<PawMenuScrollFit>(creditsScroll.gameObject).Configure(creditsScroll, creditsText);
+            foreach (CozyMenuController.ButtonBinding binding in bindings)
+            {
+                Button button = binding.button;
+                RectTransform frame = Fill("Corners", button.transform);
+                var corners = new RectTransform[4];
+                for (int i = 0; i < corners.Length; i++)
+                {
+                    corners[i] = Place("Corner " + (i + 1), frame, new Vector2(i == 1 || i == 2 ? 1 : 0, i < 2 ? 1 : 0), Vector2.zero, new Vector2(14, 14));
+                    Image(corners[i], new Color(1, 0.84f, 0.52f)).raycastTarget = false;
+                }
+                Add<PawButtonHover>(button.gameObject).Configure(button, frame.gameObject.AddComponent<CanvasGroup>(), corners);
+                PawCaptionFit fit = Add<PawCaptionFit>(button.gameObject);
+                fit.caption = button.transform.Find("Label").GetComponent<Text>();
+                fit.maximumSize = fit.caption.fontSize;
+            }
+            Ornament(hudCanvas.transform, RoomHudStyle.Ornament.Hud);
+            Ornament(menuView.main.transform, RoomHudStyle.Ornament.Menu);
+        }
+
+        static void Ornament(Transform parent, RoomHudStyle.Ornament kind)
+        {
+            RoomHudStyle ornament = Fill("Ornament", parent).gameObject.AddComponent<RoomHudStyle>();
+            ornament.Kind = kind;
+            ornament.raycastTarget = false;
+        }
+    }
+}
