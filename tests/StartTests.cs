@@ -115,6 +115,7 @@ namespace SeldeTor.Tests
             EnterLivingRoom();
             Session.Cat.enabled = false; // nothing else here keeps the cat off the garland for 300 s
             Seconds(301);
+            ReadComic(4);
             Assert.Equal(Page.Result, Menu.CurrentPage);
             Assert.True(Shows("Гирлянда спасена"));
             Click("Сыграть снова");
