@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using SeldeTor.Presentation;
 using UnityEngine;
-using UnityEngine.StandIn;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 using Page = SeldeTor.Presentation.CozyMenuController.Page;
 
@@ -21,6 +24,27 @@ namespace SeldeTor.Tests
         static CatController Cat => Session.Cat;
         static GarlandController Garland => Session.Garland;
         static CatGarlandAttack Attack => Cat.GarlandAttack;
+        static CatDistraction MouseToy => Session.Distractions.First(d => d.Kind == DistractionKind.Mouse);
+
+        /// <summary>The refuge under the low sofa (its seat is 7 cm up): only a sneaking hero fits, and the cat neither reaches nor sees it.</summary>
+        static readonly Vector3 UnderTheSofa = new Vector3(-1.65f, 0, -1);
+
+        /// <summary>The player-isolation fixture CozyCatGarlandChecks.Run takes: Ctrl held, then the hero set under the sofa.</summary>
+        IEnumerator Isolate()
+        {
+            InputSystem.QueueStateEvent(Keyboard, new KeyboardState(Key.LeftCtrl));
+            yield return new WaitForSeconds(0.3f);
+            Session.Player.Warp(UnderTheSofa);
+        }
+
+        /// <summary>Runs the fixture as a round's frames do.</summary>
+        void Hide()
+        {
+            for (IEnumerator step = Isolate(); step.MoveNext();) Seconds(0.3f);
+            Frames(1);
+        }
+
+        static bool Wake(CatDistraction toy) => toy.TryActivate(toy.InteractionPosition);
 
         /// <summary>Steps frames until the condition holds, failing after the game seconds given.</summary>
         static void Until(Func<bool> condition, float seconds, string what)
@@ -74,12 +98,74 @@ namespace SeldeTor.Tests
         [Fact]
         public void ASeenHeroIsChasedAndCaught()
         {
-            Session.Player.Warp(Cat.transform.position + Cat.transform.forward * 1.2f);
+            Session.Player.Warp(Cat.transform.position + Cat.transform.forward * 0.8f);
             Until(() => Cat.IsPursuing, 1, "pursuit");
             Assert.Equal(CatState.ChasePlayer, Cat.State);
             Until(() => Session.State == SessionState.Caught, 3, "catch");
             Assert.Equal(Page.Result, Menu.CurrentPage);
             Assert.True(Shows("Кот тебя нашёл"));
+        }
+
+        [Fact]
+        public void AToyTurnsTheCatAwayAndItReturnsWhenTheToyEnds()
+        {
+            Hide();
+            CatDistraction toy = MouseToy;
+            Assert.True(Wake(toy));
+            Frames(1);
+            Assert.Equal(CatState.Distracted, Cat.State);
+            Assert.Same(toy, Cat.CurrentDistraction);
+            Until(() => Vector3.Distance(Cat.transform.position, toy.CatTarget) < 0.3f, 5, "play");
+            Until(() => !toy.IsActive, 16, "the toy's end");
+            Frames(1);
+            Assert.Equal(CatState.ObserveGarland, Cat.State);
+            Until(() => Cat.State == CatState.ApproachGarland, 3, "return to the garland");
+        }
+
+        [Fact]
+        public void AToyStartedDuringALeapWaitsForTheLanding()
+        {
+            Hide();
+            Until(() => Attack.IsAirborne, 9, "leap");
+            Assert.True(Wake(MouseToy));
+            Frames(1);
+            Assert.Equal(CatState.AttackGarland, Cat.State);
+            Until(() => Cat.State == CatState.Distracted, 2, "the deferred toy");
+            Assert.Same(MouseToy, Cat.CurrentDistraction);
+        }
+
+        [Fact]
+        public void AChasedHeroEscapesUnderTheSofaWhereTheCatCannotFollow()
+        {
+            int escapes = 0;
+            Cat.PlayerEscaped += () => escapes++;
+            Session.Player.Warp(new Vector3(-1.2f, 0, -0.9f));
+            Session.Player.View.SetLook(-90, 0);
+            Assert.True(Wake(MouseToy));
+            Until(() => Cat.IsPursuing, 3, "pursuit");
+            Hold(2, Key.LeftCtrl, Key.W);
+            Until(() => escapes == 1, 10, "escape");
+            Assert.False(Cat.IsPursuing);
+            Assert.Equal(CatState.ObserveGarland, Cat.State);
+        }
+
+        [Fact]
+        public void AMovingCarDrawsAChaseAndTheCatsPawStopsIt()
+        {
+            ToyCarController car = Session.Director.Car;
+            // The driver sits in plain view, so a hunting cat would go for the hero; here it answers only the car.
+            Cat.SetPlayerHuntAllowed(false);
+            Session.Player.Warp(new Vector3(-0.8f, 0, 0.08f));
+            Seconds(0.2f);
+            Press(Key.E);
+            InputSystem.QueueStateEvent(Keyboard, new KeyboardState(Key.W));
+            Until(() => Session.Director.Actor.IsCarChase, 1, "chase");
+            Assert.Equal(CatState.Distracted, Cat.State);
+            Until(() => car.Stunned, 4, "paw");
+            Assert.Equal(0, car.Speed);
+            Assert.True(Vector3.Distance(Cat.transform.position, car.Position) < 0.23f);
+            Assert.Equal("КОТ ОСТАНОВИЛ МАШИНКУ ЛАПОЙ — МОЖНО ВЫСКОЧИТЬ!", Session.Director.Warning);
+            Assert.True(Session.Director.Has("car_chase"));
         }
 
         [Fact]
@@ -119,6 +205,32 @@ namespace SeldeTor.Tests
             Assert.InRange(turn, 1, 41);
             Assert.True(sway > 10);
             Assert.True(animator.avatar.isValid);
+        }
+
+        [Fact]
+        public void TheFirstCommitsLiveCheckSuitePasses()
+        {
+            string folder = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory(DataPath);
+            Directory.SetCurrentDirectory(DataPath); // the suite writes its report under the working folder
+            try
+            {
+                var suite = new GameObject("Live checks").AddComponent<CozyLiveChecks>();
+                suite.StartCoroutine(suite.Run(Session));
+                for (int frame = 0; frame < 3600 && !suite.Complete; frame++) Frames(1);
+                Assert.True(suite.Passed, File.ReadAllText("Logs/SeldeTor/CozyRoomV2/Live/live-checks.json"));
+            }
+            finally { Directory.SetCurrentDirectory(folder); }
+        }
+
+        [Fact]
+        public void TheFirstCommitsCatAndGarlandCheckSuitePasses()
+        {
+            string folder = Path.Combine(DataPath, "Cat");
+            var suite = new GameObject("Cat and garland checks").AddComponent<CozyCatGarlandChecks>();
+            suite.StartCoroutine(suite.Run(Session, folder, Isolate));
+            for (int frame = 0; frame < 36000 && !suite.Complete; frame++) Frames(1);
+            Assert.True(suite.Passed, File.ReadAllText(Path.Combine(folder, "cat-garland-checks.json")));
         }
     }
 }

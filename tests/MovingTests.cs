@@ -1,6 +1,5 @@
 using System.IO;
 using SeldeTor.Presentation;
-using SeldeTor.Scenes;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
@@ -15,7 +14,7 @@ namespace SeldeTor.Tests
         {
             Boot();
             EnterLivingRoom();
-            // The cat's answers come with the Cat issue; here it must not catch the hero mid-test.
+            // Here the cat must not catch the hero mid-test.
             Session.Cat.SetPlayerHuntAllowed(false);
         }
 
@@ -265,10 +264,6 @@ namespace SeldeTor.Tests
         [Fact]
         public void TheFirstCommitsMovementCheckSuitePasses()
         {
-            // The cat's stage actions come with the Cat issue; the suite switches the actor off, so a bare one stands in.
-            if (!Session.Director.Actor)
-                SceneKit.Set(Session.Director, "actor", SceneKit.Wire(Session.Cat.gameObject.AddComponent<CatStageActions>(),
-                    "session", Session, "cat", Session.Cat, "car", Session.Director.Car));
             string folder = Path.Combine(DataPath, "Movement");
             var suite = new GameObject("Movement checks").AddComponent<CozyMovementChecks>();
             suite.StartCoroutine(suite.Run(Session, folder));

@@ -45,6 +45,7 @@ namespace SeldeTor.Tests
         public void WinningShowsTheEndingComicBeforeTheResultPage()
         {
             EnterLivingRoom();
+            Session.Cat.enabled = false; // nothing else here keeps the cat off the garland for 300 s
             Seconds(301);
             Assert.Equal(SequenceKind.Ending, Comic.Kind);
             Assert.True(Comic.IsShowing);

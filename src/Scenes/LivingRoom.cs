@@ -14,7 +14,7 @@ namespace SeldeTor.Scenes
     public sealed partial class LivingRoom
     {
         public static readonly Vector3 PlayerSpawn = new Vector3(-1.2f, 0, -1.5f);
-        public static readonly Vector3 CatSpawn = new Vector3(0.5f, 0, 0.7f);
+        public static readonly Vector3 CatSpawn = new Vector3(0.7f, 0, 0.9f);
         public static readonly Vector3 GarlandCenter = new Vector3(0, 1.3f, 1.92f);
 
         GameObject world, core, catRoot, hudRoot, menuRoot;
