@@ -125,6 +125,21 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
+        public void TheMenuMusicGivesWayToTheRecordInTheRoundAndTheBallSoundsWhenItLands()
+        {
+            var music = Find<PawMenuMusic>();
+            Assert.True(music.PlayingInMenu);
+            EnterLivingRoom();
+            Assert.False(music.Source.isPlaying);
+            var record = Find<RoomTurntable>();
+            Assert.True(record.Playing && record.music.isPlaying && record.vinyl.isPlaying);
+            var ball = Find<BallDistraction>();
+            Assert.True(ball.TryActivate(ball.InteractionPosition));
+            Seconds(2);
+            Assert.Contains("ball-impact", Find<RoomAudioDirector>().Played.Keys);
+        }
+
+        [Fact]
         public void TheMenuLightsCycleAndTheSelectedButtonShowsItsCornersWhileTheMenuShows()
         {
             var background = Find<PawMenuBackground>();

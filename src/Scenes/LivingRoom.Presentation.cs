@@ -65,6 +65,8 @@ namespace SeldeTor.Scenes
             Wire(node.AddComponent<ProductionSoundscape>(), "session", session, "footsteps", new[] { Clip("Step 1", 0.4f), Clip("Step 2", 0.4f) },
                 "softImpact", Clip("Soft impact", 0.3f), "click", Clip("Click", 0.1f), "garlandSnap", Clip("Garland snap", 0.6f),
                 "meow", Clip("Meow", 0.8f), "foodMeow", Clip("Food meow", 0.9f), "purr", Clip("Purr", 2));
+            BallDistraction ball = world.GetComponentInChildren<BallDistraction>(true);
+            Wire(Add<RoomBallImpactAudio>(ball.GetComponentInChildren<Rigidbody>(true).gameObject), "ball", ball, "audioDirector", toys);
             Add<PawMenuMusic>(menu.gameObject).Configure(session, menu, settings, world.GetComponentInChildren<RoomTurntable>(true), Add<AudioSource>(menu.gameObject));
         }
 
