@@ -116,7 +116,8 @@ namespace SeldeTor.Presentation
             // exit code is 0 or 1 to match.
             report.passed = report.errors.Count == 0 && report.checks.All(c => c.passed);
             // Creates the report folder in case a custom path points to a new directory.
-            Directory.CreateDirectory(Path.GetDirectoryName(output));
+            string directory = Path.GetDirectoryName(output);
+            if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
             File.WriteAllText(output, JsonUtility.ToJson(report, true));
             Application.Quit(report.passed ? 0 : 1);
         }

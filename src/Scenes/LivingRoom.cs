@@ -168,6 +168,8 @@ namespace SeldeTor.Scenes
             Text overlayTitle = Label("Title", overlay, "", 48, new Vector2(0.5f, 0.6f), Vector2.zero, new Vector2(900, 80));
             Text overlayBody = Label("Body", overlay, "", 28, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(900, 80));
             Button primary = Button("Primary", overlay, "Начать", new Vector2(0.5f, 0.35f), Vector2.zero, new Vector2(320, 70));
+            // The scene's own event wiring: GameHUD adds no listener to its primary button, which starts the room.
+            primary.onClick.AddListener(session.StartGame);
             Button restart = Button("Restart", overlay, "Заново", new Vector2(0.5f, 0.25f), Vector2.zero, new Vector2(320, 70));
             Wire(Add<GameHUD>(hudRoot), "session", session, "interactor", interactor, "timer", timer, "health", health,
                 "catState", catState, "detection", detection, "warning", warning, "prompt", prompt, "toyStatus", toyStatus,
