@@ -153,8 +153,6 @@ namespace SeldeTor.Tests
         public void AMovingCarDrawsAChaseAndTheCatsPawStopsIt()
         {
             ToyCarController car = Session.Director.Car;
-            // The driver sits in plain view, so a hunting cat would go for the hero; here it answers only the car.
-            Cat.SetPlayerHuntAllowed(false);
             Session.Player.Warp(new Vector3(-0.8f, 0, 0.08f));
             Seconds(0.2f);
             Press(Key.E);

@@ -191,13 +191,13 @@ namespace SeldeTor.Scenes
         {
             GameObject root = Node("Toy car", world.transform, new Vector3(-0.8f, 0.003f, 0.3f));
             root.AddComponent<Rigidbody>().isKinematic = true;
-            Box("Car body", root.transform, new Vector3(0, 0.065f, 0), new Vector3(0.17f, 0.09f, 0.28f), Interactable);
+            Box("Car body", root.transform, new Vector3(0, 0.065f, 0), new Vector3(0.17f, 0.09f, 0.28f), Furniture);
             var wheels = new Transform[4];
             for (int i = 0; i < wheels.Length; i++)
                 wheels[i] = Visual("Wheel " + i, root.transform, new Vector3(i % 2 == 0 ? -0.09f : 0.09f, 0.025f, i < 2 ? 0.09f : -0.09f), new Vector3(0.015f, 0.05f, 0.05f));
             ToyCarController car = Wire(root.AddComponent<ToyCarController>(), "session", session, "input", input, "displayName", "Машинка",
                 "actionLabel", "Сесть за руль", "interactionPoint", Node("Car point", root.transform, new Vector3(0, 0.06f, 0)).transform,
-                "seat", Node("Seat", root.transform, new Vector3(0, 0.045f, -0.03f)).transform, "wheels", wheels);
+                "seat", Node("Seat", root.transform, new Vector3(0, 0.012f, -0.03f)).transform, "wheels", wheels);
             Set(director, "car", car);
             resets.Add(car);
         }

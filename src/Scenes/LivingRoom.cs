@@ -171,7 +171,7 @@ namespace SeldeTor.Scenes
             // The scene's own event wiring: GameHUD adds no listener to its primary button, which starts the room.
             primary.onClick.AddListener(session.StartGame);
             Button restart = Button("Restart", overlay, "Заново", new Vector2(0.5f, 0.25f), Vector2.zero, new Vector2(320, 70));
-            Wire(Add<GameHUD>(hudRoot), "session", session, "interactor", interactor, "timer", timer, "health", health,
+            Wire(Add<GameHUD>(hudCanvas.gameObject), "session", session, "interactor", interactor, "timer", timer, "health", health,
                 "catState", catState, "detection", detection, "warning", warning, "prompt", prompt, "toyStatus", toyStatus,
                 "suspicionFill", suspicionFill, "reticle", reticle, "overlay", overlay.gameObject, "overlayTitle", overlayTitle,
                 "overlayBody", overlayBody, "primaryLabel", primary.GetComponentInChildren<Text>(), "primaryButton", primary,

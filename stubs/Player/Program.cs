@@ -26,7 +26,8 @@ namespace SeldeTor.Player
 
         static int Main(string[] args)
         {
-            Application.logMessageReceived += (message, stack, type) => log.Add((type == LogType.Log ? "" : type + ": ") + message);
+            Application.logMessageReceived += (message, stack, type) =>
+                log.Add((type == LogType.Log ? "" : type + ": ") + message + (type == LogType.Exception ? "\n" + stack : ""));
             Scenes.GameBuild.Register();
             keyboard = InputSystem.AddDevice<Keyboard>("Keyboard");
             mouse = InputSystem.AddDevice<Mouse>("Mouse");

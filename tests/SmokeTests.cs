@@ -1,0 +1,52 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SeldeTor.Tests
+{
+    /// <summary>The built player's self-checks, started as the player host starts them, with level 0 completed.</summary>
+    public class SmokeTests : GameTest
+    {
+        (int code, JObject report) RunPlayer(string flag)
+        {
+            Directory.CreateDirectory(DataPath);
+            File.WriteAllText(Path.Combine(DataPath, "PlayerPrefs.json"), "{\"VasyaTheCat.Progress.Completed.0\":1}");
+            string report = Path.Combine(DataPath, "report.json");
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in new[] { Path.Combine(System.AppContext.BaseDirectory, "Player.dll"), flag, flag + "-report", report, "--player-seconds", "600" })
+                start.ArgumentList.Add(arg);
+            start.Environment["UNITY_PERSISTENT_DATA_PATH"] = DataPath;
+            using Process player = Process.Start(start);
+            player.StandardInput.Close();
+            player.StandardOutput.ReadToEnd();
+            player.WaitForExit();
+            return (player.ExitCode, JObject.Parse(File.ReadAllText(report)));
+        }
+
+        [Fact]
+        public void CozySmokeFailsOnlyTheChecksThatExpectTheIntroToStartTheRoundWithNoPlanBetween()
+        {
+            var (code, report) = RunPlayer("--cozy-smoke");
+            Assert.True((bool)report["complete"]);
+            Assert.Equal(new[] { "Intro completion starts 300-second gameplay and supplied record", "Built AI autonomously leaps and makes actual first paw contact",
+                "Pause freezes timer and opens new menu", "Pause restarts menu music without unpausing world sounds", "Return to main resets round" },
+                report["checks"].Where(c => !(bool)c["passed"]).Select(c => (string)c["name"]));
+            Assert.Empty(report["errors"]);
+            Assert.Equal(1, code);
+        }
+
+        [Fact]
+        public void RoomSmokeFailsOnlyTheChecksThatExpectGameplayAtStartUpInsteadOfTheMenu()
+        {
+            var (code, report) = RunPlayer("--room-smoke");
+            Assert.True((bool)report["complete"]);
+            Assert.Equal(new[] { "Intro automatically opens before gameplay", "Comic finishes at Ready without starting the timer",
+                "First-person camera, grey cat rig and four furniture grips" },
+                report["checks"].Where(c => !(bool)c["passed"]).Select(c => (string)c["name"]));
+            Assert.Empty(report["errors"]);
+            Assert.Equal(1, code);
+        }
+    }
+}
