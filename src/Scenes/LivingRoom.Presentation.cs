@@ -10,7 +10,7 @@ namespace SeldeTor.Scenes
     /// <summary>What the player sees and hears around the round: the comic, the room plan, the audio and the menu's and HUD's dressing.</summary>
     public sealed partial class LivingRoom
     {
-        partial void Presentation()
+        void Presentation()
         {
             Comic();
             plan = Node("Room plan", menuRoot.transform).AddComponent<LevelPlanUI>();

@@ -10,7 +10,7 @@ namespace SeldeTor.Scenes
     /// </summary>
     public sealed partial class LivingRoom
     {
-        partial void Props()
+        void Props()
         {
             Furnish();
             Toys();
@@ -93,7 +93,7 @@ namespace SeldeTor.Scenes
             for (int i = 0; i < route.Length; i++)
                 route[i] = Node("Route " + i, mouse.transform, new Vector3(i == 1 || i == 2 ? 0.4f : 0, 0.018f, i >= 2 ? 0.4f : 0)).transform;
             Toy(Wire(mouse.AddComponent<MouseDistraction>(), "route", route), "Мышка", "Завести мышку", runner);
-            Laser(); // the third of the five distractions
+            Laser(new Vector3(-1.1f, 0, -1.05f), false); // the third of the five distractions
 
             // The food packet stands on the cabinet by the far wall; its pellets fall to the floor in front of it.
             GameObject food = Toy("Food packet", new Vector3(1.45f, 0.5f, 1.66f));
@@ -117,22 +117,6 @@ namespace SeldeTor.Scenes
             resets.Add(holder);
         }
 
-        /// <summary>A toy's place: the focus volume and the status ring stay here while its visual moves.</summary>
-        GameObject Toy(string name, Vector3 position)
-        {
-            GameObject toy = Node(name, world.transform, position);
-            Box("Reach", toy.transform, new Vector3(0, 0.05f, 0), new Vector3(0.1f, 0.1f, 0.1f), Interactable).isTrigger = true;
-            Ring(toy.transform);
-            return toy;
-        }
-
-        void Toy(CatDistraction toy, string label, string action, Transform visual)
-        {
-            Wire(toy, "session", session, "displayName", label, "actionLabel", action,
-                "statusRing", toy.transform.Find("Ring").GetComponent<MeshRenderer>(), "movingVisual", visual);
-            distractions.Add(toy);
-        }
-
         /// <summary>Five pellets that leave through the exit and scatter around the drop point (local positions).</summary>
         SpillDistraction Spill(GameObject owner, DistractionKind kind, Vector3 exit, Vector3 drop)
         {
@@ -144,46 +128,6 @@ namespace SeldeTor.Scenes
             }
             return Wire(owner.AddComponent<SpillDistraction>(), "kind", kind, "chunks", chunks,
                 "spillExit", Node("Spill exit", owner.transform, exit).transform, "dropPoint", Node("Drop point", owner.transform, drop).transform);
-        }
-
-        void Ring(Transform toy) => Visual("Ring", toy, new Vector3(0, 0.001f, 0), new Vector3(0.12f, 0.002f, 0.12f));
-
-        static Transform Visual(string name, Transform parent, Vector3 position, Vector3 size)
-        {
-            GameObject node = Node(name, parent, position);
-            node.transform.localScale = size;
-            node.AddComponent<MeshRenderer>();
-            return node.transform;
-        }
-
-        static AudioSource Source(GameObject owner, AudioClip clip, bool loop)
-        {
-            AudioSource source = owner.AddComponent<AudioSource>();
-            source.playOnAwake = false;
-            source.clip = clip;
-            source.loop = loop;
-            return source;
-        }
-
-        /// <summary>The pointer lies on the floor near the hero's spawn; once taken it shows in the hand, and its beam and dot while fired.</summary>
-        void Laser()
-        {
-            GameObject root = Node("Laser pointer", world.transform, new Vector3(-1.1f, 0, -1.05f));
-            BoxCollider pickup = Box("Pickup", root.transform, new Vector3(0, 0.05f, 0), new Vector3(0.08f, 0.1f, 0.08f), Interactable);
-            pickup.isTrigger = true;
-            Ring(root.transform);
-            Transform pointer = Visual("Pointer", root.transform, new Vector3(0, 0.008f, 0), new Vector3(0.016f, 0.016f, 0.07f));
-            Transform dot = Visual("Dot", root.transform, Vector3.zero, Vector3.one * 0.008f);
-            dot.gameObject.SetActive(false);
-            LineRenderer beam = Node("Beam", root.transform).AddComponent<LineRenderer>();
-            beam.widthMultiplier = 0.002f;
-            beam.enabled = false;
-            Transform hand = Visual("Laser in hand", view.transform, new Vector3(0.014f, -0.014f, 0.03f), new Vector3(0.006f, 0.006f, 0.03f));
-            hand.gameObject.SetActive(false);
-            LaserDistraction laser = Wire(root.AddComponent<LaserDistraction>(), "input", input, "player", player, "cat", cat,
-                "handModel", hand.gameObject, "worldPointer", pointer.GetComponent<MeshRenderer>(), "pickupCollider", pickup, "beam", beam);
-            Toy(laser, "Лазер", "Включить лазер", dot);
-            Set(director, "laser", laser);
         }
 
         /// <summary>The toy car in the open floor left of the cat, facing the far wall: a kinematic body the hero sits on.</summary>

@@ -11,7 +11,7 @@ namespace SeldeTor.Scenes
     /// The cat's stage actions, garland attack and animation rig, the garland's break sequence and the director's
     /// zones.
     /// </summary>
-    public sealed partial class LivingRoom
+    public abstract partial class Level
     {
         /// <summary>The placeholder rig: name, parent (index, -1 = the model), local position; the cat faces +z.</summary>
         static readonly (string name, int parent, Vector3 at)[] Bones =
@@ -38,7 +38,8 @@ namespace SeldeTor.Scenes
             ("Cat_Eat", 1.8f), ("Cat_Search", 3), ("Cat_Play", 1.6f), ("Cat_Sniff", 1.25f), ("Cat_Catnip", 2),
         };
 
-        partial void CatParts()
+        /// <summary>The stage actions (the director's actor), the garland attack from under bulb 3, and the animation rig.</summary>
+        protected void CatRig()
         {
             CatStageActions stage = Add<CatStageActions>(catRoot);
             Transform paw = Node("Paw target", catRoot.transform, new Vector3(-0.04f, 0.01f, 0.12f)).transform;
@@ -46,16 +47,13 @@ namespace SeldeTor.Scenes
             Set(director, "actor", stage);
 
             Transform bulb = garland.Bulbs[3].transform;
-            Transform approach = Node("Leap approach", world.transform, new Vector3(bulb.position.x, 0, 1.45f)).transform;
-            Transform landing = Node("Leap landing", world.transform, new Vector3(bulb.position.x + 0.15f, 0, 1.4f)).transform;
+            Transform approach = Node("Leap approach", world.transform, new Vector3(bulb.position.x, 0, bulb.position.z - 0.47f)).transform;
+            Transform landing = Node("Leap landing", world.transform, new Vector3(bulb.position.x + 0.15f, 0, bulb.position.z - 0.52f)).transform;
             CatGarlandAttack attack = Wire(Add<CatGarlandAttack>(catRoot), "session", session, "cat", cat, "garland", garland,
                 "approachPoint", approach, "landingPoint", landing);
             Wire(cat, "stageActions", stage, "garlandAttack", attack);
 
             Rig(stage);
-            BreakSequence();
-            Zone("Garland zone", new Vector3(0, 0.25f, 1.55f), new Vector3(3.8f, 0.5f, 0.7f), "eventId", "garland", "areaName", "У гирлянды");
-            Zone("Final threat", new Vector3(0, 1.2f, 0), new Vector3(4, 2.4f, 4), "eventId", "final_threat", "finalThreat", true, "maxRemaining", 60f);
         }
 
         void Rig(CatStageActions stage)
@@ -93,7 +91,7 @@ namespace SeldeTor.Scenes
         }
 
         /// <summary>One socket a bulb, each bulb hung in its socket, and the wire through them; the fall lands on the floor.</summary>
-        void BreakSequence()
+        protected void BreakSequence()
         {
             Renderer[] bulbs = garland.Bulbs;
             var sockets = new Transform[bulbs.Length];
@@ -113,7 +111,7 @@ namespace SeldeTor.Scenes
         }
 
         /// <summary>A zone of the director: a trigger box that no ray or navigation sees.</summary>
-        void Zone(string name, Vector3 center, Vector3 size, params object[] fields)
+        protected void Zone(string name, Vector3 center, Vector3 size, params object[] fields)
         {
             GameObject node = Node(name, world.transform, center);
             node.layer = 2;

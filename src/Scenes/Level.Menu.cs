@@ -9,7 +9,7 @@ using Command = SeldeTor.Presentation.CozyMenuController.Command;
 namespace SeldeTor.Scenes
 {
     /// <summary>The menu canvas: every page of CozyMenuController's View and a binding for every button.</summary>
-    public sealed partial class LivingRoom
+    public abstract partial class Level
     {
         const string Controls = "WASD — движение    Мышь — обзор    Space — прыжок / выступ    Ctrl — присесть\nShift — бег    E — предмет    Esc — пауза";
         const string CreditsText =
@@ -18,14 +18,14 @@ namespace SeldeTor.Scenes
             "Звуки предметов: предоставленная пользователем подборка Zvukogram.\nМузыка: Claude Debussy — The Little Shepherd; запись предоставлена пользователем.\nМяуканье: OpenGameArt (CC0). Шаги и дополнительные звуки: Kenney (CC0).\n\n" +
             "Комиксы и фотографии предоставлены пользователем.\nШрифты: Cormorant — Christian Thalmann; Noto Sans — The Noto Project.\nЛицензия шрифтов: SIL Open Font License 1.1.";
 
-        readonly List<CozyMenuController.ButtonBinding> bindings = new List<CozyMenuController.ButtonBinding>();
-        CozyMenuController.View menuView;
-        ScrollRect creditsScroll;
-        Text creditsText;
+        protected readonly List<CozyMenuController.ButtonBinding> bindings = new List<CozyMenuController.ButtonBinding>();
+        protected CozyMenuController.View menuView;
+        protected ScrollRect creditsScroll;
+        protected Text creditsText;
 
-        static readonly Vector2 Center = new Vector2(0.5f, 0.5f);
+        protected static readonly Vector2 Center = new Vector2(0.5f, 0.5f);
 
-        void Menu()
+        protected void Menu()
         {
             Canvas canvas = Canvas("Menu canvas", menuRoot.transform, 100);
             EventSystem(menuRoot.transform);

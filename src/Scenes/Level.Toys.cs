@@ -1,0 +1,67 @@
+using SeldeTor.Presentation;
+using UnityEngine;
+using static SeldeTor.Scenes.SceneKit;
+
+namespace SeldeTor.Scenes
+{
+    /// <summary>A level's toys: their places, status rings and visuals, and the laser pointer.</summary>
+    public abstract partial class Level
+    {
+        /// <summary>A toy's place: the focus volume and the status ring stay here while its visual moves.</summary>
+        protected GameObject Toy(string name, Vector3 position)
+        {
+            GameObject toy = Node(name, world.transform, position);
+            Box("Reach", toy.transform, new Vector3(0, 0.05f, 0), new Vector3(0.1f, 0.1f, 0.1f), Interactable).isTrigger = true;
+            Ring(toy.transform);
+            return toy;
+        }
+
+        protected void Toy(CatDistraction toy, string label, string action, Transform visual)
+        {
+            Wire(toy, "session", session, "displayName", label, "actionLabel", action,
+                "statusRing", toy.transform.Find("Ring").GetComponent<MeshRenderer>(), "movingVisual", visual);
+            distractions.Add(toy);
+        }
+
+        protected void Ring(Transform toy) => Visual("Ring", toy, new Vector3(0, 0.001f, 0), new Vector3(0.12f, 0.002f, 0.12f));
+
+        protected static Transform Visual(string name, Transform parent, Vector3 position, Vector3 size)
+        {
+            GameObject node = Node(name, parent, position);
+            node.transform.localScale = size;
+            node.AddComponent<MeshRenderer>();
+            return node.transform;
+        }
+
+        protected static AudioSource Source(GameObject owner, AudioClip clip, bool loop)
+        {
+            AudioSource source = owner.AddComponent<AudioSource>();
+            source.playOnAwake = false;
+            source.clip = clip;
+            source.loop = loop;
+            return source;
+        }
+
+        /// <summary>The pointer lies on the floor; once taken it shows in the hand, and its beam and dot while fired.</summary>
+        protected void Laser(Vector3 position, bool startEquipped)
+        {
+            GameObject root = Node("Laser pointer", world.transform, position);
+            BoxCollider pickup = Box("Pickup", root.transform, new Vector3(0, 0.05f, 0), new Vector3(0.08f, 0.1f, 0.08f), Interactable);
+            pickup.isTrigger = true;
+            Ring(root.transform);
+            Transform pointer = Visual("Pointer", root.transform, new Vector3(0, 0.008f, 0), new Vector3(0.016f, 0.016f, 0.07f));
+            Transform dot = Visual("Dot", root.transform, Vector3.zero, Vector3.one * 0.008f);
+            dot.gameObject.SetActive(false);
+            LineRenderer beam = Node("Beam", root.transform).AddComponent<LineRenderer>();
+            beam.widthMultiplier = 0.002f;
+            beam.enabled = false;
+            Transform hand = Visual("Laser in hand", view.transform, new Vector3(0.014f, -0.014f, 0.03f), new Vector3(0.006f, 0.006f, 0.03f));
+            hand.gameObject.SetActive(false);
+            LaserDistraction laser = Wire(root.AddComponent<LaserDistraction>(), "input", input, "player", player, "cat", cat,
+                "handModel", hand.gameObject, "worldPointer", pointer.GetComponent<MeshRenderer>(), "pickupCollider", pickup, "beam", beam, "startEquipped", startEquipped);
+            Toy(laser, "Лазер", "Включить лазер", dot);
+            Set(director, "laser", laser);
+        }
+
+    }
+}
