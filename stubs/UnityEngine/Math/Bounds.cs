@@ -1,10 +1,9 @@
 // Stand-in for UnityEngine.Bounds (engine axis-aligned box value type).
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Bounds : IEquatable<Bounds>, IFormattable
+    public struct Bounds : IEquatable<Bounds>
     {
         Vector3 m_Center;
         Vector3 m_Extents;
@@ -51,15 +50,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Bounds b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-                format = "F2";
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return $"Center: {m_Center.ToString(format, formatProvider)}, Extents: {m_Extents.ToString(format, formatProvider)}";
-        }
+        public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
     }
 }

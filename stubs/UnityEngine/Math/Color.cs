@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Color : IEquatable<Color>, IFormattable
+    public struct Color : IEquatable<Color>
     {
         public float r;
         public float g;
@@ -92,15 +92,7 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-                format = "F3";
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return $"RGBA({r.ToString(format, formatProvider)}, {g.ToString(format, formatProvider)}, {b.ToString(format, formatProvider)}, {a.ToString(format, formatProvider)})";
-        }
+        public override string ToString() => $"RGBA({F(r, "F3")}, {F(g, "F3")}, {F(b, "F3")}, {F(a, "F3")})";
+        static string F(float v, string format = "F2") => v.ToString(format, CultureInfo.InvariantCulture);
     }
 }

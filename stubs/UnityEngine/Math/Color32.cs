@@ -1,10 +1,9 @@
 // Stand-in for UnityEngine.Color32 (engine 8-bit RGBA color value type).
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Color32 : IFormattable
+    public struct Color32
     {
         public byte r;
         public byte g;
@@ -24,13 +23,6 @@ namespace UnityEngine
         public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return $"RGBA({r.ToString(format, formatProvider)}, {g.ToString(format, formatProvider)}, {b.ToString(format, formatProvider)}, {a.ToString(format, formatProvider)})";
-        }
+        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 }

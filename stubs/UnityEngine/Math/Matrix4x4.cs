@@ -1,10 +1,11 @@
 // Stand-in for UnityEngine.Matrix4x4 (engine transform matrix value type).
 using System;
+using System.Linq;
 using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+    public struct Matrix4x4 : IEquatable<Matrix4x4>
     {
         // Element mRC is row R, column C; stored column by column as in the engine.
         public float m00, m10, m20, m30;
@@ -128,17 +129,11 @@ namespace UnityEngine
             return hash.ToHashCode();
         }
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
+        public override string ToString()
         {
-            if (string.IsNullOrEmpty(format))
-                format = "F5";
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            var text = "";
+            string text = "";
             for (int r = 0; r < 4; r++)
-                text += $"{Get(r, 0).ToString(format, formatProvider)}\t{Get(r, 1).ToString(format, formatProvider)}\t{Get(r, 2).ToString(format, formatProvider)}\t{Get(r, 3).ToString(format, formatProvider)}\n";
+                text += string.Join("\t", new[] { Get(r, 0), Get(r, 1), Get(r, 2), Get(r, 3) }.Select(v => v.ToString("F5", CultureInfo.InvariantCulture))) + "\n";
             return text;
         }
     }

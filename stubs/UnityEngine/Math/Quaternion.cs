@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Quaternion : IEquatable<Quaternion>, IFormattable
+    public struct Quaternion : IEquatable<Quaternion>
     {
         public const float kEpsilon = 0.000001f;
 
@@ -205,15 +205,7 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-                format = "F5";
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return $"({x.ToString(format, formatProvider)}, {y.ToString(format, formatProvider)}, {z.ToString(format, formatProvider)}, {w.ToString(format, formatProvider)})";
-        }
+        public override string ToString() => $"({F(x, "F5")}, {F(y, "F5")}, {F(z, "F5")}, {F(w, "F5")})";
+        static string F(float v, string format = "F2") => v.ToString(format, CultureInfo.InvariantCulture);
     }
 }

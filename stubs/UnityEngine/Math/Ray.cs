@@ -1,10 +1,9 @@
 // Stand-in for UnityEngine.Ray (engine ray value type).
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Ray : IFormattable
+    public struct Ray
     {
         Vector3 m_Origin;
         Vector3 m_Direction;
@@ -27,15 +26,6 @@ namespace UnityEngine
             set => m_Direction = value.normalized;
         }
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-                format = "F2";
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return $"Origin: {m_Origin.ToString(format, formatProvider)}, Dir: {m_Direction.ToString(format, formatProvider)}";
-        }
+        public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
     }
 }

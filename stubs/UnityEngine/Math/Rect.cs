@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Rect : IEquatable<Rect>, IFormattable
+    public struct Rect : IEquatable<Rect>
     {
         float m_XMin;
         float m_YMin;
@@ -93,15 +93,7 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-                format = "F2";
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return $"(x:{m_XMin.ToString(format, formatProvider)}, y:{m_YMin.ToString(format, formatProvider)}, width:{m_Width.ToString(format, formatProvider)}, height:{m_Height.ToString(format, formatProvider)})";
-        }
+        public override string ToString() => $"(x:{F(m_XMin)}, y:{F(m_YMin)}, width:{F(m_Width)}, height:{F(m_Height)})";
+        static string F(float v, string format = "F2") => v.ToString(format, CultureInfo.InvariantCulture);
     }
 }

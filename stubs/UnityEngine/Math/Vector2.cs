@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector2 : IEquatable<Vector2>, IFormattable
+    public struct Vector2 : IEquatable<Vector2>
     {
         public const float kEpsilon = 0.00001f;
 
@@ -59,15 +59,7 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-                format = "F2";
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return $"({x.ToString(format, formatProvider)}, {y.ToString(format, formatProvider)})";
-        }
+        public override string ToString() => $"({F(x)}, {F(y)})";
+        static string F(float v, string format = "F2") => v.ToString(format, CultureInfo.InvariantCulture);
     }
 }

@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector4 : IEquatable<Vector4>, IFormattable
+    public struct Vector4 : IEquatable<Vector4>
     {
         public float x;
         public float y;
@@ -25,15 +25,7 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Vector4 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-                format = "F2";
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return $"({x.ToString(format, formatProvider)}, {y.ToString(format, formatProvider)}, {z.ToString(format, formatProvider)}, {w.ToString(format, formatProvider)})";
-        }
+        public override string ToString() => $"({F(x)}, {F(y)}, {F(z)}, {F(w)})";
+        static string F(float v, string format = "F2") => v.ToString(format, CultureInfo.InvariantCulture);
     }
 }
