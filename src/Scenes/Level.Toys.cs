@@ -61,6 +61,30 @@ namespace SeldeTor.Scenes
                 "handModel", hand.gameObject, "worldPointer", pointer.GetComponent<MeshRenderer>(), "pickupCollider", pickup, "beam", beam, "startEquipped", startEquipped);
             Toy(laser, "Лазер", "Включить лазер", dot);
             Set(director, "laser", laser);
+            Animate(root, PropPresentationKind.WorldLaser, pointer).laser = laser;
+            // The hand's art rises into view in place of the hand model, and the beam leaves from its lens.
+            GameObject art = Node("Laser art", view.transform, hand.localPosition);
+            art.SetActive(false);
+            Visual("Laser body", art.transform, Vector3.zero, hand.localScale);
+            PropAnimationPresentation held = Animate(root, PropPresentationKind.HeldLaser, art.transform, hand.GetComponent<MeshRenderer>());
+            held.laser = laser;
+            held.lens = Visual("Lens", art.transform, new Vector3(0, 0, 0.015f), Vector3.one * 0.004f).GetComponent<MeshRenderer>();
+            held.button = Visual("Button", art.transform, new Vector3(0, 0.003f, 0.004f), new Vector3(0.002f, 0.001f, 0.003f));
+            held.laserBeam = beam;
+            held.audioSource = Source(art, null, false);
+            held.actionSound = Clip("Laser click", 0.1f);
+        }
+
+        /// <summary>A prop's animation on the prop: its art moves over the sources it follows, whose renderers stay off.</summary>
+        protected PropAnimationPresentation Animate(GameObject prop, PropPresentationKind kind, Transform art, params Renderer[] sources)
+        {
+            PropAnimationPresentation animation = prop.AddComponent<PropAnimationPresentation>();
+            animation.kind = kind;
+            animation.session = session;
+            animation.input = input;
+            animation.art = art;
+            animation.suppressedSources = sources;
+            return animation;
         }
 
     }

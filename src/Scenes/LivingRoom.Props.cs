@@ -87,18 +87,35 @@ namespace SeldeTor.Scenes
             body.isKinematic = true;
             Toy(Wire(ball.AddComponent<BallDistraction>(), "ballBody", body), "Мячик", "Толкнуть мячик", sphere);
 
+            // The mouse runs its route; its art bobs on it, the key winds and the tail sways.
             GameObject mouse = Toy("Wind-up mouse", new Vector3(-0.7f, 0, -1.5f));
-            Transform runner = Visual("Mouse body", mouse.transform, new Vector3(0, 0.018f, 0), new Vector3(0.04f, 0.035f, 0.08f));
+            Transform runner = Node("Mouse", mouse.transform, new Vector3(0, 0.018f, 0)).transform;
+            Transform art = Node("Mouse art", runner).transform;
+            Visual("Mouse body", art, Vector3.zero, new Vector3(0.04f, 0.035f, 0.08f));
             var route = new Transform[4];
             for (int i = 0; i < route.Length; i++)
                 route[i] = Node("Route " + i, mouse.transform, new Vector3(i == 1 || i == 2 ? 0.4f : 0, 0.018f, i >= 2 ? 0.4f : 0)).transform;
-            Toy(Wire(mouse.AddComponent<MouseDistraction>(), "route", route), "Мышка", "Завести мышку", runner);
+            MouseDistraction runs = Wire(mouse.AddComponent<MouseDistraction>(), "route", route);
+            Toy(runs, "Мышка", "Завести мышку", runner);
+            PropAnimationPresentation wind = Animate(mouse, PropPresentationKind.Mouse, art);
+            wind.distraction = runs;
+            wind.key = Visual("Key", art, new Vector3(0, 0.022f, -0.02f), new Vector3(0.002f, 0.012f, 0.012f));
+            wind.tail = Node("Tail", art).AddComponent<LineRenderer>();
+            wind.tail.transform.localScale = Vector3.one * 0.1f;
+            wind.tail.useWorldSpace = false;
+            wind.tail.positionCount = 6;
+            wind.tail.widthMultiplier = 0.002f;
             Laser(new Vector3(-1.1f, 0, -1.05f), false); // the third of the five distractions
 
             // The food packet stands on the cabinet by the far wall; its pellets fall to the floor in front of it.
             GameObject food = Toy("Food packet", new Vector3(1.45f, 0.5f, 1.66f));
             Transform packet = Visual("Packet", food.transform, new Vector3(0, 0.06f, 0), new Vector3(0.08f, 0.12f, 0.04f));
-            Toy(Spill(food, DistractionKind.Food, new Vector3(0, 0.12f, -0.03f), new Vector3(0, -0.495f, -0.3f)), "Корм", "Вскрыть упаковку", packet);
+            SpillDistraction spill = Spill(food, DistractionKind.Food, new Vector3(0, 0.12f, -0.03f), new Vector3(0, -0.495f, -0.3f));
+            Toy(spill, "Корм", "Вскрыть упаковку", packet);
+            PropAnimationPresentation seals = Animate(food, PropPresentationKind.Packet, packet);
+            seals.distraction = spill;
+            seals.sealLeft = Visual("Seal left", food.transform, new Vector3(-0.02f, 0.122f, 0), new Vector3(0.04f, 0.004f, 0.04f));
+            seals.sealRight = Visual("Seal right", food.transform, new Vector3(0.02f, 0.122f, 0), new Vector3(0.04f, 0.004f, 0.04f));
 
             // The catnip jar: opened, then pushed, it releases its catnip (RoomCatnipJar).
             GameObject jar = Node("Catnip jar", world.transform, new Vector3(-0.8f, 0, -0.6f));
@@ -130,20 +147,37 @@ namespace SeldeTor.Scenes
                 "spillExit", Node("Spill exit", owner.transform, exit).transform, "dropPoint", Node("Drop point", owner.transform, drop).transform);
         }
 
-        /// <summary>The toy car in the open floor left of the cat, facing the far wall: a kinematic body the hero sits on.</summary>
+        /// <summary>
+        /// The toy car in the open floor left of the cat, facing the far wall: a kinematic body the hero sits on. Its art
+        /// leans and its wheels' art steers and rolls over the body and wheels the controller moves.
+        /// </summary>
         void Car()
         {
             GameObject root = Node("Toy car", world.transform, new Vector3(-0.8f, 0.003f, 0.3f));
             root.AddComponent<Rigidbody>().isKinematic = true;
-            Box("Car body", root.transform, new Vector3(0, 0.065f, 0), new Vector3(0.17f, 0.09f, 0.28f), Furniture);
+            BoxCollider body = Box("Car body", root.transform, new Vector3(0, 0.065f, 0), new Vector3(0.17f, 0.09f, 0.28f), Furniture);
             var wheels = new Transform[4];
+            var wheelArt = new Transform[4];
+            var sources = new Renderer[5];
+            sources[4] = body.GetComponent<MeshRenderer>();
             for (int i = 0; i < wheels.Length; i++)
+            {
                 wheels[i] = Visual("Wheel " + i, root.transform, new Vector3(i % 2 == 0 ? -0.09f : 0.09f, 0.025f, i < 2 ? 0.09f : -0.09f), new Vector3(0.015f, 0.05f, 0.05f));
+                wheelArt[i] = Visual("Wheel art " + i, root.transform, wheels[i].localPosition, wheels[i].localScale);
+                sources[i] = wheels[i].GetComponent<MeshRenderer>();
+            }
             ToyCarController car = Wire(root.AddComponent<ToyCarController>(), "session", session, "input", input, "displayName", "Машинка",
                 "actionLabel", "Сесть за руль", "interactionPoint", Node("Car point", root.transform, new Vector3(0, 0.06f, 0)).transform,
                 "seat", Node("Seat", root.transform, new Vector3(0, 0.012f, -0.03f)).transform, "wheels", wheels);
             Set(director, "car", car);
             resets.Add(car);
+            PropAnimationPresentation drive = Animate(root, PropPresentationKind.Car, Visual("Car art", root.transform, body.transform.localPosition, body.transform.localScale), sources);
+            drive.car = car;
+            drive.sourceWheels = wheels;
+            drive.wheelArt = wheelArt;
+            drive.audioSource = Source(drive.art.gameObject, null, false);
+            drive.actionSound = Clip("Engine start", 0.6f);
+            drive.secondarySound = Clip("Engine stop", 0.5f);
         }
 
         /// <summary>A rope handle at the table's near edge: the ride goes down from the table top to the floor by the right wall.</summary>
@@ -156,9 +190,21 @@ namespace SeldeTor.Scenes
                 Node("Start", world.transform, new Vector3(1.5f, 0.46f, -0.64f)).transform,
                 Node("End", world.transform, new Vector3(1.5f, 0.003f, -1.55f)).transform,
             };
-            resets.Add(Wire(root.AddComponent<ZiplineController>(), "session", session, "displayName", "Ручка на канате",
-                "actionLabel", "Спуститься", "interactionPoint", root.transform, "path", path,
-                "trolley", Visual("Trolley", world.transform, path[0].position + Vector3.up * 0.14f, new Vector3(0.03f, 0.03f, 0.05f))));
+            Transform trolley = Visual("Trolley", world.transform, path[0].position + Vector3.up * 0.14f, new Vector3(0.03f, 0.03f, 0.05f));
+            ZiplineController zipline = Wire(root.AddComponent<ZiplineController>(), "session", session, "displayName", "Ручка на канате",
+                "actionLabel", "Спуститься", "interactionPoint", root.transform, "path", path, "trolley", trolley);
+            resets.Add(zipline);
+            // The trolley's art follows it with the grip the hero's hands hold while riding.
+            Transform art = Node("Trolley art", world.transform, trolley.position).transform;
+            Visual("Pulley", art, Vector3.zero, trolley.localScale);
+            PropAnimationPresentation ride = Animate(root, PropPresentationKind.Zipline, art, trolley.GetComponent<MeshRenderer>());
+            ride.zipline = zipline;
+            ride.trolleySource = trolley;
+            ride.grip = Visual("Grip", art, new Vector3(0, -0.045f, 0), new Vector3(0.03f, 0.006f, 0.006f));
+            ride.hands = new[] { Visual("Left hand", art, new Vector3(-0.01f, -0.05f, 0), Vector3.one * 0.008f), Visual("Right hand", art, new Vector3(0.01f, -0.05f, 0), Vector3.one * 0.008f) };
+            ride.audioSource = Source(art.gameObject, null, false);
+            ride.actionSound = Clip("Zipline", 0.5f);
+            ride.secondarySound = Clip("Landing", 0.3f);
         }
 
         /// <summary>The drawer under the cabinet, the door to the hall, the record player on its cabinet and the garland's switch.</summary>
