@@ -19,6 +19,7 @@ namespace SeldeTor.Tests
             Click("Играть");
             Click("Кошачья помощь");
             Frames(5);
+            Click("Начать");
         }
 
         static CatHelperDirector Helpers => Find<CatHelperDirector>();

@@ -71,14 +71,14 @@ namespace SeldeTor.Tests
             Frames(1);
         }
 
-        /// <summary>Records the tutorial as done and enters the living room from the Levels page, through the intro and the plan.</summary>
+        /// <summary>Records the tutorial as done and enters the living room from the Levels page, through the intro.</summary>
         protected void EnterLivingRoom()
         {
             LevelProgress.MarkCompleted(0);
             Click("Играть");
             Click("Гостиная");
             ReadComic(9);
-            Click("Начать");
+            Frames(2);
         }
 
         /// <summary>Reads through the comic on screen as a person does: Space for each of its steps, then waits until it closes.</summary>

@@ -11,7 +11,7 @@ using SequenceKind = SeldeTor.Presentation.ComicSequenceController.SequenceKind;
 
 namespace SeldeTor.Tests
 {
-    /// <summary>The living room's presentation: the comic, the plan, settings, language, credits, audio and the dressing.</summary>
+    /// <summary>The presentation: the comic, the room plan, settings, language, credits, audio and the dressing.</summary>
     public class PresentationTests : GameTest
     {
         public PresentationTests() => Boot();
@@ -19,7 +19,7 @@ namespace SeldeTor.Tests
         static ComicSequenceController Comic => Find<ComicSequenceController>();
 
         [Fact]
-        public void EnteringShowsTheIntroWhichClicksAndSpaceAdvanceToThePlanWhoseButtonStartsTheRound()
+        public void EnteringShowsTheIntroWhichClicksAndSpaceAdvanceAndItsEndStartsTheRound()
         {
             LevelProgress.MarkCompleted(0);
             Click("Играть");
@@ -35,6 +35,17 @@ namespace SeldeTor.Tests
             Assert.Equal(2, Comic.CurrentStep);
             ReadComic(7);
             Assert.False(Comic.IsShowing);
+            Assert.Equal(SessionState.Running, Session.State);
+        }
+
+        [Fact]
+        public void TheRoomPlanBeforeLevelTwoStartsTheRoundFromItsButton()
+        {
+            LevelProgress.MarkCompleted(0);
+            LevelProgress.MarkCompleted(1);
+            Click("Играть");
+            Click("Кошачья помощь");
+            Frames(5);
             Assert.True(Find<LevelPlanUI>().IsShowing);
             Assert.Equal(SessionState.Menu, Session.State);
             Click("Начать");
@@ -86,7 +97,6 @@ namespace SeldeTor.Tests
             Click("Living room");
             Assert.True(Shows("LMB / Space — next"));
             ReadComic(9);
-            Click("Start");
             Text[] hud = Find<GameHUD>().GetComponentsInChildren<Text>(true);
             Assert.DoesNotContain(hud, t => t.text.Any(c => c >= 'А' && c <= 'я'));
             Press(Key.Escape);

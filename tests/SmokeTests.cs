@@ -26,15 +26,12 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
-        public void CozySmokeFailsOnlyTheChecksThatExpectTheIntroToStartTheRoundWithNoPlanBetween()
+        public void CozySmokePassesEveryCheck()
         {
             var (code, report) = RunPlayer("--cozy-smoke");
-            Assert.True((bool)report["complete"]);
-            Assert.Equal(new[] { "Intro completion starts 300-second gameplay and supplied record", "Built AI autonomously leaps and makes actual first paw contact",
-                "Pause freezes timer and opens new menu", "Pause restarts menu music without unpausing world sounds", "Return to main resets round" },
-                report["checks"].Where(c => !(bool)c["passed"]).Select(c => (string)c["name"]));
+            Assert.Empty(report["checks"].Where(c => !(bool)c["passed"]).Select(c => (string)c["name"]));
             Assert.Empty(report["errors"]);
-            Assert.Equal(1, code);
+            Assert.Equal(0, code);
         }
 
         [Fact]

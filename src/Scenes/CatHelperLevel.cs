@@ -40,6 +40,7 @@ namespace SeldeTor.Scenes
             BreakSequence();
             Hud();
             Menu();
+            Plan();
             Flow(2);
             Finish(300, true);
             End();

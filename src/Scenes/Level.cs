@@ -188,6 +188,15 @@ namespace SeldeTor.Scenes
             Set(cat, "distractions", distractions.ToArray());
         }
 
+        /// <summary>The room's plan, shown before the round begins; its paw button starts it.</summary>
+        protected void Plan()
+        {
+            plan = Node("Room plan", menuRoot.transform).AddComponent<LevelPlanUI>();
+            plan.plan = Sprite("Room plan", 480, 270);
+            plan.paw = Sprite("Start paw", 184, 150);
+            plan.font = Resources.Load<Font>(Localization.GameLocalization.FontResourcePath);
+        }
+
         /// <summary>Declares the walkable floor and wakes the roots as a loaded scene wakes.</summary>
         protected void End()
         {

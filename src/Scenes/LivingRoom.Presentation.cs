@@ -1,5 +1,4 @@
 using System.Linq;
-using SeldeTor.Localization;
 using SeldeTor.Presentation;
 using UnityEngine;
 using UnityEngine.UI;
@@ -7,16 +6,12 @@ using static SeldeTor.Scenes.SceneKit;
 
 namespace SeldeTor.Scenes
 {
-    /// <summary>What the player sees and hears around the round: the comic, the room plan, the audio and the menu's and HUD's dressing.</summary>
+    /// <summary>What the player sees and hears around the round: the comic, the audio and the menu's and HUD's dressing.</summary>
     public sealed partial class LivingRoom
     {
         void Presentation()
         {
             Comic();
-            plan = Node("Room plan", menuRoot.transform).AddComponent<LevelPlanUI>();
-            plan.plan = Sprite("Room plan", 480, 270);
-            plan.paw = Sprite("Start paw", 184, 150);
-            plan.font = Resources.Load<Font>(GameLocalization.FontResourcePath);
             Sounds();
             Dressing();
         }
