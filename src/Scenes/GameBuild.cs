@@ -10,6 +10,7 @@ namespace SeldeTor.Scenes
         {
             BuildSettings.Scenes.Clear();
             BuildSettings.Add(LevelSceneRouter.FirstScene, LivingRoom.Build);
+            BuildSettings.Add(LevelSceneRouter.TutorialScene, Tutorial.Build);
             ProjectSettings.QualityLevels.Clear();
             ProjectSettings.QualityLevels.AddRange(new[] { "Mobile", "PC" });
         }
