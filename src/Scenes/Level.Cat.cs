@@ -31,11 +31,12 @@ namespace SeldeTor.Scenes
             ("tail.01_08", 11, new Vector3(0, 0, -0.1f)),
         };
 
-        /// <summary>The states CatAnimationBridge plays and their placeholder lengths.</summary>
+        /// <summary>The states CatAnimationBridge plays, the stage actions' keys among them, and their placeholder lengths.</summary>
         static readonly (string state, float seconds)[] States =
         {
             ("Cat_Observe", 2), ("Locomotion", 1), ("Cat_PrepareJump", 2.4f), ("Cat_Jump", 1.05f), ("Cat_Land", 0.35f),
             ("Cat_Eat", 1.8f), ("Cat_Search", 3), ("Cat_Play", 1.6f), ("Cat_Sniff", 1.25f), ("Cat_Catnip", 2),
+            ("Cat_PawAttack", 1.4f), ("Cat_Stand", 0.8f), ("Cat_Run", 0.52f), ("Cat_Sit", 0.65f), ("Cat_SittingIdle", 2),
         };
 
         /// <summary>The stage actions (the director's actor), the garland attack from under bulb 3, and the animation rig.</summary>
