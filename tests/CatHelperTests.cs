@@ -26,12 +26,6 @@ namespace SeldeTor.Tests
         static CatHelperInteraction Prop(CatHelperInteractionKind kind) => Helpers.interactions.First(p => p.kind == kind);
         static bool Use(CatHelperInteraction prop) => prop.TryActivate(prop.InteractionPosition);
 
-        static void Until(Func<bool> condition, float seconds, string what)
-        {
-            for (float end = Time.time + seconds; !condition(); Frames(1))
-                Assert.True(Time.time < end && Session.IsRunning, "no " + what + " by " + Time.time + " s; " + Helpers.Phase);
-        }
-
         [Fact]
         public void TheVacuumAndTheFeathersDrawTheCatWhosePawOpensTheRunUntilARestart()
         {

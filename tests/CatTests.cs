@@ -46,13 +46,6 @@ namespace SeldeTor.Tests
 
         static bool Wake(CatDistraction toy) => toy.TryActivate(toy.InteractionPosition);
 
-        /// <summary>Steps frames until the condition holds, failing after the game seconds given.</summary>
-        static void Until(Func<bool> condition, float seconds, string what)
-        {
-            for (float end = Time.time + seconds; !condition(); Frames(1))
-                Assert.True(Time.time < end && Session.IsRunning, "no " + what + " by " + Time.time + " s; cat " + Cat.State);
-        }
-
         [Fact]
         public void TheCatWatchesTheGarlandWalksUpPreparesAndLeapsForABulb()
         {

@@ -71,6 +71,21 @@ namespace SeldeTor.Tests
             Frames(1);
         }
 
+        /// <summary>Puts the hero's feet here, looking level along the yaw (degrees from +z), and lets it settle.</summary>
+        protected static void Stand(float x, float y, float z, float yaw)
+        {
+            Session.Player.Warp(new Vector3(x, y, z));
+            Session.Player.View.SetLook(yaw, 0);
+            Seconds(0.2f);
+        }
+
+        /// <summary>Steps frames until the condition holds, failing after the game seconds given or when the round ends.</summary>
+        protected static void Until(Func<bool> condition, float seconds, string what)
+        {
+            for (float end = Time.time + seconds; !condition(); Frames(1))
+                Assert.True(Time.time < end && Session.IsRunning, "no " + what + " by " + Time.time + " s; cat " + Session.Cat.State);
+        }
+
         /// <summary>Records the tutorial as done and enters the living room from the Levels page, through the intro.</summary>
         protected void EnterLivingRoom()
         {

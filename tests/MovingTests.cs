@@ -20,14 +20,6 @@ namespace SeldeTor.Tests
 
         static PlayerController Hero => Session.Player;
 
-        /// <summary>Puts the hero's feet here, looking level along the yaw (degrees from +z), and lets it settle.</summary>
-        static void Stand(float x, float y, float z, float yaw)
-        {
-            Hero.Warp(new Vector3(x, y, z));
-            Hero.View.SetLook(yaw, 0);
-            Seconds(0.2f);
-        }
-
         void Look(float dx, float dy)
         {
             InputSystem.QueueStateEvent(Mouse, new MouseState { delta = new Vector2(dx, dy) });

@@ -20,13 +20,6 @@ namespace SeldeTor.Tests
         static PropAnimationPresentation Prop(PropPresentationKind kind) =>
             Object.FindObjectsByType<PropAnimationPresentation>(FindObjectsSortMode.None).Single(p => p.kind == kind);
 
-        static void Stand(float x, float y, float z, float yaw)
-        {
-            Session.Player.Warp(new Vector3(x, y, z));
-            Session.Player.View.SetLook(yaw, 0);
-            Seconds(0.2f);
-        }
-
         [Fact]
         public void TheMouseWindsTheLaserRisesIntoViewAndTheCarsWheelArtSteersOnItsWheels()
         {
