@@ -96,6 +96,14 @@ namespace SeldeTor.Tests
             Frames(2);
         }
 
+        /// <summary>Enters the living room and lets its 300 s run out with the cat held back, as nothing else keeps it off the garland.</summary>
+        protected void OutlastTheTimer()
+        {
+            EnterLivingRoom();
+            Session.Cat.enabled = false;
+            Seconds(301);
+        }
+
         /// <summary>Reads through the comic on screen as a person does: Space for each of its steps, then waits until it closes.</summary>
         protected void ReadComic(int steps)
         {

@@ -55,9 +55,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void WinningShowsTheEndingComicBeforeTheResultPage()
         {
-            EnterLivingRoom();
-            Session.Cat.enabled = false; // nothing else here keeps the cat off the garland for 300 s
-            Seconds(301);
+            OutlastTheTimer();
             Assert.Equal(SequenceKind.Ending, Comic.Kind);
             Assert.True(Comic.IsShowing);
             Assert.False(Shows("Гирлянда спасена"));

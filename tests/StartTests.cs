@@ -101,9 +101,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void TheTimerWinsTheLevelAndRecordsIt()
         {
-            EnterLivingRoom();
-            Session.Cat.enabled = false; // nothing else here keeps the cat off the garland for 300 s
-            Seconds(301);
+            OutlastTheTimer();
             Assert.Equal(SessionState.Won, Session.State);
             Assert.True(LevelProgress.IsCompleted(1));
             Assert.True(LevelProgress.IsUnlocked(2));
@@ -112,9 +110,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void TheResultPageOffersARetry()
         {
-            EnterLivingRoom();
-            Session.Cat.enabled = false; // nothing else here keeps the cat off the garland for 300 s
-            Seconds(301);
+            OutlastTheTimer();
             ReadComic(4);
             Assert.Equal(Page.Result, Menu.CurrentPage);
             Assert.True(Shows("Гирлянда спасена"));
