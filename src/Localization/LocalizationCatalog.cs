@@ -165,6 +165,7 @@ namespace SeldeTor.Localization
             ["Гирлянда у окна"] = "Garland by the window",
             ["Край тумбы проигрывателя"] = "Record cabinet edge",
             ["Мячик"] = "Ball",
+            ["Толкнуть мячик"] = "Push the ball",
             ["Машинка"] = "Toy car",
             ["Сесть за руль"] = "Drive the car",
             ["Мышка"] = "Toy mouse",
