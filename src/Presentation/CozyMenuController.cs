@@ -133,12 +133,12 @@ namespace SeldeTor.Presentation
             stateKnown = true; previousState = session.State;
             switch (session.State)
             {
-                // Returning to Ready resets the back target, so Back never leads to a stale Pause
+                // Returning to Menu resets the back target, so Back never leads to a stale Pause
                 // or Result page.
                 case SessionState.Menu: page = Page.Main; backPage = Page.Main; break;
                 case SessionState.Running: page = Page.None; break;
                 case SessionState.Paused: page = Page.Pause; break;
-                // Every state other than Ready, Running and Paused is treated as an end state;
+                // Every state other than Menu, Running and Paused is treated as an end state;
                 // only Won and Caught get their own titles.
                 default: page = Page.Result; bool won = session.State == SessionState.Won;
                     view.resultTitle.text = won ? "Гирлянда спасена" : session.State == SessionState.Caught ? "Кот тебя нашёл" : "Свет погас";

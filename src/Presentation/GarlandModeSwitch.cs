@@ -11,7 +11,7 @@ namespace SeldeTor.Presentation {
         public string DisplayName => "Режим гирлянды";
         public string ActionLabel => "Сменить свет";
         /// <summary>
-        /// Ready only while the session runs, the player is in Human mode and the garland still has
+        /// Ready only while the session runs, the player is in Walking mode and the garland still has
         /// health above zero.
         /// </summary>
         public bool IsReady => session.IsRunning && session.Player.Mode == PlayerMovementMode.Walking && garland.Health > 0;

@@ -31,7 +31,7 @@ namespace SeldeTor.Presentation{
   void Activated(CatDistraction unused){clock=0;wasActive=true;ActivationCount++;}
   void Sound(AudioClip clip){if(audioSource&&clip){if(art)audioSource.transform.position=art.position;audioSource.PlayOneShot(clip);}}
   /// <summary>
-  /// Resets on Setup, or when remaining time jumps up by more than 0.5 s while running. A normal
+  /// Resets on Menu, or when remaining time jumps up by more than 0.5 s while running. A normal
   /// countdown never triggers it.
   /// </summary>
   void SessionChanged(){if(!session)return;if(session.State==SessionState.Menu||(session.IsRunning&&session.Remaining>lastRemaining+.5f))ResetPose();lastRemaining=session.Remaining;}

@@ -56,7 +56,7 @@ namespace SeldeTor.Presentation
         void Changed()
         {
             // Remaining only counts down during a run, so a jump of more than half a second means
-            // a restart. Ready or a restart silences every source and clears the play counts.
+            // a restart. Menu or a restart silences every source and clears the play counts.
             if (session.State == SessionState.Menu || (session.IsRunning && session.Remaining > lastRemaining + 0.5f))
             {
                 effects.Stop(); 

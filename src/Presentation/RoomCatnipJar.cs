@@ -40,7 +40,7 @@ namespace SeldeTor.Presentation
         void OnDisable() { if (session) session.Changed -= Changed; }
         void Changed()
         {
-            // Same restart rule as the other room objects: Ready, or Remaining rising by more than
+            // Same restart rule as the other room objects: Menu, or Remaining rising by more than
             // 0.5 s.
             if (session.State == SessionState.Menu || (session.IsRunning && session.Remaining > lastRemaining + 0.5f)) ResetLevelObject();
             lastRemaining = session.Remaining;

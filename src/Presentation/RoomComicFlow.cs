@@ -69,7 +69,7 @@ namespace SeldeTor.Presentation
             // Ignored while a comic or plan is up, so repeated requests cannot restart the intro.
             if (blocked || (sequence && sequence.IsShowing)) return;
             if (!playIntro) { session.ReturnToMenu(); ShowPlanOrStart(); return; }
-            // The session goes back to Ready first, so the timer does not run behind the intro.
+            // The session goes back to Menu first, so the timer does not run behind the intro.
             session.ReturnToMenu();
             enteringLevel = true;
             // Falls straight to the plan or the start when there is no sequence or BeginIntro
@@ -96,7 +96,7 @@ namespace SeldeTor.Presentation
 
         void Changed()
         {
-            // A running session cancels any comic. At Ready the comic is cancelled only when it is
+            // A running session cancels any comic. At Menu the comic is cancelled only when it is
             // not the intro of a level being entered.
             if (session.IsRunning && sequence && sequence.IsShowing) { enteringLevel = false; sequence.CancelImmediate(); }
             if (session.State == SessionState.Menu && sequence && sequence.IsShowing && !enteringLevel) sequence.CancelImmediate();

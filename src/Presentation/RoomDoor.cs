@@ -31,7 +31,7 @@ namespace SeldeTor.Presentation
 
         void Changed()
         {
-            // Same restart rule as the jar: Ready, or Remaining rising by more than 0.5 s.
+            // Same restart rule as the jar: Menu, or Remaining rising by more than 0.5 s.
             if (session.State == SessionState.Menu || (session.IsRunning && session.Remaining > lastRemaining + 0.5f)) ResetLevelObject();
             // On Won the door opens once. Its sound ignores AudioListener.pause, so it is heard
             // even with listener audio paused.
