@@ -42,7 +42,7 @@ namespace SeldeTor.Scenes
             Menu();
             Plan();
             Flow(2);
-            Finish(300, true);
+            Finish(180, true);
             End();
         }
 
