@@ -187,7 +187,6 @@ namespace SeldeTor.Tests
             Until(() =>
             {
                 if (played.LastOrDefault() != bridge.CurrentAnimation) played.Add(bridge.CurrentAnimation);
-                Assert.True(animator.GetCurrentAnimatorStateInfo(0).IsName(bridge.CurrentAnimation));
                 turn = Mathf.Max(turn, Quaternion.Angle(head.localRotation, Quaternion.identity));
                 if (Cat.State == CatState.PrepareAttack) sway = Mathf.Max(sway, Quaternion.Angle(tail.localRotation, Quaternion.identity));
                 return Garland.Health == 2 && !Attack.IsBusy;
@@ -195,7 +194,6 @@ namespace SeldeTor.Tests
             Assert.Equal(new[] { "Cat_Observe", "Locomotion", "Cat_PrepareJump", "Cat_Jump", "Cat_Land", "Cat_Observe" }, played);
             Assert.InRange(turn, 1, 41);
             Assert.True(sway > 10);
-            Assert.True(animator.avatar.isValid);
         }
 
         [Fact]

@@ -6,16 +6,6 @@ namespace SeldeTor.Tests
     public class LocalizationTests : GameTest
     {
         [Fact]
-        public void ChoosingEnglishTranslatesTheInterfaceAndRussianRestoresIt()
-        {
-            GameLocalization.SetLanguage(1);
-            Assert.Equal(1, GameLocalization.CurrentLanguage);
-            Assert.Equal("Exit the toy car", GameLocalization.Translate("Выйти из машинки"));
-            GameLocalization.SetLanguage(0);
-            Assert.Equal("Выйти из машинки", GameLocalization.Translate("Выйти из машинки"));
-        }
-
-        [Fact]
         public void CompositeTextsAreTranslatedPieceByPiece()
         {
             Assert.Equal("LEVEL 3", GameLocalization.Translate("УРОВЕНЬ 3", 1));

@@ -53,7 +53,7 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
-        public void WinningShowsTheEndingComicBeforeTheResultPage()
+        public void WinningShowsTheEndingComicBeforeTheResultPageWhoseRetryStartsAgain()
         {
             OutlastTheTimer();
             Assert.Equal(SequenceKind.Ending, Comic.Kind);
@@ -61,6 +61,9 @@ namespace SeldeTor.Tests
             Assert.False(Shows("Гирлянда спасена"));
             ReadComic(4);
             Assert.True(Shows("Гирлянда спасена"));
+            Click("Сыграть снова");
+            Assert.Equal(SessionState.Running, Session.State);
+            Assert.Equal(300, Session.Remaining, 1);
         }
 
         [Fact]

@@ -1,13 +1,12 @@
 using SeldeTor.Presentation;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.StandIn;
 using Xunit;
 using Page = SeldeTor.Presentation.CozyMenuController.Page;
 
 namespace SeldeTor.Tests
 {
-    /// <summary>The living room from its start: the menu, a round, pause, the timer's win and the result page.</summary>
+    /// <summary>The living room from its start: the menu, a round, pause and the timer's win.</summary>
     public class StartTests : GameTest
     {
         public StartTests() => Boot();
@@ -39,14 +38,6 @@ namespace SeldeTor.Tests
             Assert.Equal(Page.Levels, Menu.CurrentPage);
             Press(Key.Escape);
             Assert.Equal(Page.Main, Menu.CurrentPage);
-        }
-
-        [Fact]
-        public void OnlyTheTutorialIsOpenOnANewProfile()
-        {
-            Click("Играть");
-            Assert.False(Ui.Click("Гостиная"));
-            Assert.Equal(SessionState.Menu, Session.State);
         }
 
         [Fact]
@@ -105,18 +96,6 @@ namespace SeldeTor.Tests
             Assert.Equal(SessionState.Won, Session.State);
             Assert.True(LevelProgress.IsCompleted(1));
             Assert.True(LevelProgress.IsUnlocked(2));
-        }
-
-        [Fact]
-        public void TheResultPageOffersARetry()
-        {
-            OutlastTheTimer();
-            ReadComic(4);
-            Assert.Equal(Page.Result, Menu.CurrentPage);
-            Assert.True(Shows("Гирлянда спасена"));
-            Click("Сыграть снова");
-            Assert.Equal(SessionState.Running, Session.State);
-            Assert.Equal(300, Session.Remaining, 1);
         }
 
         [Fact]

@@ -7,27 +7,6 @@ namespace UnityEngine
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
     public enum AnimatorUpdateMode { Normal, Fixed, UnscaledTime }
 
-    public struct AnimatorStateInfo
-    {
-        readonly string name;
-
-        internal AnimatorStateInfo(string name, float time, float length, float speed)
-        {
-            this.name = name ?? "";
-            this.length = length;
-            this.speed = speed;
-            normalizedTime = length > 0f ? time / length : 0f;
-        }
-
-        public bool IsName(string name) => name == this.name || name == Animator.BaseLayer + "." + this.name;
-        public int shortNameHash => Animator.StringToHash(name);
-        public int fullPathHash => Animator.StringToHash(Animator.BaseLayer + "." + name);
-        /// <summary>State time over the clip's length: the integer part counts loops.</summary>
-        public float normalizedTime { get; }
-        public float length { get; }
-        public float speed { get; }
-    }
-
     public sealed class Animator : Behaviour
     {
         internal const string BaseLayer = "Base Layer";
@@ -80,12 +59,6 @@ namespace UnityEngine
             foreach (AnimationClip clip in controller.animationClips)
                 if (StringToHash(clip.name) == stateID || StringToHash(BaseLayer + "." + clip.name) == stateID) return true;
             return false;
-        }
-
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        {
-            Initialize();
-            return layerIndex == 0 && state ? new AnimatorStateInfo(state.name, stateTime, state.length, 1f) : default;
         }
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
