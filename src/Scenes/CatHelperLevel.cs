@@ -32,7 +32,7 @@ namespace SeldeTor.Scenes
             Garland(new Vector3(0.45f, 1.3f, 1.37f), new Vector3(0, 0, 0.9f));
             Cat(CatSpawn);
             Shelves();
-            helpers = Add<CatHelperDirector>(Node("Cat helper director", core.transform));
+            helpers = Node("Cat helper director", core.transform).AddComponent<CatHelperDirector>();
             CatHelperInteraction[] props = { Vacuum(), Feathers(), Yarn(), Tassel(), BoxOnTheShelf() };
             helpers.Configure(session, props);
             resets.Add(helpers);
@@ -60,7 +60,7 @@ namespace SeldeTor.Scenes
         {
             GameObject body = Node("Robot vacuum", world.transform, new Vector3(1.7f, 0, 0.3f));
             Visual("Shell", body.transform, new Vector3(0, 0.03f, 0), new Vector3(0.16f, 0.06f, 0.16f));
-            Transform lid = Contact("Lid", body.transform, new Vector3(0, 0.06f, 0), new Vector3(0.16f, 0.01f, 0.16f));
+            Transform lid = Volume("Lid", body.transform, new Vector3(0, 0.06f, 0), new Vector3(0.16f, 0.01f, 0.16f)).transform;
             CatHelperMover mover = Mover(body.transform, Point("Route 1", 1.7f, 0, -1.2f), Point("Route 2", 0.9f, 0, -1.2f));
             mover.loop = true;
             mover.speed = 0.15f;
@@ -77,7 +77,7 @@ namespace SeldeTor.Scenes
         {
             Transform feathers = Node("Hanging feathers", world.transform, new Vector3(1.2f, 0.6f, 1.4f)).transform;
             Visual("Feathers", feathers, new Vector3(0, -0.25f, 0), new Vector3(0.03f, 0.1f, 0.03f));
-            Transform tip = Contact("Feather tip", world.transform, new Vector3(1.2f, 0.28f, 1.32f), Vector3.one * 0.03f);
+            Transform tip = Volume("Feather tip", world.transform, new Vector3(1.2f, 0.28f, 1.32f), Vector3.one * 0.03f).transform;
             Transform book = Board("Book", new Vector3(0.7f, Shelf, Run), new Vector3(0, 0.3f, 0), new Vector3(0.03f, 0.6f, 0.4f), out BoxCollider bridge);
             CatHelperMechanism mechanism = Mechanism(book, CatHelperMechanismKind.BookBridge, "book_bridge", book.position, Quaternion.Euler(0, 0, -90), tip, bridge);
             return Prop("Подвесные перья", CatHelperInteractionKind.Feather, 1.45f, feathers, new CatHelperActionSettings
@@ -112,7 +112,7 @@ namespace SeldeTor.Scenes
         {
             Transform tassel = Node("Curtain tassel", world.transform, new Vector3(-0.72f, 1, 1.3f)).transform;
             Visual("Tassel", tassel, new Vector3(0, -0.38f, 0), new Vector3(0.03f, 0.06f, 0.03f));
-            Transform end = Contact("Tassel end", world.transform, new Vector3(-0.72f, 0.62f, 1.3f), Vector3.one * 0.03f);
+            Transform end = Volume("Tassel end", world.transform, new Vector3(-0.72f, 0.62f, 1.3f), Vector3.one * 0.03f).transform;
             Transform curtain = Board("Curtain", new Vector3(-0.6f, Shelf, Run), new Vector3(0, 0.95f, 0), new Vector3(0.04f, 1.9f, 0.5f), out _);
             CatHelperMechanism rope = Mechanism(curtain, CatHelperMechanismKind.CurtainRope, "curtain_rope", curtain.position + Vector3.up * 0.3f, Quaternion.identity, end);
             Transform landing = Point("Tassel landing", -0.9f, 0, 1.2f);
@@ -133,11 +133,11 @@ namespace SeldeTor.Scenes
                 Box("Wall", box, new Vector3(0, 0.04f, side), new Vector3(0.4f, 0.08f, 0.02f), Furniture);
                 Box("Wall", box, new Vector3(side, 0.04f, 0), new Vector3(0.02f, 0.08f, 0.4f), Furniture);
             }
-            Transform inside = Contact("Inside", box, new Vector3(0, 0.15f, 0), new Vector3(0.34f, 0.3f, 0.34f));
+            BoxCollider inside = Volume("Inside", box, new Vector3(0, 0.15f, 0), new Vector3(0.34f, 0.3f, 0.34f));
             Transform gate = Board("Gate", new Vector3(-0.95f, Shelf, Run), new Vector3(0, 0.95f, 0), new Vector3(0.04f, 1.9f, 0.5f), out _);
             CatHelperMechanism counterweight = Mechanism(gate, CatHelperMechanismKind.Counterweight, "counterweight", gate.position + Vector3.up * 0.3f, Quaternion.identity, null);
             counterweight.weightSupport = box;
-            counterweight.weightVolume = inside.GetComponent<Collider>();
+            counterweight.weightVolume = inside;
             CatHelperInteraction prop = Prop("Коробка на полке", CatHelperInteractionKind.CardboardBox, -0.8f, box, new CatHelperActionSettings
             {
                 approach = Point("Box approach", -1.5f, 0, 0.45f), arcApex = Point("Box apex", -1.5f, 0.55f, 0.8f), landing = box,
@@ -202,17 +202,6 @@ namespace SeldeTor.Scenes
             Transform root = Node(name, world.transform, hinge).transform;
             board = Box("Board", root, center, size, Furniture);
             return root;
-        }
-
-        /// <summary>A trigger box that no ray or navigation sees: where a paw counts, or the volume the cat's weight fills.</summary>
-        static Transform Contact(string name, Transform parent, Vector3 position, Vector3 size)
-        {
-            GameObject node = Node(name, parent, position);
-            node.layer = 2;
-            BoxCollider box = node.AddComponent<BoxCollider>();
-            box.size = size;
-            box.isTrigger = true;
-            return node.transform;
         }
 
         Transform Point(string name, float x, float y, float z) => Node(name, world.transform, new Vector3(x, y, z)).transform;

@@ -42,7 +42,7 @@ namespace SeldeTor.Scenes
         /// <summary>The stage actions (the director's actor), the garland attack from under bulb 3, and the animation rig.</summary>
         protected void CatRig()
         {
-            CatStageActions stage = Add<CatStageActions>(catRoot);
+            CatStageActions stage = catRoot.AddComponent<CatStageActions>();
             Transform paw = Node("Paw target", catRoot.transform, new Vector3(-0.04f, 0.01f, 0.12f)).transform;
             Wire(stage, "session", session, "cat", cat, "paw", paw, "car", world.GetComponentInChildren<ToyCarController>(true));
             Set(director, "actor", stage);
@@ -50,7 +50,7 @@ namespace SeldeTor.Scenes
             Transform bulb = garland.Bulbs[3].transform;
             Transform approach = Node("Leap approach", world.transform, new Vector3(bulb.position.x, 0, bulb.position.z - 0.47f)).transform;
             Transform landing = Node("Leap landing", world.transform, new Vector3(bulb.position.x + 0.15f, 0, bulb.position.z - 0.52f)).transform;
-            CatGarlandAttack attack = Wire(Add<CatGarlandAttack>(catRoot), "session", session, "cat", cat, "garland", garland,
+            CatGarlandAttack attack = Wire(catRoot.AddComponent<CatGarlandAttack>(), "session", session, "cat", cat, "garland", garland,
                 "approachPoint", approach, "landingPoint", landing);
             Wire(cat, "stageActions", stage, "garlandAttack", attack);
 
@@ -69,7 +69,7 @@ namespace SeldeTor.Scenes
             Animator animator = model.AddComponent<Animator>();
             animator.runtimeAnimatorController = AnimatorControllers.Create("Cat", clips);
             animator.avatar = AvatarBuilder.BuildGenericAvatar(model, "");
-            Wire(Add<CatAnimationBridge>(catRoot), "session", session, "cat", cat, "stage", stage, "animator", animator, "clips", clips,
+            Wire(catRoot.AddComponent<CatAnimationBridge>(), "session", session, "cat", cat, "stage", stage, "animator", animator, "clips", clips,
                 "spineLower", bones[0], "spineUpper", bones[1], "neck", bones[2], "head", bones[3],
                 "foreUpper", bones[4], "foreLower", bones[5], "foreFoot", bones[6],
                 "rightUpper", bones[7], "rightLower", bones[8], "rightFoot", bones[9], "mouth", bones[10]);
@@ -106,7 +106,7 @@ namespace SeldeTor.Scenes
                 bulbs[i].transform.SetParent(sockets[i], true);
                 wire.SetPosition(i, sockets[i].position);
             }
-            GarlandBreakSequence sequence = Wire(Add<GarlandBreakSequence>(garland.gameObject), "session", session, "garland", garland,
+            GarlandBreakSequence sequence = Wire(garland.gameObject.AddComponent<GarlandBreakSequence>(), "session", session, "garland", garland,
                 "wire", wire, "sockets", sockets, "floorSurface", world.transform.Find("Floor").GetComponent<BoxCollider>());
             Set(garland, "breakSequence", sequence);
         }
@@ -114,12 +114,19 @@ namespace SeldeTor.Scenes
         /// <summary>A zone of the director: a trigger box that no ray or navigation sees.</summary>
         protected void Zone(string name, Vector3 center, Vector3 size, params object[] fields)
         {
-            GameObject node = Node(name, world.transform, center);
+            BoxCollider zone = Volume(name, world.transform, center, size);
+            triggers.Add(Wire(Wire(zone.gameObject.AddComponent<LevelEventTrigger>(), "zone", zone), fields));
+        }
+
+        /// <summary>A trigger box that no ray or navigation sees: a zone, a lesson's volume, where a paw counts, the volume the cat's weight fills.</summary>
+        protected static BoxCollider Volume(string name, Transform parent, Vector3 position, Vector3 size)
+        {
+            GameObject node = Node(name, parent, position);
             node.layer = 2;
-            BoxCollider zone = node.AddComponent<BoxCollider>();
-            zone.size = size;
-            zone.isTrigger = true;
-            triggers.Add(Wire(Wire(node.AddComponent<LevelEventTrigger>(), "zone", zone), fields));
+            BoxCollider volume = node.AddComponent<BoxCollider>();
+            volume.size = size;
+            volume.isTrigger = true;
+            return volume;
         }
     }
 }

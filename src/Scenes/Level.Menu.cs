@@ -65,7 +65,7 @@ namespace SeldeTor.Scenes
             view.resolution = Dropdown("Resolution", page, Center, new Vector2(120, -120));
             view.displayStatus = Label("Display status", page, "", 22, Center, new Vector2(0, -180), new Vector2(900, 40));
             Label("Language label", page, "Язык", 26, Center, new Vector2(-300, -240), new Vector2(420, 44));
-            Add<LanguageSelector>(Dropdown("Language", page, Center, new Vector2(120, -240)).gameObject);
+            Dropdown("Language", page, Center, new Vector2(120, -240)).gameObject.AddComponent<LanguageSelector>();
             Bind(page, "Назад", Command.Back, new Vector2(0, -400));
             view.settings = page.gameObject;
 
@@ -104,7 +104,7 @@ namespace SeldeTor.Scenes
             view.credits = credits.gameObject;
 
             view.buttons = bindings.ToArray();
-            menu = Add<CozyMenuController>(canvas.gameObject);
+            menu = canvas.gameObject.AddComponent<CozyMenuController>();
             menu.Configure(session, settings, previewCamera, view);
         }
 

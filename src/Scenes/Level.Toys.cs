@@ -33,10 +33,11 @@ namespace SeldeTor.Scenes
             return node.transform;
         }
 
-        protected static AudioSource Source(GameObject owner, AudioClip clip, bool loop)
+        protected static AudioSource Source(GameObject owner, AudioClip clip, bool loop, float spatialBlend = 0)
         {
             AudioSource source = owner.AddComponent<AudioSource>();
             source.playOnAwake = false;
+            source.spatialBlend = spatialBlend;
             source.clip = clip;
             source.loop = loop;
             return source;

@@ -60,10 +60,10 @@ namespace SeldeTor.Scenes
 
         protected void Session()
         {
-            session = Add<GameSession>(core);
-            input = Wire(Add<GameInput>(core), "sourceActions", PlayerActions());
-            director = Add<LevelDirector>(core);
-            settings = Add<CozySettings>(core);
+            session = core.AddComponent<GameSession>();
+            input = Wire(core.AddComponent<GameInput>(), "sourceActions", PlayerActions());
+            director = core.AddComponent<LevelDirector>();
+            settings = core.AddComponent<CozySettings>();
         }
 
         protected void Player(Vector3 spawn)
@@ -83,7 +83,7 @@ namespace SeldeTor.Scenes
             eye.tag = "MainCamera";
             Camera camera = eye.AddComponent<Camera>();
             eye.AddComponent<AudioListener>();
-            view = Wire(Add<CameraController>(eye), "session", session, "input", input);
+            view = Wire(eye.AddComponent<CameraController>(), "session", session, "input", input);
             player = Wire(body.AddComponent<PlayerController>(), "session", session, "input", input, "firstPersonCamera", view, "visual", visual);
             Set(view, "player", player);
             interactor = Wire(body.AddComponent<PlayerInteractor>(), "session", session, "input", input, "view", camera);
@@ -119,8 +119,8 @@ namespace SeldeTor.Scenes
             Transform visual = Node("Body", catRoot.transform, new Vector3(0, 0.14f, 0)).transform;
             visual.localScale = new Vector3(0.16f, 0.28f, 0.42f);
             visual.gameObject.AddComponent<MeshRenderer>();
-            Wire(Add<CatPerception>(catRoot), "player", player);
-            cat = Wire(Add<CatController>(catRoot), "session", session, "player", player, "garland", garland,
+            Wire(catRoot.AddComponent<CatPerception>(), "player", player);
+            cat = Wire(catRoot.AddComponent<CatController>(), "session", session, "player", player, "garland", garland,
                 "attackPoint", attackPoint, "visual", visual);
         }
 
@@ -145,7 +145,7 @@ namespace SeldeTor.Scenes
             // The scene's own event wiring: GameHUD adds no listener to its primary button, which starts the room.
             primary.onClick.AddListener(session.StartGame);
             Button restart = Button("Restart", overlay, "Заново", new Vector2(0.5f, 0.25f), Vector2.zero, new Vector2(320, 70));
-            Wire(Add<GameHUD>(hudCanvas.gameObject), "session", session, "interactor", interactor, "timer", timer, "health", health,
+            Wire(hudCanvas.gameObject.AddComponent<GameHUD>(), "session", session, "interactor", interactor, "timer", timer, "health", health,
                 "catState", catState, "detection", detection, "warning", warning, "prompt", prompt, "toyStatus", toyStatus,
                 "suspicionFill", suspicionFill, "reticle", reticle, "overlay", overlay.gameObject, "overlayTitle", overlayTitle,
                 "overlayBody", overlayBody, "primaryLabel", primary.GetComponentInChildren<Text>(), "primaryButton", primary,

@@ -54,25 +54,15 @@ namespace SeldeTor.Scenes
             toys.session = session;
             toys.ball = Clip("Ball impact", 0.3f);
             toys.foodPour = Clip("Food pour", 1.2f);
-            toys.effects = Source(node, "Effects", null);
-            toys.mouseSource = Source(node, "Wind-up mouse", toys.mouse = Clip("Wind-up mouse", 1.5f));
-            toys.eatingSource = Source(node, "Eating", toys.eating = Clip("Eating", 2));
+            toys.effects = Source(Node("Effects", node.transform), null, false, 1);
+            toys.mouseSource = Source(Node("Wind-up mouse", node.transform), toys.mouse = Clip("Wind-up mouse", 1.5f), true, 1);
+            toys.eatingSource = Source(Node("Eating", node.transform), toys.eating = Clip("Eating", 2), true, 1);
             Wire(node.AddComponent<ProductionSoundscape>(), "session", session, "footsteps", new[] { Clip("Step 1", 0.4f), Clip("Step 2", 0.4f) },
                 "softImpact", Clip("Soft impact", 0.3f), "click", Clip("Click", 0.1f), "garlandSnap", Clip("Garland snap", 0.6f),
                 "meow", Clip("Meow", 0.8f), "foodMeow", Clip("Food meow", 0.9f), "purr", Clip("Purr", 2));
             BallDistraction ball = world.GetComponentInChildren<BallDistraction>(true);
-            Wire(Add<RoomBallImpactAudio>(ball.GetComponentInChildren<Rigidbody>(true).gameObject), "ball", ball, "audioDirector", toys);
-            Add<PawMenuMusic>(menu.gameObject).Configure(session, menu, settings, world.GetComponentInChildren<RoomTurntable>(true), Add<AudioSource>(menu.gameObject));
-        }
-
-        static AudioSource Source(GameObject owner, string name, AudioClip loop)
-        {
-            AudioSource source = Node(name, owner.transform).AddComponent<AudioSource>();
-            source.playOnAwake = false;
-            source.spatialBlend = 1;
-            source.clip = loop;
-            source.loop = loop != null;
-            return source;
+            Wire(ball.GetComponentInChildren<Rigidbody>(true).gameObject.AddComponent<RoomBallImpactAudio>(), "ball", ball, "audioDirector", toys);
+            menu.gameObject.AddComponent<PawMenuMusic>().Configure(session, menu, settings, world.GetComponentInChildren<RoomTurntable>(true), menu.gameObject.AddComponent<AudioSource>());
         }
 
         /// <summary>The menu's lights, wash, 1080p layout, credits scroll, button corners and captions, and the ornaments.</summary>
@@ -83,13 +73,13 @@ namespace SeldeTor.Scenes
             lights.SetAsFirstSibling();
             Image[] groups = Enumerable.Range(0, 3).Select(i => Image(Rect("Lights " + (i + 1), lights, new Vector2(i / 3f, 0.93f), new Vector2((i + 1) / 3f, 1)), Color.white)).ToArray();
             foreach (Image group in groups) group.raycastTarget = false;
-            Add<PawMenuBackground>(menu.gameObject).Configure(menu, lights.gameObject, canvas, groups);
+            menu.gameObject.AddComponent<PawMenuBackground>().Configure(menu, lights.gameObject, canvas, groups);
             GameObject[] pages = { menuView.main, menuView.levels, menuView.settings, menuView.controls, menuView.pause, menuView.result, menuView.credits };
-            Add<PawMenuLayout>(menu.gameObject).Configure(canvas, pages.Select(p => (RectTransform)p.transform).ToArray());
+            menu.gameObject.AddComponent<PawMenuLayout>().Configure(canvas, pages.Select(p => (RectTransform)p.transform).ToArray());
             RectTransform wash = Fill("Wash", menuView.surface.transform);
             wash.SetAsFirstSibling();
             wash.gameObject.AddComponent<PawMenuWash>();
-            Add<PawMenuScrollFit>(creditsScroll.gameObject).Configure(creditsScroll, creditsText);
+            creditsScroll.gameObject.AddComponent<PawMenuScrollFit>().Configure(creditsScroll, creditsText);
             foreach (CozyMenuController.ButtonBinding binding in bindings)
             {
                 Button button = binding.button;
@@ -100,8 +90,8 @@ namespace SeldeTor.Scenes
                     corners[i] = Place("Corner " + (i + 1), frame, new Vector2(i == 1 || i == 2 ? 1 : 0, i < 2 ? 1 : 0), Vector2.zero, new Vector2(14, 14));
                     Image(corners[i], new Color(1, 0.84f, 0.52f)).raycastTarget = false;
                 }
-                Add<PawButtonHover>(button.gameObject).Configure(button, frame.gameObject.AddComponent<CanvasGroup>(), corners);
-                PawCaptionFit fit = Add<PawCaptionFit>(button.gameObject);
+                button.gameObject.AddComponent<PawButtonHover>().Configure(button, frame.gameObject.AddComponent<CanvasGroup>(), corners);
+                PawCaptionFit fit = button.gameObject.AddComponent<PawCaptionFit>();
                 fit.caption = button.transform.Find("Label").GetComponent<Text>();
                 fit.maximumSize = fit.caption.fontSize;
             }

@@ -84,9 +84,9 @@ namespace SeldeTor.Scenes
             lessons.config = config;
             lessons.cards = cards;
             lessons.bookAction = push;
-            lessons.bridgeEntry = Volume("Bridge entry", new Vector3(0.5f, 0.1f, Approach.z), new Vector3(0.6f, 0.2f, 0.5f));
-            lessons.bridgeFar = Volume("Bridge far end", new Vector3(1, ShelfHeight + 0.05f, Approach.z), new Vector3(0.46f, 0.1f, 0.6f));
-            lessons.exitVolume = Volume("Exit", new Vector3(1.2f, ShelfHeight + 0.05f, -1.3f), new Vector3(0.5f, 0.1f, 0.4f));
+            lessons.bridgeEntry = Volume("Bridge entry", room, new Vector3(0.5f, 0.1f, Approach.z), new Vector3(0.6f, 0.2f, 0.5f));
+            lessons.bridgeFar = Volume("Bridge far end", room, new Vector3(1, ShelfHeight + 0.05f, Approach.z), new Vector3(0.46f, 0.1f, 0.6f));
+            lessons.exitVolume = Volume("Exit", room, new Vector3(1.2f, ShelfHeight + 0.05f, -1.3f), new Vector3(0.5f, 0.1f, 0.4f));
             // The scene's own event wiring: nothing else hands the finished tutorial on to the living room.
             lessons.onCompleted.AddListener(core.GetComponentInChildren<LevelSceneRouter>(true).EnterFirstLevel);
 
@@ -99,17 +99,6 @@ namespace SeldeTor.Scenes
             push.contact = contact;
             push.dotGoal = Node("Book ring", room, Ring).transform;
             resets.AddRange(new MonoBehaviour[] { lessons, push, mechanism });
-        }
-
-        /// <summary>A lesson's volume: a trigger box that no ray or navigation sees.</summary>
-        BoxCollider Volume(string name, Vector3 center, Vector3 size)
-        {
-            GameObject node = Node(name, world.transform, center);
-            node.layer = 2;
-            BoxCollider volume = node.AddComponent<BoxCollider>();
-            volume.size = size;
-            volume.isTrigger = true;
-            return volume;
         }
     }
 }
