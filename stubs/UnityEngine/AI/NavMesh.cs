@@ -35,13 +35,12 @@ namespace UnityEngine.AI
         public const int AllAreas = -1;
 
         static readonly Dictionary<int, NavMeshData> loaded = new Dictionary<int, NavMeshData>();
-        static readonly Dictionary<int, NavMeshBuildSettings> agentTypes = new Dictionary<int, NavMeshBuildSettings>();
         static List<NavMeshPatch> patches = new List<NavMeshPatch>();
-        static int nextInstance, nextAgentType;
+        static int nextInstance;
 
         static NavMesh()
         {
-            StandIn.Loop.Resetting += () => { RemoveAllNavMeshData(); agentTypes.Clear(); nextAgentType = 0; };
+            StandIn.Loop.Resetting += () => { RemoveAllNavMeshData(); };
         }
 
         // The engine's default agent type ("Humanoid").
@@ -52,15 +51,7 @@ namespace UnityEngine.AI
 
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID)
         {
-            if (agentTypes.TryGetValue(agentTypeID, out NavMeshBuildSettings settings)) return settings;
             return agentTypeID == 0 ? Defaults(0) : new NavMeshBuildSettings { agentTypeID = -1 };
-        }
-
-        public static NavMeshBuildSettings CreateSettings()
-        {
-            NavMeshBuildSettings settings = Defaults(++nextAgentType);
-            agentTypes[settings.agentTypeID] = settings;
-            return settings;
         }
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
@@ -76,8 +67,6 @@ namespace UnityEngine.AI
             loaded.Clear();
             Changed();
         }
-
-        internal static void Unload(int instance) { if (loaded.Remove(instance)) Changed(); }
 
         static void Changed()
         {

@@ -36,16 +36,6 @@ namespace UnityEngine.AI
         public NavMeshPathStatus pathStatus => status;
         public Vector3 destination { get => target; set => SetDestination(value); }
 
-        public NavMeshPath path
-        {
-            get
-            {
-                var result = new NavMeshPath { status = status };
-                if (hasPath) { var all = new List<Vector3> { simulated }; all.AddRange(corners); result.cornersValue = all.ToArray(); }
-                return result;
-            }
-        }
-
         public bool isStopped
         {
             get => Placed("isStopped") && stopped;

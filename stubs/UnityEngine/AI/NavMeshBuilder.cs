@@ -33,7 +33,6 @@ namespace UnityEngine.AI
     public struct NavMeshDataInstance
     {
         internal int id;
-        public void Remove() => NavMesh.Unload(id);
     }
 
     public static class NavMeshBuilder

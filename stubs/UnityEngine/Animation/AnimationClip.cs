@@ -12,12 +12,9 @@ namespace UnityEngine
 
     public sealed class AnimationClip : Motion
     {
-        [SerializeField] float frameRateValue = 60f;
         readonly Dictionary<(string path, Type type, string property), AnimationCurve> curves = new Dictionary<(string, Type, string), AnimationCurve>();
 
         public AnimationClip() { }
-
-        public float frameRate { get => frameRateValue; set => frameRateValue = value; }
 
         /// <summary>The time of the last key over all curves.</summary>
         public float length => Mathf.Max(0f, curves.Values.Where(c => c.length > 0).Select(c => c.keys[c.length - 1].time).DefaultIfEmpty(0f).Max());

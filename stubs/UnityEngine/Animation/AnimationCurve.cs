@@ -20,7 +20,6 @@ namespace UnityEngine
     {
         [SerializeField] Keyframe[] m_Keys = new Keyframe[0];
 
-        public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
 
         public Keyframe[] keys

@@ -72,16 +72,6 @@ namespace UnityEngine
             floats[name] = current + (value - current) * (1f - Mathf.Exp(-Mathf.Max(0f, deltaTime) / dampTime));
         }
 
-        public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
-
-        public bool HasState(int layerIndex, int stateID)
-        {
-            if (layerIndex != 0 || !controller) return false;
-            foreach (AnimationClip clip in controller.animationClips)
-                if (StringToHash(clip.name) == stateID || StringToHash(BaseLayer + "." + clip.name) == stateID) return true;
-            return false;
-        }
-
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             Initialize();

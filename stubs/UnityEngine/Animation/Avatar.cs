@@ -5,14 +5,13 @@ namespace UnityEngine
 {
     public class Avatar : Object
     {
-        [SerializeField] bool valid, human;
+        [SerializeField] bool valid;
 
         Avatar() { }
 
         public bool isValid => valid;
-        public bool isHuman => human;
 
-        internal static Avatar Make(string name, bool valid, bool human) => new Avatar { name = name, valid = valid, human = human };
+        internal static Avatar Make(string name, bool valid) => new Avatar { name = name, valid = valid };
     }
 
     public static class AvatarBuilder
@@ -24,7 +23,7 @@ namespace UnityEngine
             bool found = string.IsNullOrEmpty(rootMotionTransformName) ||
                 go.GetComponentsInChildren<Transform>(true).Any(t => t.gameObject.name == rootMotionTransformName);
             if (!found) Debug.LogError("Transform '" + rootMotionTransformName + "' not found in HumanDescription.");
-            return Avatar.Make(go.name, found, false);
+            return Avatar.Make(go.name, found);
         }
     }
 }

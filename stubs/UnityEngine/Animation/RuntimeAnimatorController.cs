@@ -9,8 +9,6 @@ namespace UnityEngine
 
         internal RuntimeAnimatorController() { }
 
-        public AnimationClip[] animationClips => clips.Where(c => c).Distinct().ToArray();
-
         internal AnimationClip FindState(string name) => clips.FirstOrDefault(c => c && c.name == name);
         internal AnimationClip DefaultState => clips.FirstOrDefault(c => c);
     }

@@ -19,7 +19,7 @@ namespace UnityEngine
         [SerializeField] float volumeValue = 1f, pitchValue = 1f, spatialBlendValue;
         [SerializeField] float minDistanceValue = 1f, maxDistanceValue = 500f, dopplerLevelValue = 1f;
         [SerializeField] AudioRolloffMode rolloffModeValue = AudioRolloffMode.Logarithmic;
-        [SerializeField] bool loopValue, muteValue, ignoreListenerPauseValue, playOnAwakeValue = true;
+        [SerializeField] bool loopValue, ignoreListenerPauseValue, playOnAwakeValue = true;
 
         bool playing, paused;
         float position;
@@ -33,7 +33,6 @@ namespace UnityEngine
         public float volume { get => volumeValue; set => volumeValue = Mathf.Clamp01(value); }
         public float pitch { get => pitchValue; set => pitchValue = Mathf.Clamp(value, -3f, 3f); }
         public bool loop { get => loopValue; set => loopValue = value; }
-        public bool mute { get => muteValue; set => muteValue = value; }
         public bool playOnAwake { get => playOnAwakeValue; set => playOnAwakeValue = value; }
         public bool ignoreListenerPause { get => ignoreListenerPauseValue; set => ignoreListenerPauseValue = value; }
         public float spatialBlend { get => spatialBlendValue; set => spatialBlendValue = Mathf.Clamp01(value); }

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum LogType { Error, Assert, Warning, Log, Exception }
     public enum CursorLockMode { None, Locked, Confined }
-    public enum RuntimePlatform { LinuxPlayer = 13 }
 
     public static class Application
     {
@@ -15,8 +14,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string unityVersion => "6000.0.0f1 (stand-in)";
         /// <summary>The stand-in reads it from UNITY_PERSISTENT_DATA_PATH, else a folder under the user's local data.</summary>
         public static string persistentDataPath
@@ -57,9 +54,7 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Error);
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => LogException(exception, null);

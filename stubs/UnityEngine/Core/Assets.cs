@@ -54,7 +54,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / 100f, rect.height / 100f, 0));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
             new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture ? texture.name : "" };
     }
@@ -63,7 +62,6 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         internal readonly HashSet<char> characters = new HashSet<char>();
-        public Font() { }
         public Font(string name) { this.name = name; }
         public bool HasCharacter(char c) => characters.Contains(c);
     }
@@ -76,7 +74,6 @@ namespace UnityEngine
             if (!shaders.TryGetValue(name, out Shader s)) shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -84,10 +81,6 @@ namespace UnityEngine
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
-        public Material(Material source) { shader = source.shader; name = source.name; foreach (var c in source.colors) colors[c.Key] = c.Value; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : Color.white;
-        public bool HasProperty(string name) => colors.ContainsKey(name);
     }
 }

@@ -8,9 +8,7 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5;
-        public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; }
         public RenderTexture targetTexture { get; set; }
         float? aspectValue;
         public float aspect { get => aspectValue ?? (float)pixelWidth / pixelHeight; set => aspectValue = value; }

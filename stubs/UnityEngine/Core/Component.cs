@@ -12,12 +12,9 @@ namespace UnityEngine
         internal GameObject gameObjectValue;
         public GameObject gameObject => gameObjectValue;
         public Transform transform => gameObjectValue.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string value) => gameObject.CompareTag(value);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -99,8 +96,6 @@ namespace UnityEngine
             EngineDisable();
         }
 
-        internal bool Has(string message) => Message(message) != null;
-
         internal object Send(string message)
         {
             Action call = Message(message);
@@ -158,7 +153,5 @@ namespace UnityEngine
             return StandIn.Loop.StartCoroutine(this, routine);
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
-        public void StopAllCoroutines() => StandIn.Loop.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -65,7 +65,6 @@ namespace UnityEngine.StandIn
             {
                 fixedClock -= Time.fixedDeltaTime;
                 InFixedStep = true;
-                Time.FixedStepped();
                 Broadcast("FixedUpdate");
                 PhysicsStep?.Invoke();
                 InFixedStep = false;

@@ -48,7 +48,6 @@ namespace UnityEngine
             obj.destroyQueued = true;
             StandIn.Loop.QueueDestroy(obj);
         }
-        public static void DestroyImmediate(Object obj) { if (obj) obj.DestroyNow(); }
         internal virtual void DestroyNow() { destroyed = true; }
 
         public static void DontDestroyOnLoad(Object target)
@@ -67,7 +66,6 @@ namespace UnityEngine
             return Enumerable.Empty<T>();
         }
         public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
             Live<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
@@ -75,7 +73,6 @@ namespace UnityEngine
             FindObjectsByType<T>(findObjectsInactive);
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");

@@ -13,15 +13,8 @@ namespace UnityEngine.SceneManagement
     {
         internal int handle;
         public string path { get; internal set; }
-        public string name => System.IO.Path.GetFileNameWithoutExtension(path ?? "");
-        public int buildIndex => SceneManager.BuildIndexOf(path);
         public bool isLoaded => handle != 0 && SceneManager.IsLoaded(handle);
         public bool IsValid() => handle != 0;
-        public GameObject[] GetRootGameObjects()
-        {
-            int h = handle;
-            return GameObject.All.Where(g => g && g.transform.parent == null && g.scene.handle == h).ToArray();
-        }
     }
 
     public static class SceneManager
@@ -41,11 +34,8 @@ namespace UnityEngine.SceneManagement
         internal static int BuildIndexOf(string pathOrName) =>
             StandIn.BuildSettings.Scenes.FindIndex(s => s.Path == pathOrName || System.IO.Path.GetFileNameWithoutExtension(s.Path) == pathOrName);
 
-        public static int sceneCount => loaded.Count;
         public static Scene GetActiveScene() => active;
 
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(StandIn.BuildSettings.Scenes[sceneBuildIndex].Path);
-        public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             if (BuildIndexOf(sceneName) < 0)

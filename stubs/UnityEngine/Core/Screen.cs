@@ -21,7 +21,6 @@ namespace UnityEngine
             set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
         }
         public static Rect safeArea => new Rect(0, 0, width, height);
-        public static float dpi => 96;
         public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
         public static Resolution[] resolutions => new[]
         {

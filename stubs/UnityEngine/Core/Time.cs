@@ -9,17 +9,12 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1;
         public static float captureDeltaTime { get; set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time;
-        public static float fixedTime { get; private set; }
         public static float deltaTime => StandIn.Loop.InFixedStep ? fixedDeltaTime : delta;
         public static float unscaledDeltaTime => unscaledDelta;
-        public static float smoothDeltaTime => delta;
 
         internal static void Advance()
         {
@@ -31,11 +26,9 @@ namespace UnityEngine
             realtimeSinceStartup += unscaledDelta;
         }
 
-        internal static void FixedStepped() => fixedTime += fixedDeltaTime;
-
         internal static void ResetClock()
         {
-            frameCount = 0; time = unscaledTime = realtimeSinceStartup = fixedTime = 0;
+            frameCount = 0; time = unscaledTime = realtimeSinceStartup = 0;
             delta = unscaledDelta = 0; timeScale = 1; captureDeltaTime = 0; fixedDeltaTime = 0.02f;
         }
     }

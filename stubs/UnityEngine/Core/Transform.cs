@@ -19,17 +19,13 @@ namespace UnityEngine
         public Transform parent { get => parentValue; set => SetParent(value, true); }
         public Transform root => parentValue == null ? this : parentValue.root;
         public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
         public int GetSiblingIndex() => parentValue == null ? 0 : parentValue.Children.IndexOf(this);
-        public void SetAsLastSibling() { if (parentValue != null) { parentValue.Children.Remove(this); parentValue.Children.Add(this); } }
         public void SetAsFirstSibling() { if (parentValue != null) { parentValue.Children.Remove(this); parentValue.Children.Insert(0, this); } }
-        public void SetSiblingIndex(int index) { if (parentValue != null) { parentValue.Children.Remove(this); parentValue.Children.Insert(Mathf.Clamp(index, 0, parentValue.Children.Count), this); } }
 
         public Vector3 localPosition { get => localPositionValue; set { localPositionValue = value; Moved(); } }
         public Quaternion localRotation { get => localRotationValue; set { localRotationValue = value; Moved(); } }
         public Vector3 localScale { get => localScaleValue; set { localScaleValue = value; Moved(); } }
-        public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Matrix4x4 localToWorldMatrix =>
             parentValue == null ? LocalMatrix : parentValue.localToWorldMatrix * LocalMatrix;
@@ -54,25 +50,16 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation) { localPositionValue = position; localRotation = rotation; }
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
         public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
-        public void Translate(Vector3 translation) => position += rotation * translation;
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
             if (relativeTo == Space.Self) localRotation = localRotationValue * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = localRotationValue * Quaternion.Euler(eulers);
-            else rotation = Quaternion.Euler(eulers) * rotation;
         }
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -80,7 +67,6 @@ namespace UnityEngine
             Vector3 direction = worldPosition - position;
             if (direction.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(direction, worldUp);
         }
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public bool IsChildOf(Transform parent)
         {
@@ -101,7 +87,6 @@ namespace UnityEngine
             return current;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             bool wasActive = gameObject.activeInHierarchy;

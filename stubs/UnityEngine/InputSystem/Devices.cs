@@ -159,19 +159,6 @@ namespace UnityEngine.InputSystem
         public static Touchscreen current { get; private set; }
 
         public TouchControl primaryTouch => primary;
-
-        public override void MakeCurrent() => current = this;
-        internal override void OnRemoved() { if (current == this) current = null; }
-        internal static void ClearCurrent() => current = null;
-
-        internal override void BeginFrame() => primary.press.previous = primary.press.current;
-
-        internal override bool TryRead(string control, bool previous, out Vector2 value, out bool isVector)
-        {
-            string c = control.ToLowerInvariant();
-            if (c == "press" || c == "primarytouch/press") return ReadButton(primary.press, previous, out value, out isVector);
-            return base.TryRead(control, previous, out value, out isVector);
-        }
     }
 
     /// <summary>Keyboard keys by their physical position, named as the Input System names them.</summary>

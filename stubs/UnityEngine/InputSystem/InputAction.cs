@@ -35,7 +35,6 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => Read(false, out Vector2 v, out bool _) && v.magnitude >= PressPoint;
         public bool WasPressedThisFrame() => IsPressed() && !WasPressed(true);
-        public bool WasReleasedThisFrame() => !IsPressed() && WasPressed(true);
 
         public TValue ReadValue<TValue>() where TValue : struct
         {

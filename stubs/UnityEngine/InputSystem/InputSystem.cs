@@ -82,7 +82,6 @@ namespace UnityEngine.InputSystem
             queue.Clear();
             Keyboard.ClearCurrent();
             Mouse.ClearCurrent();
-            Touchscreen.ClearCurrent();
             currentSettings = null;
         }
     }

@@ -35,14 +35,6 @@ namespace UnityEngine
 
         public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
 
-        public static bool operator ==(Color lhs, Color rhs)
-        {
-            float dr = lhs.r - rhs.r, dg = lhs.g - rhs.g, db = lhs.b - rhs.b, da = lhs.a - rhs.a;
-            return dr * dr + dg * dg + db * db + da * da < Vector3.kEpsilon * Vector3.kEpsilon;
-        }
-
-        public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
-
         // H, S and V in [0, 1]; values are not clamped (the engine's three-argument form allows HDR).
         public static Color HSVToRGB(float H, float S, float V)
         {

@@ -66,9 +66,6 @@ namespace UnityEngine
 
         public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
 
-        public static bool Approximately(float a, float b) =>
-            Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), float.Epsilon * 8f);
-
         // Critically damped spring (maxSpeed unlimited, step = Time.deltaTime).
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
         {

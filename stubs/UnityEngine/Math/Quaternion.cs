@@ -39,9 +39,6 @@ namespace UnityEngine
             return point + t * rotation.w + Vector3.Cross(q, t);
         }
 
-        public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1f - kEpsilon;
-        public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
-
         public static Quaternion Inverse(Quaternion rotation)
         {
             float n = Dot(rotation, rotation);

@@ -44,7 +44,6 @@ namespace UnityEngine
 
         public void Normalize() => this = normalized;
 
-        public static float SqrMagnitude(Vector3 vector) => vector.sqrMagnitude;
         public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
 
         public static Vector3 Cross(Vector3 lhs, Vector3 rhs) => new Vector3(
@@ -58,9 +57,6 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
-        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength) =>
-            vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
-
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
         {
             Vector3 delta = target - current;
@@ -68,12 +64,6 @@ namespace UnityEngine
             if (distance <= maxDistanceDelta || distance == 0f)
                 return target;
             return current + delta / distance * maxDistanceDelta;
-        }
-
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqrMag = Dot(onNormal, onNormal);
-            return sqrMag < float.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sqrMag);
         }
 
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)

@@ -4,10 +4,9 @@ namespace UnityEngine
     public sealed class Light : Behaviour
     {
         [SerializeField] Color m_Color = Color.white;
-        [SerializeField] float m_Intensity = 1, m_Range = 10;
+        [SerializeField] float m_Intensity = 1;
 
         public Color color { get => m_Color; set => m_Color = value; }
         public float intensity { get => m_Intensity; set => m_Intensity = value; }
-        public float range { get => m_Range; set => m_Range = value; }
     }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine
         public bool useWorldSpace { get => m_UseWorldSpace; set => m_UseWorldSpace = value; }
         public bool loop { get => m_Loop; set => m_Loop = value; }
         public float widthMultiplier { get => m_WidthMultiplier; set => m_WidthMultiplier = value; }
-        public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
-        public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
         public int numCornerVertices { get => m_NumCornerVertices; set => m_NumCornerVertices = Mathf.Max(0, value); }
         public int numCapVertices { get => m_NumCapVertices; set => m_NumCapVertices = Mathf.Max(0, value); }
 

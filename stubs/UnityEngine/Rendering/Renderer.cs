@@ -9,8 +9,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : Color.clear;
-        public void Clear() => colors.Clear();
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             colors.Clear();
@@ -27,31 +25,12 @@ namespace UnityEngine
         [SerializeField] Material m_Material;
         [SerializeField] Bounds m_LocalBounds = new Bounds(Vector3.zero, Vector3.one);
         readonly MaterialPropertyBlock properties = new MaterialPropertyBlock();
-        bool materialInstanced;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool forceRenderingOff { get => m_ForceRenderingOff; set => m_ForceRenderingOff = value; }
         public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
-        public Material sharedMaterial { get => m_Material; set { m_Material = value; materialInstanced = false; } }
-
-        /// <summary>The renderer's own copy of its material, made on first use.</summary>
-        public Material material
-        {
-            get
-            {
-                if (!materialInstanced && m_Material)
-                {
-                    m_Material = new Material(m_Material) { name = m_Material.name + " (Instance)" };
-                    materialInstanced = true;
-                }
-                return m_Material;
-            }
-            set => sharedMaterial = value;
-        }
-
-        /// <summary>The box the renderer covers in its own space: a unit cube centred on the object unless set.</summary>
-        public Bounds localBounds { get => m_LocalBounds; set => m_LocalBounds = value; }
+        public Material sharedMaterial { get => m_Material; set { m_Material = value; } }
 
         /// <summary>World-space axis-aligned box around what the renderer draws.</summary>
         public Bounds bounds => WorldBounds();

@@ -113,10 +113,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Holds what the last rebuild of its graphic produced and its alpha; it draws nothing.</summary>
     public sealed class CanvasRenderer : Component
     {
-        internal int vertexCount, indexCount;
-        internal float alpha = 1;
     }
 }

@@ -24,14 +24,10 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     public abstract class AbstractEventData
     {
-        bool usedValue;
-        public virtual void Use() => usedValue = true;
-        public virtual bool used => usedValue;
+        public virtual void Use() { }
     }
 
     public class BaseEventData : AbstractEventData

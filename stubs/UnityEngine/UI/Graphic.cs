@@ -82,21 +82,9 @@ namespace UnityEngine.UI
         protected override void OnEnable() { base.OnEnable(); SetAllDirty(); }
         protected override void OnRectTransformDimensionsChange() => SetVerticesDirty();
 
-        /// <summary>By default a graphic is one quad over its rect in its color.</summary>
-        protected virtual void OnPopulateMesh(VertexHelper vh) => Quad(vh, GetPixelAdjustedRect(), color);
+        protected virtual void OnPopulateMesh(VertexHelper vh) { }
 
-        internal static void Quad(VertexHelper vh, Rect r, Color32 tint)
-        {
-            vh.Clear();
-            vh.AddVert(new Vector3(r.xMin, r.yMin), tint, new Vector2(0, 0));
-            vh.AddVert(new Vector3(r.xMin, r.yMax), tint, new Vector2(0, 1));
-            vh.AddVert(new Vector3(r.xMax, r.yMax), tint, new Vector2(1, 1));
-            vh.AddVert(new Vector3(r.xMax, r.yMin), tint, new Vector2(1, 0));
-            vh.AddTriangle(0, 1, 2);
-            vh.AddTriangle(2, 3, 0);
-        }
-
-        /// <summary>Regenerates the mesh: OnPopulateMesh, then the enabled mesh effects on this object.</summary>
+        /// <summary>Regenerates the mesh: OnPopulateMesh.</summary>
         internal void Rebuild()
         {
             var vh = new VertexHelper();
@@ -106,10 +94,6 @@ namespace UnityEngine.UI
                 try { OnPopulateMesh(vh); }
                 catch (Exception e) { Debug.LogException(e, this); }
             }
-            foreach (BaseMeshEffect effect in GetComponents<BaseMeshEffect>())
-                if (effect.isActiveAndEnabled) effect.ModifyMesh(vh);
-            var renderer = GetComponent<CanvasRenderer>();
-            if (renderer != null) { renderer.vertexCount = vh.currentVertCount; renderer.indexCount = vh.Indices.Count; }
         }
     }
 
@@ -136,7 +120,7 @@ namespace UnityEngine.UI
         public void Dispose() => Clear();
     }
 
-    public class Image : MaskableGraphic, ICanvasRaycastFilter
+    public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
 
@@ -147,30 +131,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
         public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
-
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
-
-        /// <summary>One quad; with preserveAspect it shrinks to the sprite's aspect around the pivot.</summary>
-        protected override void OnPopulateMesh(VertexHelper vh)
-        {
-            Rect r = GetPixelAdjustedRect();
-            if (m_PreserveAspect && m_Sprite != null && m_Sprite.rect.height > 0 && r.height > 0)
-            {
-                float spriteAspect = m_Sprite.rect.width / m_Sprite.rect.height;
-                Vector2 pivot = rectTransform.pivot;
-                if (spriteAspect > r.width / r.height)
-                {
-                    float h = r.width / spriteAspect;
-                    r = new Rect(r.x, r.y + (r.height - h) * pivot.y, r.width, h);
-                }
-                else
-                {
-                    float w = r.height * spriteAspect;
-                    r = new Rect(r.x + (r.width - w) * pivot.x, r.y, w, r.height);
-                }
-            }
-            Quad(vh, r, color);
-        }
     }
 
     /// <summary>Holds its text settings and measures with the TextGenerator's plain metric; glyphs are not meshed.</summary>
@@ -183,8 +143,6 @@ namespace UnityEngine.UI
         [SerializeField] float m_LineSpacing = 1;
         [SerializeField] bool m_RichText = true;
         [SerializeField] TextAnchor m_Alignment;
-        [SerializeField] bool m_BestFit;
-        [SerializeField] int m_MinSize = 10, m_MaxSize = 40;
         [SerializeField] HorizontalWrapMode m_HorizontalOverflow;
         [SerializeField] VerticalWrapMode m_VerticalOverflow;
         TextGenerator layoutGenerator;
@@ -197,12 +155,8 @@ namespace UnityEngine.UI
         public Font font { get => m_Font; set { if (m_Font == value) return; m_Font = value; SetAllDirty(); } }
         public int fontSize { get => m_FontSize; set { if (m_FontSize == value) return; m_FontSize = value; SetVerticesDirty(); } }
         public FontStyle fontStyle { get => m_FontStyle; set { m_FontStyle = value; SetVerticesDirty(); } }
-        public float lineSpacing { get => m_LineSpacing; set { m_LineSpacing = value; SetVerticesDirty(); } }
         public bool supportRichText { get => m_RichText; set { m_RichText = value; SetVerticesDirty(); } }
         public TextAnchor alignment { get => m_Alignment; set { m_Alignment = value; SetVerticesDirty(); } }
-        public bool resizeTextForBestFit { get => m_BestFit; set { m_BestFit = value; SetVerticesDirty(); } }
-        public int resizeTextMinSize { get => m_MinSize; set { m_MinSize = value; SetVerticesDirty(); } }
-        public int resizeTextMaxSize { get => m_MaxSize; set { m_MaxSize = value; SetVerticesDirty(); } }
         public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set { m_HorizontalOverflow = value; SetVerticesDirty(); } }
         public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set { m_VerticalOverflow = value; SetVerticesDirty(); } }
 
@@ -218,8 +172,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual float preferredWidth =>
-            cachedTextGeneratorForLayout.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit;
         public virtual float preferredHeight =>
             cachedTextGeneratorForLayout.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(GetPixelAdjustedRect().width, 0))) / pixelsPerUnit;
 
@@ -239,10 +191,8 @@ namespace UnityEngine.UI
         internal Graphic Target => GetComponent<Graphic>();
         protected override void OnEnable() { base.OnEnable(); if (Target != null) Target.SetVerticesDirty(); }
         protected override void OnDisable() { base.OnDisable(); if (Target != null) Target.SetVerticesDirty(); }
-        internal abstract void ModifyMesh(VertexHelper vh);
     }
 
-    /// <summary>Adds a copy of the mesh under it, moved by effectDistance and tinted with effectColor.</summary>
     public class Shadow : BaseMeshEffect
     {
         [SerializeField] Color m_EffectColor = new Color(0, 0, 0, .5f);
@@ -250,42 +200,10 @@ namespace UnityEngine.UI
 
         public Color effectColor { get => m_EffectColor; set { m_EffectColor = value; if (Target != null) Target.SetVerticesDirty(); } }
         public Vector2 effectDistance { get => m_EffectDistance; set { m_EffectDistance = value; if (Target != null) Target.SetVerticesDirty(); } }
-
-        internal override void ModifyMesh(VertexHelper vh) => Underlay(vh, m_EffectDistance);
-
-        /// <summary>Puts one tinted copy of the mesh per offset before (under) the original.</summary>
-        internal void Underlay(VertexHelper vh, params Vector2[] offsets)
-        {
-            var vertices = new List<UIVertex>(vh.Vertices);
-            var indices = new List<int>(vh.Indices);
-            vh.Clear();
-            for (int pass = 0; pass <= offsets.Length; pass++)
-            {
-                int start = vh.Vertices.Count;
-                foreach (UIVertex v in vertices)
-                {
-                    UIVertex copy = v;
-                    if (pass < offsets.Length)
-                    {
-                        copy.position += (Vector3)offsets[pass];
-                        Color tint = m_EffectColor;
-                        tint.a *= v.color.a / 255f;
-                        copy.color = tint;
-                    }
-                    vh.Vertices.Add(copy);
-                }
-                foreach (int i in indices) vh.Indices.Add(start + i);
-            }
-        }
     }
 
     public class Outline : Shadow
     {
-        internal override void ModifyMesh(VertexHelper vh)
-        {
-            Vector2 d = effectDistance;
-            Underlay(vh, d, new Vector2(d.x, -d.y), new Vector2(-d.x, d.y), -d);
-        }
     }
 
     /// <summary>Gives its root canvas a scale factor: 1 at constant pixel size, or from the reference resolution and match.</summary>

@@ -77,7 +77,6 @@ namespace UnityEngine
         {
             public bool button;
             public string text;
-            public Rect screen;
         }
 
         const float Spacing = 4;
@@ -151,18 +150,12 @@ namespace UnityEngine
             return row;
         }
 
-        static Rect ToScreen(Rect r)
-        {
-            Vector3 a = GUI.matrix.MultiplyPoint3x4(new Vector3(r.xMin, r.yMin, 0)), b = GUI.matrix.MultiplyPoint3x4(new Vector3(r.xMax, r.yMax, 0));
-            return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
-        }
-
         internal static void Label(Rect position, string text) =>
-            current.Add(new Entry { text = text ?? "", screen = ToScreen(position) });
+            current.Add(new Entry { text = text ?? "" });
 
         internal static bool Button(Rect position, string text)
         {
-            current.Add(new Entry { button = true, text = text ?? "", screen = ToScreen(position) });
+            current.Add(new Entry { button = true, text = text ?? "" });
             int pending = pendingClicks.IndexOf(text ?? "");
             if (pending < 0) return false;
             pendingClicks.RemoveAt(pending);

@@ -10,7 +10,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] bool m_Interactable = true;
         [SerializeField] Graphic m_TargetGraphic;
-        internal bool pointerInside, hasSelection;
 
         /// <summary>Turning it off drops the selection when it is the selected object.</summary>
         public bool interactable
@@ -29,21 +28,13 @@ namespace UnityEngine.UI
         /// <summary>Interactable itself and under no enabled CanvasGroup that forbids interaction.</summary>
         public virtual bool IsInteractable() => m_Interactable && CanvasGroup.InteractableAt(transform);
 
-        public virtual void Select()
-        {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
-            EventSystem.current.SetSelectedGameObject(gameObject);
-        }
-
-        public virtual void OnPointerEnter(PointerEventData eventData) => pointerInside = true;
-        public virtual void OnPointerExit(PointerEventData eventData) => pointerInside = false;
-        public virtual void OnSelect(BaseEventData eventData) => hasSelection = true;
-        public virtual void OnDeselect(BaseEventData eventData) => hasSelection = false;
-
-        protected override void OnDisable() { pointerInside = hasSelection = false; base.OnDisable(); }
+        public virtual void OnPointerEnter(PointerEventData eventData) { }
+        public virtual void OnPointerExit(PointerEventData eventData) { }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
 
@@ -53,16 +44,14 @@ namespace UnityEngine.UI
         void Press() { if (IsActive() && IsInteractable()) m_OnClick.Invoke(); }
 
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, IPointerClickHandler
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         [SerializeField] bool m_IsOn;
         public ToggleEvent onValueChanged = new ToggleEvent();
-        /// <summary>The checkmark: shown (its renderer's alpha 1) while on, hidden while off.</summary>
         public Graphic graphic;
 
         public bool isOn { get => m_IsOn; set => Set(value, true); }
@@ -72,21 +61,11 @@ namespace UnityEngine.UI
         {
             if (m_IsOn == value) return;
             m_IsOn = value;
-            ShowCheckmark();
             if (notify) onValueChanged.Invoke(value);
         }
 
-        void ShowCheckmark()
-        {
-            var renderer = graphic != null ? graphic.GetComponent<CanvasRenderer>() : null;
-            if (renderer != null) renderer.alpha = m_IsOn ? 1 : 0;
-        }
-
-        protected override void OnEnable() { base.OnEnable(); ShowCheckmark(); }
-
         void Flip() { if (IsActive() && IsInteractable()) isOn = !isOn; }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Flip(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Flip();
     }
 
     public class Slider : Selectable
@@ -94,7 +73,6 @@ namespace UnityEngine.UI
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
         [SerializeField] float m_MinValue, m_MaxValue = 1, m_Value;
-        [SerializeField] bool m_WholeNumbers;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
         [SerializeField] RectTransform m_FillRect, m_HandleRect;
 
@@ -103,17 +81,15 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
-        /// <summary>Clamped to the range (and rounded with wholeNumbers); a change raises onValueChanged.</summary>
+        /// <summary>Clamped to the range; a change raises onValueChanged.</summary>
         public virtual float value { get => m_Value; set => Set(value, true); }
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         void Set(float input, bool notify)
         {
             float next = Mathf.Clamp(input, m_MinValue, m_MaxValue);
-            if (m_WholeNumbers) next = (float)Math.Round(next);
             if (next == m_Value) return;
             m_Value = next;
             UpdateVisuals();
@@ -130,18 +106,14 @@ namespace UnityEngine.UI
         protected override void OnEnable() { base.OnEnable(); UpdateVisuals(); }
     }
 
-    public class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
+    public class Dropdown : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class OptionData
         {
             [SerializeField] string m_Text;
-            [SerializeField] Sprite m_Image;
-            public OptionData() { }
             public OptionData(string text) { m_Text = text; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
             public string text { get => m_Text; set => m_Text = value; }
-            public Sprite image { get => m_Image; set => m_Image = value; }
         }
 
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
@@ -198,8 +170,6 @@ namespace UnityEngine.UI
         public void Hide() => expanded = false;
 
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Show(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Show();
-        public virtual void OnCancel(BaseEventData eventData) => Hide();
 
         protected override void Start() { base.Start(); RefreshShownValue(); }
         protected override void OnDisable() { expanded = false; base.OnDisable(); }
@@ -211,84 +181,13 @@ namespace UnityEngine.UI
         public Text textComponent { get => m_TextComponent; set => m_TextComponent = value; }
     }
 
-    /// <summary>Scrolls its content inside the viewport: normalized positions read and move the content; velocity moves it and slows down.</summary>
     public class ScrollRect : UIBehaviour
     {
         [SerializeField] RectTransform m_Content, m_Viewport;
-        [SerializeField] bool m_Horizontal = true, m_Vertical = true;
-        [SerializeField] float m_DecelerationRate = .135f;
+        [SerializeField] bool m_Horizontal = true;
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
         public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
-        public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public Vector2 velocity { get; set; }
-
-        public float horizontalNormalizedPosition { get => Normalized(0); set => SetNormalized(value, 0); }
-        public float verticalNormalizedPosition { get => Normalized(1); set => SetNormalized(value, 1); }
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(Normalized(0), Normalized(1));
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
-
-        RectTransform View => m_Viewport != null ? m_Viewport : transform as RectTransform;
-
-        /// <summary>The content's extent and the view's along one axis, in the view's space.</summary>
-        void Extents(int axis, out float contentMin, out float contentSize, out float viewMin, out float viewSize)
-        {
-            RectTransform view = View;
-            var corners = new Vector3[4];
-            m_Content.GetWorldCorners(corners);
-            contentMin = float.MaxValue;
-            float contentMax = float.MinValue;
-            foreach (Vector3 corner in corners)
-            {
-                Vector3 p = view.InverseTransformPoint(corner);
-                float v = axis == 0 ? p.x : p.y;
-                contentMin = Mathf.Min(contentMin, v); contentMax = Mathf.Max(contentMax, v);
-            }
-            contentSize = contentMax - contentMin;
-            Rect r = view.rect;
-            viewMin = axis == 0 ? r.xMin : r.yMin;
-            viewSize = axis == 0 ? r.width : r.height;
-        }
-
-        float Normalized(int axis)
-        {
-            if (m_Content == null || View == null) return 0;
-            Extents(axis, out float contentMin, out float contentSize, out float viewMin, out float viewSize);
-            if (contentSize <= viewSize) return viewMin > contentMin ? 1 : 0;
-            return (viewMin - contentMin) / (contentSize - viewSize);
-        }
-
-        void SetNormalized(float value, int axis)
-        {
-            if (m_Content == null || View == null) return;
-            Extents(axis, out float contentMin, out float contentSize, out float viewMin, out float viewSize);
-            float shift = viewMin - value * (contentSize - viewSize) - contentMin;
-            if (Mathf.Abs(shift) < .001f) return;
-            Vector3 world = View.TransformVector(axis == 0 ? new Vector3(shift, 0, 0) : new Vector3(0, shift, 0));
-            Vector3 local = m_Content.parent != null ? m_Content.parent.InverseTransformVector(world) : world;
-            m_Content.anchoredPosition += new Vector2(local.x, local.y);
-        }
-
-        protected virtual void LateUpdate()
-        {
-            if (m_Content == null || velocity.sqrMagnitude < 1e-6f) return;
-            float dt = Time.unscaledDeltaTime;
-            Vector2 v = new Vector2(m_Horizontal ? velocity.x : 0, m_Vertical ? velocity.y : 0);
-            m_Content.anchoredPosition += v * dt;
-            velocity = v * Mathf.Pow(m_DecelerationRate, dt);
-            if (velocity.magnitude < 1) velocity = Vector2.zero;
-            for (int axis = 0; axis < 2; axis++)
-            {
-                float n = Normalized(axis);
-                Extents(axis, out _, out float contentSize, out _, out float viewSize);
-                if (contentSize <= viewSize || n >= 0 && n <= 1) continue;
-                SetNormalized(Mathf.Clamp01(n), axis);
-                velocity = axis == 0 ? new Vector2(0, velocity.y) : new Vector2(velocity.x, 0);
-            }
-        }
     }
 }
