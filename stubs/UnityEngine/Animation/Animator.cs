@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.Animator: keeps layer 0's current state (a controller clip), its time and the parameters; the state's clip poses the transforms it names (no blending).
 using System.Collections.Generic;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -51,16 +50,6 @@ namespace UnityEngine
             floats[name] = current + (value - current) * (1f - Mathf.Exp(-Mathf.Max(0f, deltaTime) / dampTime));
         }
 
-        public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
-
-        public bool HasState(int layerIndex, int stateID)
-        {
-            if (layerIndex != 0 || !controller) return false;
-            foreach (AnimationClip clip in controller.animationClips)
-                if (StringToHash(clip.name) == stateID || StringToHash(BaseLayer + "." + clip.name) == stateID) return true;
-            return false;
-        }
-
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
             AnimationClip target = Target(stateName, layer);
@@ -94,17 +83,6 @@ namespace UnityEngine
             if (!state) return;
             stateTime += deltaTime * speedValue;
             state.SampleAnimation(gameObject, stateTime);
-        }
-
-        public static int StringToHash(string name)
-        {
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in Encoding.UTF8.GetBytes(name ?? ""))
-            {
-                crc ^= b;
-                for (int i = 0; i < 8; i++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
-            }
-            return (int)~crc;
         }
 
         void Initialize() { if (!initialized) Rebind(); }
