@@ -118,7 +118,7 @@ namespace SeldeTor
                 cooldownRemaining = UnityEngine.Mathf.Max(0f, cooldownRemaining - UnityEngine.Time.deltaTime);
                 // The visual snaps home on the frame the cooldown runs out, not when the motion
                 // ends.
-                if (IsReady) RestoreVisual();
+                if (cooldownRemaining <= 0f) RestoreVisual();
             }
             RefreshRing();
             Changed?.Invoke();

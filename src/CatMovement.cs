@@ -115,7 +115,8 @@ namespace SeldeTor
             return agent.SetDestination(hit.position);
         }
 
-        public void Stop() { if (agent.isOnNavMesh) { agent.ResetPath(); agent.isStopped = true; } }
+        /// <summary>The cleared path also clears the cached GoTo answer, so the next GoTo sets a destination again.</summary>
+        public void Stop() { if (agent.isOnNavMesh) { agent.ResetPath(); agent.isStopped = true; } nextRepath = 0f; }
 
         /// <summary>Look at a point without changing the navmesh destination.</summary>
         public void Face(UnityEngine.Vector3 point)

@@ -64,6 +64,17 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
+        public void AGoalAskedForAgainRightAfterAStopIsWalkedTo()
+        {
+            Cat.enabled = false;
+            Vector3 goal = Session.Player.transform.position;
+            Assert.True(Cat.Movement.GoTo(goal, true));
+            Cat.Movement.Stop();
+            Assert.True(Cat.Movement.GoTo(goal, true));
+            Assert.True(Cat.Movement.Agent.hasPath);
+        }
+
+        [Fact]
         public void TwoPawHitsSagAndDropTheGarlandAndAChewPutsItOut()
         {
             GarlandBreakSequence strand = Garland.BreakSequence;

@@ -94,6 +94,15 @@ namespace SeldeTor.Tests
             Hold(1.2f, Key.W);
             Seconds(0.3f);
             Assert.Equal(Complete, Lessons.cards.CurrentId);
+            // Closed away from the exit, the card waits for the exit again.
+            Vector3 exit = Session.Player.transform.position;
+            Session.Player.Warp(new Vector3(1.15f, Lesson.ShelfHeight, -0.75f));
+            Click("Начать игру");
+            Seconds(0.3f);
+            Assert.False(Lessons.cards.Showing);
+            Session.Player.Warp(exit);
+            Seconds(0.3f);
+            Assert.Equal(Complete, Lessons.cards.CurrentId);
             Click("Начать игру");
             Seconds(1);
             Assert.Equal(LevelSceneRouter.FirstScene, SceneManager.GetActiveScene().path);

@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
+using SeldeTor.Presentation;
+using UnityEngine;
 using Xunit;
 
 namespace SeldeTor.Tests
@@ -13,16 +16,16 @@ namespace SeldeTor.Tests
         {
             Directory.CreateDirectory(DataPath);
             File.WriteAllText(Path.Combine(DataPath, "PlayerPrefs.json"), "{\"VasyaTheCat.Progress.Completed.0\":1}");
-            string report = Path.Combine(DataPath, "report.json");
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string arg in new[] { Path.Combine(System.AppContext.BaseDirectory, "Player.dll"), flag, flag + "-report", report, "--player-seconds", "600" })
+            // The report is named by a bare file name, so it lands in the player's working folder.
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = DataPath };
+            foreach (string arg in new[] { Path.Combine(System.AppContext.BaseDirectory, "Player.dll"), flag, flag + "-report", "report.json", "--player-seconds", "600" })
                 start.ArgumentList.Add(arg);
             start.Environment["UNITY_PERSISTENT_DATA_PATH"] = DataPath;
             using Process player = Process.Start(start);
             player.StandardInput.Close();
             player.StandardOutput.ReadToEnd();
             player.WaitForExit();
-            return (player.ExitCode, JObject.Parse(File.ReadAllText(report)));
+            return (player.ExitCode, JObject.Parse(File.ReadAllText(Path.Combine(DataPath, "report.json"))));
         }
 
         [Fact]
@@ -44,6 +47,19 @@ namespace SeldeTor.Tests
                 report["checks"].Where(c => !(bool)c["passed"]).Select(c => (string)c["name"]));
             Assert.Empty(report["errors"]);
             Assert.Equal(1, code);
+        }
+
+        [Fact]
+        public void RoomSmokeStoppedByAMissingPartStillWritesItsFailedReportAndQuits()
+        {
+            Boot();
+            typeof(GameHUD).GetField("primaryButton", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Find<GameHUD>(), null);
+            new GameObject("Opt-in built-player verification").AddComponent<RoomStandaloneSmoke>();
+            Frames(5);
+            JObject report = JObject.Parse(File.ReadAllText(Path.Combine(DataPath, "room-smoke.json")));
+            Assert.False((bool)report["passed"]);
+            Assert.Contains(report["errors"], e => ((string)e).StartsWith("NullReferenceException"));
+            Assert.True(Application.QuitRequested && Application.ExitCode == 1);
         }
     }
 }

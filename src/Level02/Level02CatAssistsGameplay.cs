@@ -29,7 +29,7 @@ namespace SeldeTor.Level02
         void Update()
         {
             if (!session || !session.IsRunning || !Active || path.Length == 0) return;
-            var origin = movingRoot.position; var target = path[segment].position;
+            var origin = body ? body.position : movingRoot.position; var target = path[segment].position;
             // Speed is floored at 0.01 per second; at 0.35 and 60 fps each step is about 0.0058.
             var next = Vector3.MoveTowards(origin, target, Mathf.Max(.01f, speed) * Time.deltaTime);
             // Checked before moving, because afterwards the ray from the player's old feet could
@@ -50,7 +50,7 @@ namespace SeldeTor.Level02
                     // Roll angle is distance over radius in radians: 0.005 of travel on a 0.025
                     // radius turns 0.2 rad, about 11.5°. The axis is horizontal and perpendicular
                     // to the motion. The radius is floored at 0.005.
-                    var wheel = Quaternion.AngleAxis(delta.magnitude / Mathf.Max(.005f, rollingRadius) * Mathf.Rad2Deg, Vector3.Cross(Vector3.up, delta.normalized)) * movingRoot.rotation;
+                    var wheel = Quaternion.AngleAxis(delta.magnitude / Mathf.Max(.005f, rollingRadius) * Mathf.Rad2Deg, Vector3.Cross(Vector3.up, delta.normalized)) * (body ? body.rotation : movingRoot.rotation);
                     if (body) body.rotation = wheel; else movingRoot.rotation = wheel;
                 }
             }
@@ -80,7 +80,7 @@ namespace SeldeTor.Level02
             if (loop) { direction = -direction; segment = Mathf.Clamp(segment + direction, 0, path.Length - 1); return; }
             // Only a non-looping mover reaching an end settles, and only then may it commit the
             // linked mechanism.
-            Active = false; Finished = true; ActualSpeed = 0f; if (settledMechanism) settledMechanism.TryReelSettled(movingRoot.position); Trace?.Invoke(name + ":settled");
+            Active = false; Finished = true; ActualSpeed = 0f; if (settledMechanism) settledMechanism.TryReelSettled(next); Trace?.Invoke(name + ":settled");
         }
         bool ClearMove(Vector3 from, Vector3 to)
         {

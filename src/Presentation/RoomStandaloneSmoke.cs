@@ -106,6 +106,8 @@ namespace SeldeTor.Presentation
         void Log(string text, string stack, LogType type)
         {
             if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) report.errors.Add(text + "\n" + stack);
+            // An exception in these checks' own steps ends their coroutine, so the report is finished here.
+            if (type == LogType.Exception && stack.Contains(nameof(RoomStandaloneSmoke))) Finish();
         }
 
         void Finish()

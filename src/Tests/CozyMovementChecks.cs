@@ -70,6 +70,8 @@ namespace SeldeTor.Tests
             }
 
             var ready = false;
+            // A rejected second Run leaves the running suite's state to that suite.
+            var running = initialized;
             try
             {
                 Initialize(source);
@@ -82,7 +84,7 @@ namespace SeldeTor.Tests
 
             if (!ready)
             {
-                Finish();
+                if (!running) Finish();
                 yield break;
             }
 

@@ -204,8 +204,8 @@ namespace SeldeTor.Tutorial
                     break;
                 case TutorialStep.AwaitExit:
                     // All conditions are checked again when the card closes, because the player
-                    // may have left the exit volume while reading.
-                    if (bookAction.mechanism.Latched && BridgeCrossed && HidingSucceeded && Inside(exitVolume)) { SeldeTor.Presentation.LevelProgress.MarkCompleted(0); Step = TutorialStep.ExitCard; Trace?.Invoke("real_bridge_crossing_and_exit"); Show(TutorialCardId.Complete, () => { if (!bookAction.mechanism.Latched || !BridgeCrossed || !HidingSucceeded || !Inside(exitVolume)) return; CompletionRequested = true; Step = TutorialStep.Complete; SeldeTor.Presentation.LevelProgress.MarkCompleted(0); Completed?.Invoke(); onCompleted.Invoke(); }); }
+                    // may have left the exit volume while reading; then the step waits for the exit again.
+                    if (bookAction.mechanism.Latched && BridgeCrossed && HidingSucceeded && Inside(exitVolume)) { SeldeTor.Presentation.LevelProgress.MarkCompleted(0); Step = TutorialStep.ExitCard; Trace?.Invoke("real_bridge_crossing_and_exit"); Show(TutorialCardId.Complete, () => { if (!bookAction.mechanism.Latched || !BridgeCrossed || !HidingSucceeded || !Inside(exitVolume)) { Step = TutorialStep.AwaitExit; return; } CompletionRequested = true; Step = TutorialStep.Complete; SeldeTor.Presentation.LevelProgress.MarkCompleted(0); Completed?.Invoke(); onCompleted.Invoke(); }); }
                     break;
             }
         }
