@@ -190,7 +190,7 @@ namespace SeldeTor
                 (stageActions && stageActions.IsAirborne);
             // With hunting off, the cat stops once within 0.32 m of the player horizontally and
             // 0.5 m vertically, instead of walking into them.
-            bool nonlethalUnderdog = !PlayerHuntAllowed && !GarlandOnly &&
+            bool stopNearPlayer = !PlayerHuntAllowed && !GarlandOnly &&
                 new Vector2(transform.position.x - player.transform.position.x,
                     transform.position.z - player.transform.position.z).magnitude < 0.32f &&
                 Mathf.Abs(transform.position.y - player.transform.position.y) < 0.5f;
@@ -251,7 +251,7 @@ namespace SeldeTor
             {
                 case CatState.Distracted:
                     if (!distraction || !distraction.IsActive) ReturnToGarland();
-                    else if (nonlethalUnderdog) movement.Stop();
+                    else if (stopNearPlayer) movement.Stop();
                     else
                     {
                         movement.GoTo(distraction.CatTarget, distraction.Kind == DistractionKind.Laser);
@@ -260,17 +260,17 @@ namespace SeldeTor
                     }
                     break;
                 case CatState.ApproachGarland:
-                    if (nonlethalUnderdog) movement.Stop();
+                    if (stopNearPlayer) movement.Stop();
                     else
                     {
                         // At health 1 the approach tightens to a 0.012 m stopping distance and
                         // 0.02 m arrival. Arrival is measured on the horizontal plane, so a height
                         // difference cannot block it.
-                        Vector3 target = garlandAttack ? garlandAttack.ApproachPosition : attackPoint.position; bool lastHair = garland.Health == 1;
-                        movement.Agent.stoppingDistance = lastHair ? 0.012f : normalStoppingDistance;
+                        Vector3 target = garlandAttack ? garlandAttack.ApproachPosition : attackPoint.position; bool atLastHealth = garland.Health == 1;
+                        movement.Agent.stoppingDistance = atLastHealth ? 0.012f : normalStoppingDistance;
                         movement.GoTo(target);
                         if (Vector3.ProjectOnPlane(transform.position - target, Vector3.up).magnitude <
-                            (lastHair ? 0.02f : attackArrivalDistance)) Enter(CatState.PrepareAttack);
+                            (atLastHealth ? 0.02f : attackArrivalDistance)) Enter(CatState.PrepareAttack);
                     }
                     break;
                 case CatState.PrepareAttack:
@@ -367,14 +367,14 @@ namespace SeldeTor
         {
             // No pathing while the agent is disabled or off the navmesh.
             if (!movement.Agent.enabled || !movement.Agent.isOnNavMesh) return;
-            bool seesPlayer = perception.Visible || perception.Heard ||
+            bool sensesPlayer = perception.Visible || perception.Heard ||
                 perception.CloseDetected;
             // Read before decrementing, so the final grace frame still counts.
             bool revealGrace = tutorialRevealGrace > 0f;
             tutorialRevealGrace = Mathf.Max(0f,
                 tutorialRevealGrace - Time.deltaTime);
-            if (seesPlayer) pursuitTarget = perception.LastKnown;
-            if (seesPlayer || revealGrace)
+            if (sensesPlayer) pursuitTarget = perception.LastKnown;
+            if (sensesPlayer || revealGrace)
             {
                 hiddenElapsed = searchElapsed = blockedElapsed = 0f;
                 searchAtMemory = coverAllowsEscape = false;
@@ -390,7 +390,7 @@ namespace SeldeTor
             // Grows on every frame MoveToMemory returns false; after 0.5 s the cat treats the spot
             // as reached and starts searching.
             blockedElapsed = arrived ? 0f : blockedElapsed + Time.deltaTime;
-            if (seesPlayer || revealGrace)
+            if (sensesPlayer || revealGrace)
             {
                 if (Vector3.ProjectOnPlane(transform.position - memoryGoal,
                     Vector3.up).sqrMagnitude < 0.02f) movement.Face(pursuitTarget);

@@ -14,7 +14,7 @@ namespace SeldeTor
         private float nextRepath;
         private bool lastReachable;
         private UnityEngine.AI.NavMeshPath path;
-        private CatGarlandAttack bodyMotion;
+        private CatGarlandAttack garlandAttack;
 
         public UnityEngine.AI.NavMeshAgent Agent => agent;
         /// <summary>
@@ -29,13 +29,13 @@ namespace SeldeTor
         {
             agent = GetComponent<UnityEngine.AI.NavMeshAgent>();
             path = new UnityEngine.AI.NavMeshPath();
-            bodyMotion = GetComponent<CatGarlandAttack>();
+            garlandAttack = GetComponent<CatGarlandAttack>();
         }
 
         /// <summary>Validates a scripted routine against both floor and body terrain.</summary>
         public bool IsScriptedBodySegmentClear(UnityEngine.Vector3 from, UnityEngine.Vector3 to)
         {
-            return bodyMotion && bodyMotion.CanTraverseBodySegment(from, to);
+            return garlandAttack && garlandAttack.CanTraverseBodySegment(from, to);
         }
 
         /// <summary>Moves a pause/cutscene setup safely through garland crossings one short segment at a time.</summary>
@@ -92,11 +92,7 @@ namespace SeldeTor
             agent.isStopped = false;
             // Within .15 s of the last query, a goal that moved under .05 units (sqrt of .0025)
             // returns the cached answer without a navmesh query.
-            if (UnityEngine.Time.time < nextRepath)
-            {
-                var previousDelta = point - lastGoal;
-                if (previousDelta.sqrMagnitude < .0025f) return lastReachable;
-            }
+            if (UnityEngine.Time.time < nextRepath && (point - lastGoal).sqrMagnitude < .0025f) return lastReachable;
             nextRepath = UnityEngine.Time.time + .15f;
 
             var filter = new UnityEngine.AI.NavMeshQueryFilter { agentTypeID = agent.agentTypeID, areaMask = agent.areaMask };

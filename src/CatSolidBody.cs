@@ -43,7 +43,7 @@ namespace SeldeTor
             kinematicPresence.isKinematic = true;
             kinematicPresence.useGravity = false;
             var controller = player.GetComponent<CharacterController>();
-            int playerLayer = 1 << player.gameObject.layer;
+            int playerLayerMask = 1 << player.gameObject.layer;
             // Only acknowledge the player's own body; every other collider is ignored.
             foreach (var shape in shapes)
             {
@@ -51,8 +51,8 @@ namespace SeldeTor
                 shape.contactOffset = .0015f;
                 // The layer overrides restrict contacts to the player's layer. The per-collider
                 // ignores below cover anything else on that layer.
-                shape.includeLayers = playerLayer;
-                shape.excludeLayers = ~playerLayer;
+                shape.includeLayers = playerLayerMask;
+                shape.excludeLayers = ~playerLayerMask;
                 shape.layerOverridePriority = 50;
                 // Every collider present at this moment, inactive ones included, is ignored except
                 // the player's controller and the cat's own children. Colliders created later are

@@ -29,7 +29,7 @@ namespace SeldeTor
         public bool RequiresPhysicalLanding => activeAction != null && activeAction.RequiresPhysicalLanding;
         public bool IsBusy => carChase || activeAction != null;
         public CatSetPiece CurrentCue => null;
-        /// <summary>Legacy local-piece progress kept for consumers; actions own actor progress now.</summary>
+        /// <summary>Always 0; each ICatStageAction tracks its own progress.</summary>
         public int Phase => 0;
         public float Elapsed => clock;
         public Transform PawTarget => paw;
