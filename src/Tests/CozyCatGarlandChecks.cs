@@ -157,14 +157,14 @@ namespace SeldeTor.Tests
             RenderTexture oldTarget = null; Camera cam = null;
             try
             {
-                var player = session.Player.View.GetComponent<Camera>();
+                var playerCamera = session.Player.View.GetComponent<Camera>();
                 camObj = new GameObject("Temporary actual cat stage inspection camera");
                 camObj.hideFlags = HideFlags.DontSave;
-                cam = camObj.AddComponent<Camera>(); cam.CopyFrom(player); cam.enabled = false;
+                cam = camObj.AddComponent<Camera>(); cam.CopyFrom(playerCamera); cam.enabled = false;
                 oldTarget = cam.targetTexture;
                 cam.fieldOfView = fov; cam.aspect = 16f / 9f; cam.nearClipPlane = 0.01f;
                 var data = camObj.AddComponent<UniversalAdditionalCameraData>();
-                var source = player.GetComponent<UniversalAdditionalCameraData>();
+                var source = playerCamera.GetComponent<UniversalAdditionalCameraData>();
                 // Without URP camera data on the player, post-processing is off and shadows stay
                 // on.
                 data.renderPostProcessing = source && source.renderPostProcessing;
@@ -217,9 +217,9 @@ namespace SeldeTor.Tests
                 // above the floor is between 0.2 m and 1 m.
                 if (!capturedFalling && session.Garland.Health == 1 && sequence.IsAnimating)
                 {
-                    var drop = session.Garland.Bulbs.Average(
+                    var heightAboveFloor = session.Garland.Bulbs.Average(
                         r => r.bounds.center.y - sequence.FloorHeight(r.bounds.center));
-                    if (drop > 0.2f && drop < 1f)
+                    if (heightAboveFloor > 0.2f && heightAboveFloor < 1f)
                     {
                         capturedFalling = true;
                         StrandShot("03b-actual-strand-falling");

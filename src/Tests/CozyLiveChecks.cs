@@ -14,8 +14,8 @@ namespace SeldeTor.Tests
     /// <summary>Real-driver integration for the Cozy default scene.</summary>
     /// <remarks>Uses one Session.Restart and its running cat director.
     /// It owns nominal W,E, restores exact virtual devices and log handler, avoids Warp/private-state/fixture-collider
-    /// shortcuts, restores frame-rate capture, and verifies mouse focus, activation and0.5s physical cat movement only (not
-    /// a35s timer or complete player route).</remarks>
+    /// shortcuts, restores frame-rate capture, and verifies mouse focus, activation and 0.5 s physical cat movement only (not
+    /// a 35 s timer or complete player route).</remarks>
     public sealed class CozyLiveChecks : MonoBehaviour
     {
         const string Folder = "Logs/SeldeTor/CozyRoomV2/Live";
@@ -33,7 +33,7 @@ namespace SeldeTor.Tests
         ReadOnlyArray<InputDevice>? oldDevices;
         InputSettings.BackgroundBehavior oldBackground;
         float began, oldCapture;
-        bool initialized, sequenceFinished, oldCat, oldDirector, oldActor;
+        bool initialized, sequenceFinished, oldCatEnabled, oldDirectorEnabled, oldActorEnabled;
         int activations;
         int passed;
 
@@ -99,7 +99,7 @@ namespace SeldeTor.Tests
 
             began = Time.realtimeSinceStartup; oldCapture = Time.captureDeltaTime; oldBackground = InputSystem.settings.backgroundBehavior;
             oldDevices = actions.devices; oldKeyboard = Keyboard.current; oldMouse = Mouse.current;
-            oldCat = session.Cat.enabled; oldDirector = session.Director.enabled; oldActor = session.Director.Actor.enabled;
+            oldCatEnabled = session.Cat.enabled; oldDirectorEnabled = session.Director.enabled; oldActorEnabled = session.Director.Actor.enabled;
             initialized = true; Application.logMessageReceived += Log;
             // Lets queued events be processed while the player window lacks focus.
             InputSystem.settings.backgroundBehavior = InputSettings.BackgroundBehavior.IgnoreFocus;
@@ -116,7 +116,7 @@ namespace SeldeTor.Tests
 
         IEnumerator Sequence()
         {
-            session.Restart(); var cat = session.Cat; session.Director.enabled = session.Director.Actor.enabled = cat.enabled = true;
+            session.Restart(); session.Director.enabled = session.Director.Actor.enabled = session.Cat.enabled = true;
             Keys();
             // Queued input events apply on a later input update, so two frames pass before the
             // spawn position is read.
@@ -189,7 +189,7 @@ namespace SeldeTor.Tests
                 if (neutralMouse != null && neutralMouse.added) InputSystem.RemoveDevice(neutralMouse);
                 if (oldKeyboard != null && oldKeyboard.added) oldKeyboard.MakeCurrent(); if (oldMouse != null && oldMouse.added) oldMouse.MakeCurrent();
                 InputSystem.settings.backgroundBehavior = oldBackground; Time.captureDeltaTime = oldCapture;
-                session.Cat.enabled = oldCat; session.Director.enabled = oldDirector; session.Director.Actor.enabled = oldActor;
+                session.Cat.enabled = oldCatEnabled; session.Director.enabled = oldDirectorEnabled; session.Director.Actor.enabled = oldActorEnabled;
             }
             catch (System.Exception ex) { errors.Add("Cleanup: " + ex); }
             finally { initialized = false; Application.logMessageReceived -= Log; }

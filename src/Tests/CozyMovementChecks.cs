@@ -23,7 +23,7 @@ namespace SeldeTor.Tests
     public sealed class CozyMovementChecks : MonoBehaviour
     {
         string Folder = "Logs/SeldeTor/CozyRoomV2/Movement";
-        bool revisedJump;
+        bool runJumpVariants;
         const int SolidMask = 768;
         const int InteractMask = 1792;
         static readonly Vector3 Floor = new Vector3(20, 3, 20);
@@ -44,7 +44,7 @@ namespace SeldeTor.Tests
             {
                 // All checks passing is not enough. The full sequence must have run, cleanup must
                 // have finished, and no error may have been logged.
-                return Complete && expectedSequence && cleanupComplete && passed == total && errors.Count == 0;
+                return Complete && sequenceFinished && cleanupComplete && passed == total && errors.Count == 0;
             }
         }
 
@@ -66,7 +66,7 @@ namespace SeldeTor.Tests
             if (outputFolder != null)
             {
                 Folder = outputFolder;
-                revisedJump = true;
+                runJumpVariants = true;
             }
 
             var ready = false;
@@ -123,7 +123,7 @@ namespace SeldeTor.Tests
 
                 if (stopForError)
                 {
-                    // The first error ends the whole sequence. expectedSequence then stays false,
+                    // The first error ends the whole sequence. sequenceFinished then stays false,
                     // so Passed is false even if every recorded check passed.
                     break;
                 }
@@ -170,7 +170,7 @@ namespace SeldeTor.Tests
         float oldTimeScale;
         float oldFixedDelta;
         bool initialized;
-        bool expectedSequence;
+        bool sequenceFinished;
         bool cleanupComplete;
         bool preferencesRestored;
         bool oldCatEnabled;
@@ -291,7 +291,7 @@ namespace SeldeTor.Tests
                       backgroundBehavior = InputSystem.settings.backgroundBehavior.ToString()
                   });
             // Every later case drives the same bindings, so if routing fails they cannot mean
-            // anything. The sequence ends here with expectedSequence false.
+            // anything. The sequence ends here with sequenceFinished false.
             if (!routeMove || !routeJumpDispatch)
             {
                 yield break;
@@ -317,7 +317,7 @@ namespace SeldeTor.Tests
             yield return Step(0.055f, true, false);
             yield return Step(0.020f, true, true);
             yield return OrdinaryJump();
-            if (revisedJump)
+            if (runJumpVariants)
             {
                 yield return JumpVariants();
             }
@@ -327,7 +327,7 @@ namespace SeldeTor.Tests
             yield return WallExit(false);
             yield return WallExit(true);
             yield return ThinWallExit();
-            expectedSequence = true;
+            sequenceFinished = true;
         }
 
         IEnumerator Begin()
@@ -406,19 +406,19 @@ namespace SeldeTor.Tests
             Keys();
 
             var delta = maxY - start.y;
-            var end600 = player.transform.position;
+            var endPosition = player.transform.position;
             // Traversing means getting 4 cm beyond the step's far face at 0.30.
-            var traverses = end600.z > Floor.z + 0.34f;
-            var result = (blocked ? "Blocked " : "W-only traverses ") +
+            var traverses = endPosition.z > Floor.z + 0.34f;
+            var label = (blocked ? "Blocked " : "W-only traverses ") +
                          Mathf.RoundToInt(height * 1000) + "mm step" +
                          (ceiling ? " under low headroom" : "");
             // Blocked means ending short of 0.15, within 5 cm past the near face. A traversal must
             // gain between height - 4 mm and height + 16 mm, e.g. 21 to 41 mm for the 25 mm step.
             // In both cases no frame may move more than 5 cm, which rejects a snap onto the step.
-            bool pass = noJump && walking && ((blocked ? !traverses && end600.z < Floor.z + 0.15f
+            bool pass = noJump && walking && ((blocked ? !traverses && endPosition.z < Floor.z + 0.15f
                                                          : traverses && delta >= height - 0.004f && delta < height + 0.016f)
                                               && maxFrameMove < 0.05f);
-            Check(result, pass,
+            Check(label, pass,
                   new
                   {
                       step = height,
@@ -429,7 +429,7 @@ namespace SeldeTor.Tests
                       yGain = delta,
                       maxFrameMove,
                       start = V(start),
-                      end = V(end600),
+                      end = V(endPosition),
                       stepOffset = player.Body.stepOffset
                   });
         }
@@ -885,15 +885,15 @@ namespace SeldeTor.Tests
             // Rotated so its 3 mm depth lies along the side offset.
             sliver.transform.rotation = Quaternion.LookRotation(sideNormal, Vector3.up);
             Physics.SyncTransforms();
-            var checkFrom = target + Vector3.up * 0.05f;
-            var centerRay = checkFrom - seat.position;
+            var rayEnd = target + Vector3.up * 0.05f;
+            var centerRay = rayEnd - seat.position;
             var rayClear = true;
             var rayHits = Physics.RaycastAll(seat.position, centerRay.normalized, centerRay.magnitude,
                                              SolidMask, QueryTriggerInteraction.Ignore);
-            foreach (var heard in rayHits)
+            foreach (var hit in rayHits)
             {
                 // Hits on the car or the player themselves are not a wall sample.
-                if (External(heard.collider))
+                if (External(hit.collider))
                 {
                     rayClear = false;
                 }
@@ -904,7 +904,7 @@ namespace SeldeTor.Tests
                 seat.position + Vector3.up * (0.10f - player.Body.radius),
                 radius, volumeMotion.normalized, volumeMotion.magnitude,
                 SolidMask, QueryTriggerInteraction.Ignore)
-                .Any(heard => heard.collider == sliver.GetComponent<Collider>());
+                .Any(hit => hit.collider == sliver.GetComponent<Collider>());
             // The fixture must prove itself first: the ray clear, the sweep blocked and the target
             // standable, so only a volume sweep can reject that side.
             Check("Thin-wall fixture discriminates volume sweep from centre ray",
@@ -1105,8 +1105,7 @@ namespace SeldeTor.Tests
                 // The state holds exactly the listed keys, so each call replaces the whole
                 // keyboard state and Keys() releases everything. A time of -1 stamps the event
                 // with the current time.
-                var state = new KeyboardState(keys);
-                InputSystem.QueueStateEvent(keyboard, state, -1);
+                InputSystem.QueueStateEvent(keyboard, new KeyboardState(keys), -1);
             }
         }
 
@@ -1209,28 +1208,28 @@ namespace SeldeTor.Tests
 
         void RestorePreferences()
         {
-            foreach (var value in preferences)
+            foreach (var preference in preferences)
             {
-                if (!value.existed)
+                if (!preference.existed)
                 {
-                    PlayerPrefs.DeleteKey(value.key);
+                    PlayerPrefs.DeleteKey(preference.key);
                 }
-                else if (value.integer)
+                else if (preference.integer)
                 {
-                    PlayerPrefs.SetInt(value.key, value.intValue);
+                    PlayerPrefs.SetInt(preference.key, preference.intValue);
                 }
                 else
                 {
-                    PlayerPrefs.SetFloat(value.key, value.floatValue);
+                    PlayerPrefs.SetFloat(preference.key, preference.floatValue);
                 }
             }
             PlayerPrefs.Save();
             // Reads every key back, and a float must match within 0.000001.
-            preferencesRestored = preferences.All(value =>
-                PlayerPrefs.HasKey(value.key) == value.existed &&
-                (!value.existed || (value.integer
-                    ? PlayerPrefs.GetInt(value.key) == value.intValue
-                    : Mathf.Abs(PlayerPrefs.GetFloat(value.key) - value.floatValue) < 0.000001f)));
+            preferencesRestored = preferences.All(preference =>
+                PlayerPrefs.HasKey(preference.key) == preference.existed &&
+                (!preference.existed || (preference.integer
+                    ? PlayerPrefs.GetInt(preference.key) == preference.intValue
+                    : Mathf.Abs(PlayerPrefs.GetFloat(preference.key) - preference.floatValue) < 0.000001f)));
             // Settings components are found by full type name and reloaded through reflection, so
             // their cached values match the restored keys. Absent members are skipped.
             foreach (var behaviour in FindObjectsByType<MonoBehaviour>(
@@ -1386,8 +1385,8 @@ namespace SeldeTor.Tests
 
             Complete = true;
             // The report marks completion only if Cases reached its end.
-            Save(expectedSequence);
-            Debug.Log("[Cozy movement] " + passed + "/" + total + "; complete=" + expectedSequence + "; passed=" + Passed);
+            Save(sequenceFinished);
+            Debug.Log("[Cozy movement] " + passed + "/" + total + "; complete=" + sequenceFinished + "; passed=" + Passed);
         }
 
         void Save(bool complete)
@@ -1402,7 +1401,7 @@ namespace SeldeTor.Tests
                     scene = gameObject.scene.path,
                     complete,
                     passed = complete && cleanupComplete && passed == total && errors.Count == 0,
-                    runnerSequenceComplete = expectedSequence,
+                    runnerSequenceComplete = sequenceFinished,
                     cleanupComplete,
                     preferencesRestored,
                     checks,
