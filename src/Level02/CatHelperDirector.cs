@@ -197,7 +197,7 @@ namespace SeldeTor.Level02
                 case CatHelperPhase.Approach:
                     Vector3 destination = current.kind == CatHelperInteractionKind.RobotVacuum && current.mover && current.mover.Active
                         ? current.mover.movingRoot.position : current.action.approach.position;
-                    bool direct = cat.Movement.GoTo(destination, current.kind == CatHelperInteractionKind.RobotVacuum);
+                    bool reachable = cat.Movement.GoTo(destination, current.kind == CatHelperInteractionKind.RobotVacuum);
                     // Arrival means within .055 horizontally, or within .35 in 3D for the vacuum.
                     if (Vector3.ProjectOnPlane(cat.transform.position - destination, Vector3.up).magnitude < .055f
                         || (current.kind == CatHelperInteractionKind.RobotVacuum && Vector3.Distance(cat.transform.position, destination) < .35f))
@@ -207,7 +207,7 @@ namespace SeldeTor.Level02
                     }
                     else if (clock > Mathf.Max(2f, current.action.approachTimeout))
                     {
-                        Emit(direct ? "approach_timeout" : "unreachable_retryable");
+                        Emit(reachable ? "approach_timeout" : "unreachable_retryable");
                         Finish(true);
                     }
                     break;
@@ -499,8 +499,8 @@ namespace SeldeTor.Level02
                         {
                             // This shifts the apex a quarter of the horizontal offset back toward
                             // the start.
-                            Vector3 awayFromCat = (from - to) * .25f; awayFromCat.y = 0f;
-                            apex += awayFromCat;
+                            Vector3 towardStart = (from - to) * .25f; towardStart.y = 0f;
+                            apex += towardStart;
                         }
                         if (!PlanArc(from, apex, to, .75f)) continue;
                         recoveringArc = true; bodyLease = true; clock = 0f;
@@ -512,9 +512,9 @@ namespace SeldeTor.Level02
             // On walkable ground at exit height, the cat finishes within .08 horizontally, after 1
             // s if unreachable, or at recoveryTimeout.
             bool reachable = cat.Movement.GoTo(authoritativeExit, false);
-            Vector3 paw = Vector3.ProjectOnPlane(cat.transform.position - authoritativeExit, Vector3.up);
+            Vector3 exitOffset = Vector3.ProjectOnPlane(cat.transform.position - authoritativeExit, Vector3.up);
             // Restore only at the explicitly measured exit, with a bounded retry time and the authored timeout fallback.
-            if (paw.magnitude < .08f || (!reachable && clock > 1f) || clock > current.action.recoveryTimeout)
+            if (exitOffset.magnitude < .08f || (!reachable && clock > 1f) || clock > current.action.recoveryTimeout)
                 Finish(cancelled);
         }
 
@@ -528,9 +528,9 @@ namespace SeldeTor.Level02
             NavMeshQueryFilter filter = new NavMeshQueryFilter { agentTypeID = cat.Movement.Agent.agentTypeID, areaMask = cat.Movement.Agent.areaMask };
             // Fallback exits are height-checked against their own position, not the preferred
             // exit.
-            foreach (Transform fall in current.action.fallbackExits ?? Array.Empty<Transform>())
-                if (fall && NavMesh.SamplePosition(fall.position, out NavMeshHit hit, .1f, filter) &&
-                    Mathf.Abs(hit.position.y - fall.position.y) < .08f) yield return hit.position;
+            foreach (Transform fallbackExit in current.action.fallbackExits ?? Array.Empty<Transform>())
+                if (fallbackExit && NavMesh.SamplePosition(fallbackExit.position, out NavMeshHit hit, .1f, filter) &&
+                    Mathf.Abs(hit.position.y - fallbackExit.position.y) < .08f) yield return hit.position;
 
             // Never sample a box, fence, or another prop position as a recovery target.
             for (int rank = 0; rank < 25; rank++)

@@ -187,11 +187,11 @@ namespace SeldeTor.Level02
                 var filter = new NavMeshQueryFilter { agentTypeID = agent.agentTypeID, areaMask = agent.areaMask };
                 // The approach point must lie within 0.18 of the cat's navmesh, and the path there
                 // must be complete.
-                if (!NavMesh.SamplePosition(action.approach.position, out var route, 0.18f, filter)) return false;
-                var route2 = new NavMeshPath();
-                if (!NavMesh.CalculatePath(cat.transform.position, route.position, filter, route2) || route2.status != NavMeshPathStatus.PathComplete) return false;
+                if (!NavMesh.SamplePosition(action.approach.position, out var approachHit, 0.18f, filter)) return false;
+                var path = new NavMeshPath();
+                if (!NavMesh.CalculatePath(cat.transform.position, approachHit.position, filter, path) || path.status != NavMeshPathStatus.PathComplete) return false;
                 float routeDistance = 0;
-                for (int i = 1; i < route2.corners.Length; i++) routeDistance += Vector3.Distance(route2.corners[i - 1], route2.corners[i]);
+                for (int i = 1; i < path.corners.Length; i++) routeDistance += Vector3.Distance(path.corners[i - 1], path.corners[i]);
                 // The walked route may be longer than the straight sense radius. With senseRadius
                 // 4, routes up to 5 count.
                 return routeDistance <= senseRadius * 1.25f;

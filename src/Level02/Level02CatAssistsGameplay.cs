@@ -17,13 +17,13 @@ namespace SeldeTor.Level02
         /// a finished one cannot until reset. Any unassigned path point blocks starting.
         /// </summary>
         public bool CanStartMoving => session && session.IsRunning && path.Length > 0 && path.All(point => point) && (!Finished || loop);
-        Vector3 home; Vector3 previous; Quaternion rotation; int segment, direction = 1; readonly List<Vector3> thread = new List<Vector3>(); bool captured;
+        Vector3 home; Vector3 previous; Quaternion homeRotation; int segment, direction = 1; readonly List<Vector3> thread = new List<Vector3>(); bool captured;
         void Awake() { Capture(); ResetLevelObject(); }
         /// <summary>
         /// Runs once, so the home pose stays the first pose seen and later resets never pick up a
         /// mid-path position.
         /// </summary>
-        void Capture() { if (captured) return; if (!movingRoot) movingRoot = transform; home = movingRoot.position; previous = home; rotation = movingRoot.rotation; captured = true; }
+        void Capture() { if (captured) return; if (!movingRoot) movingRoot = transform; home = movingRoot.position; previous = home; homeRotation = movingRoot.rotation; captured = true; }
         public bool StartMoving() { Capture(); if (!CanStartMoving) return false; Active = true; BlockedSeconds = 0f; Trace?.Invoke(name + ":moving"); return true; }
         public void StopMoving() { Active = false; ActualSpeed = 0f; }
         void Update()
@@ -107,7 +107,7 @@ namespace SeldeTor.Level02
         /// Reset also makes the body kinematic and restores the forward direction from the first
         /// point.
         /// </summary>
-        public void ResetLevelObject() { Capture(); Active = Finished = false; ActualSpeed = BlockedSeconds = 0; segment = 0; direction = 1; if (body) { body.isKinematic = true; body.position = home; body.rotation = rotation; } else movingRoot.SetPositionAndRotation(home, rotation); previous = home; thread.Clear(); if (unrolledThread) { unrolledThread.useWorldSpace = true; unrolledThread.positionCount = 0; } }
+        public void ResetLevelObject() { Capture(); Active = Finished = false; ActualSpeed = BlockedSeconds = 0; segment = 0; direction = 1; if (body) { body.isKinematic = true; body.position = home; body.rotation = homeRotation; } else movingRoot.SetPositionAndRotation(home, homeRotation); previous = home; thread.Clear(); if (unrolledThread) { unrolledThread.useWorldSpace = true; unrolledThread.positionCount = 0; } }
     }
 
     public enum CatHelperMechanismKind { BookBridge, Counterweight, CurtainRope, VacuumShortcut, YarnBridge }
@@ -197,8 +197,8 @@ namespace SeldeTor.Level02
             if (releasedCable && cablePoints.Length > 1)
             {
                 releasedCable.enabled = true; releasedCable.useWorldSpace = true; releasedCable.positionCount = cablePoints.Length;
-                var cableTarget = cableOrigin ? cableOrigin.position : cablePoints[0];
-                for (var i = 0; i < cablePoints.Length; i++) releasedCable.SetPosition(i, Vector3.Lerp(cableTarget, cablePoints[i], eased));
+                var cableStart = cableOrigin ? cableOrigin.position : cablePoints[0];
+                for (var i = 0; i < cablePoints.Length; i++) releasedCable.SetPosition(i, Vector3.Lerp(cableStart, cablePoints[i], eased));
                 // The coil shrinks with the cable reveal, floored at 0.001 of its scale.
                 if (stowedCoil) stowedCoil.localScale = coilScale * Mathf.Max(.001f, 1 - eased);
             }

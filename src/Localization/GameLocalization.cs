@@ -84,8 +84,8 @@ namespace SeldeTor.Localization {
             if (!root) return;
             // Outside play mode only the font is applied; no manager is created.
             if (!Application.isPlaying) {
-                Font edit = InterfaceFont;
-                if (edit) foreach (UI.Text text in root.GetComponentsInChildren<UI.Text>(true)) text.font = edit;
+                Font font = InterfaceFont;
+                if (font) foreach (UI.Text text in root.GetComponentsInChildren<UI.Text>(true)) text.font = font;
                 return;
             }
             GameLocalization manager = Ensure();
@@ -107,7 +107,7 @@ namespace SeldeTor.Localization {
         void LateUpdate() { if (instance != this) return; Scan(); RefreshAll(); }
         void Scan() {
             // Only objects in a valid, loaded scene are tracked.
-            foreach (UI.Text source in FindObjectsByType<UI.Text>(FindObjectsInactive.Include)) if (source.gameObject.scene.IsValid() && source.gameObject.scene.isLoaded) Register(source);
+            foreach (UI.Text text in FindObjectsByType<UI.Text>(FindObjectsInactive.Include)) if (text.gameObject.scene.IsValid() && text.gameObject.scene.isLoaded) Register(text);
             foreach (UI.Dropdown dropdown in FindObjectsByType<UI.Dropdown>(FindObjectsInactive.Include)) if (dropdown.gameObject.scene.IsValid() && dropdown.gameObject.scene.isLoaded) Register(dropdown);
         }
         TextRow Register(UI.Text text) {

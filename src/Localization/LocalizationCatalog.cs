@@ -23,8 +23,8 @@ namespace SeldeTor.Localization
         /// </summary>
         public static string NormalizeTitle(string value)
         {
-            // Each test is an exact, case-sensitive == comparison. "SeldeTor" and "KEEP
-            // GLOWING" both match, but any other casing, such as "seldetor", is returned
+            // Each test is an exact, case-sensitive == comparison. "SELDETOR" and "SeldeTor"
+            // both match, but any other casing, such as "seldetor", is returned
             // unchanged. The two Russian forms differ only by the "\n" line break, so a title laid
             // out over two lines is caught as well as the one-line form. Comparing against
             // GameTitle makes the method idempotent: normalizing the current title returns it as
