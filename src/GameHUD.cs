@@ -15,8 +15,8 @@ namespace SeldeTor
         [SerializeField] Text overlayTitle, overlayBody;
         [SerializeField] Text primaryLabel; // retained for Unity YAML compatibility
         [SerializeField] Button primaryButton, restartButton;
-        SeldeTor.Presentation.GarlandHealthPips pips;
-        public SeldeTor.Presentation.GarlandHealthPips HealthPips => pips;
+        GarlandHealthPips pips;
+        public GarlandHealthPips HealthPips => pips;
         /// <summary>
         /// Falls back from the pips' target to the health text rect, and to null when neither
         /// exists.
@@ -34,8 +34,8 @@ namespace SeldeTor
             // Pips are created only when both health text and session are assigned. Otherwise pips
             // stays null and HealthTarget falls back to the text.
             if (!health || !session) return;
-            pips = health.GetComponent<SeldeTor.Presentation.GarlandHealthPips>();
-            if (!pips) pips = health.gameObject.AddComponent<SeldeTor.Presentation.GarlandHealthPips>();
+            pips = health.GetComponent<GarlandHealthPips>();
+            if (!pips) pips = health.gameObject.AddComponent<GarlandHealthPips>();
             pips.Configure(session.Garland.MaxHealth);
             // The pips draw health, so the text component stays disabled even though Refresh keeps
             // filling it.

@@ -3,7 +3,7 @@ using UnityEngine.InputSystem;
 
 namespace SeldeTor
 {
-    /// <summary>Owns the project's Cozy player and pause actions; scene scripts never construct InputActionReference.Action.</summary>
+    /// <summary>Owns the project's Cozy player and pause actions; scene scripts never construct InputActionReference.action.</summary>
     public sealed class GameInput : MonoBehaviour
     {
         [SerializeField] InputActionAsset sourceActions;
@@ -14,7 +14,7 @@ namespace SeldeTor
         InputAction look;
         InputAction fire;
 
-        /// <summary>Consumes the existing Space binding without adding a gameplay input action.</summary>
+        /// <summary>Reads the existing Space binding (Player/Jump) as a press this frame.</summary>
         public bool JumpPressed => actions.FindAction("Player/Jump", false).WasPressedThisFrame();
         /// <summary>Consumes the existing Space binding for hold-to-jump height.</summary>
         public bool JumpHeld => actions.FindAction("Player/Jump", false).IsPressed();

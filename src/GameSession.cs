@@ -71,7 +71,7 @@ namespace SeldeTor
             Remaining = levelDuration;
             if (director) director.ResetLevel();
             garland.ResetGarland();
-            foreach (CatDistraction t in distractions) t.ResetDistraction();
+            foreach (CatDistraction distraction in distractions) distraction.ResetDistraction();
             player.ResetPlayer();
             interactor.ClearSelection();
             cat.ResetCat();

@@ -27,7 +27,7 @@ namespace SeldeTor
             var origin = new Vector3(point.x, nominalFloorY+4, point.z);
             var ray = new Ray(origin, Vector3.down);
             // Prefer the assigned floor collider, then fall back to a physics raycast.
-            if (floorSurface && floorSurface.Raycast(ray, out var locked, 8)) return locked.point.y;
+            if (floorSurface && floorSurface.Raycast(ray, out var hit, 8)) return hit.point.y;
             if(Physics.Raycast(new Vector3(point.x,nominalFloorY+.12f,point.z),Vector3.down,out var surface,.5f,768,QueryTriggerInteraction.Ignore))return surface.point.y;
             return nominalFloorY;
         }
@@ -81,8 +81,8 @@ namespace SeldeTor
                 else {
                     // Per-node sine offsets keep the fallen wire from lying straight. It rests
                     // 0.045 above the floor.
-                    Vector3 minimalOutward=originalNodes[i]+floorInward+new Vector3(.035f*Mathf.Sin(i*1.9f),0,.07f*Mathf.Sin(i*.6f));
-                    minimalOutward.y=FloorHeight(minimalOutward)+.045f;goalNodes[i]=minimalOutward;
+                    Vector3 fallenNode=originalNodes[i]+floorInward+new Vector3(.035f*Mathf.Sin(i*1.9f),0,.07f*Mathf.Sin(i*.6f));
+                    fallenNode.y=FloorHeight(fallenNode)+.045f;goalNodes[i]=fallenNode;
                 }
             }
         }
@@ -99,9 +99,9 @@ namespace SeldeTor
                 if(Stage==2&&fallOutwardBeforeDrop>0f){
                     // Optionally move outward ahead of the vertical drop.
                     float outward=Mathf.Lerp(drop,Mathf.Sin(linear*Mathf.PI*.5f),fallOutwardBeforeDrop);
-                    float gravity=Mathf.Lerp(drop,linear*linear,fallOutwardBeforeDrop);
+                    float vertical=Mathf.Lerp(drop,linear*linear,fallOutwardBeforeDrop);
                     nodes[i]=Vector3.Lerp(fromNodes[i],goalNodes[i],outward);
-                    nodes[i].y=Mathf.Lerp(fromNodes[i].y,goalNodes[i].y,gravity);
+                    nodes[i].y=Mathf.Lerp(fromNodes[i].y,goalNodes[i].y,vertical);
                 }
                 // Stage 1 wobble is one and a half swings of up to 0.035, fading to zero by the
                 // end.

@@ -191,7 +191,7 @@ namespace SeldeTor
                 // Reading the block first keeps any other per-renderer properties already set.
                 bulbs[i].GetPropertyBlock(properties);
                 properties.SetColor("_BaseColor", live ? tint : new Color(.12f, .13f, .14f));
-                properties.SetColor("_EmissionColor", live ? (Color)(tint * (bulbEmission * amount)) : Color.black);
+                properties.SetColor("_EmissionColor", live ? tint * (bulbEmission * amount) : Color.black);
                 bulbs[i].SetPropertyBlock(properties);
                 // A cheap emissive halo sheath.
                 if (bulbHalos != null && i < bulbHalos.Length && bulbHalos[i])

@@ -71,7 +71,7 @@ namespace SeldeTor
         {
             // These flags and the light are cleared every frame and recomputed below, so they hold
             // only while every condition holds this frame.
-            bool previous = emitting;
+            bool wasEmitting = emitting;
             emitting = false;
             IsProjecting = false;
             if (dotLight) dotLight.enabled = false;
@@ -108,20 +108,20 @@ namespace SeldeTor
                         floor.position, filter, reachablePath) && reachablePath.status == NavMeshPathStatus.PathComplete;
                     // Sight is taken from 0.28 above the cat's pivot, within 4.5 units and 75
                     // degrees either side of its horizontal facing.
-                    Vector3 toBeam = hit.point - (cat.transform.position + Vector3.up * 0.28f);
-                    bool detectable = toBeam.magnitude < 4.5f
-                        && Vector3.Angle(cat.transform.forward, Vector3.ProjectOnPlane(toBeam, Vector3.up)) < 75;
+                    Vector3 toDot = hit.point - (cat.transform.position + Vector3.up * 0.28f);
+                    bool detectable = toDot.magnitude < 4.5f
+                        && Vector3.Angle(cat.transform.forward, Vector3.ProjectOnPlane(toDot, Vector3.up)) < 75;
                     // The end point sits 0.008 off the lit surface so that surface does not count
                     // as its own blocker.
                     bool blocked = Physics.Linecast(
                         cat.transform.position + Vector3.up * 0.28f, hit.point + hit.normal * 0.008f,
                         768, QueryTriggerInteraction.Ignore);
-                    Vector3 planar = hit.point - cat.transform.position;
+                    Vector3 catToDot = hit.point - cat.transform.position;
                     // A dot on a near-flat surface (normal.y >= 0.6), level with the cat within
                     // 0.1 and inside nearAwarenessRadius, is noticed even when it is outside the
                     // view cone or occluded.
-                    bool catNearDot = hit.normal.y >= 0.6f && Mathf.Abs(planar.y) <= 0.1f
-                                      && Vector3.ProjectOnPlane(planar, Vector3.up).sqrMagnitude
+                    bool catNearDot = hit.normal.y >= 0.6f && Mathf.Abs(catToDot.y) <= 0.1f
+                                      && Vector3.ProjectOnPlane(catToDot, Vector3.up).sqrMagnitude
                                       <= nearAwarenessRadius * nearAwarenessRadius;
                     emitting = reachable && (catNearDot || (detectable && !blocked)) && interest > 0;
                 }
@@ -133,7 +133,7 @@ namespace SeldeTor
             }
             // Activated fires only on the frame emission starts; every other frame reports a plain
             // change.
-            if (emitting && !previous) NotifyActivated();
+            if (emitting && !wasEmitting) NotifyActivated();
             else NotifyChanged();
         }
 

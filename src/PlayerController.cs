@@ -22,7 +22,7 @@ namespace SeldeTor
         [SerializeField] float standingEyeHeight = 0.086f;
         [SerializeField] float crouchingEyeHeight = 0.043f;
         [SerializeField] float crouchTransitionSpeed = 0.45f;
-        [SerializeField] LayerMask ceilingMask = (LayerMask)768;
+        [SerializeField] LayerMask ceilingMask = 768;
         [SerializeField] float jumpHeight = 0.22f;
         [SerializeField, Min(0.01f)] float riseGravity = 5.4f;
         [SerializeField, Min(0.01f)] float fallGravity = 8.4f;
@@ -69,7 +69,7 @@ namespace SeldeTor
         CharacterController controller;
         Vector3 spawn, velocity;
         Quaternion spawnRotation;
-        float gravity, eyeHeight, eyeVelocity;
+        float verticalVelocity, eyeHeight, eyeVelocity;
         bool crouching, grounded, jumpCutApplied;
 
         void Awake()
@@ -115,9 +115,9 @@ namespace SeldeTor
             Vector2 keys = Vector2.ClampMagnitude(input.Move, 1);
             Vector3 desired = transform.forward * keys.y + transform.right * keys.x;
             float targetSpeed = crouching ? sneakSpeed : input.Sprint ? sprintSpeed : walkSpeed;
-            // `gravity` holds vertical velocity, positive upward; ground is probed only when not
+            // `verticalVelocity` is positive upward; ground is probed only when not
             // rising, so the takeoff frame cannot re-ground.
-            grounded = gravity <= 0 && ProbeGround();
+            grounded = verticalVelocity <= 0 && ProbeGround();
             if (grounded) lastGroundedTime = Time.time;
             velocity = Vector3.MoveTowards(velocity, desired * targetSpeed,
                 acceleration * (grounded ? 1 : airControl) * dt);
@@ -136,7 +136,7 @@ namespace SeldeTor
                 if (jumpRequested && TryMantle(jumpHeight + 0.01f)) return;
                 // Launch speed sqrt(2gh) peaks exactly at jumpHeight; 5.4 and 0.22 give about 1.54
                 // per second.
-                gravity = Mathf.Sqrt(2f * riseGravity * jumpHeight);
+                verticalVelocity = Mathf.Sqrt(2f * riseGravity * jumpHeight);
                 grounded = false;
                 lastGroundedTime = jumpQueuedTime = float.NegativeInfinity;
                 jumpCutApplied = false;
@@ -144,17 +144,17 @@ namespace SeldeTor
             else if (jumpRequested && !coyoteAvailable && TryMantle(0.025f)) return;
             // Releasing early scales the remaining upward speed once; at 0.5 the remaining rise
             // drops to a quarter, since height goes with speed squared.
-            if (!input.JumpHeld && !jumpCutApplied && gravity > 0)
+            if (!input.JumpHeld && !jumpCutApplied && verticalVelocity > 0)
             {
-                gravity *= jumpReleaseMultiplier;
+                verticalVelocity *= jumpReleaseMultiplier;
                 jumpCutApplied = true;
             }
             float verticalMotion;
             if (grounded)
             {
                 // A small negative velocity keeps the CharacterController pressed onto the ground.
-                gravity = -0.15f;
-                verticalMotion = gravity * dt;
+                verticalVelocity = -0.15f;
+                verticalMotion = verticalVelocity * dt;
             }
             else
             {
@@ -162,18 +162,18 @@ namespace SeldeTor
             }
             CollisionFlags collision = controller.Move(velocity * dt + Vector3.up * verticalMotion);
             // Only a real capsule hit zeroes the rising part of an analytic gravity step.
-            if ((collision & CollisionFlags.Above) != 0 && gravity > 0)
+            if ((collision & CollisionFlags.Above) != 0 && verticalVelocity > 0)
             {
-                gravity = 0;
+                verticalVelocity = 0;
                 jumpCutApplied = true;
             }
             // Landing only registers while not rising, so brushing a ledge mid-jump keeps the
             // ascent.
-            if (gravity <= 0 && (collision & CollisionFlags.Below) != 0)
+            if (verticalVelocity <= 0 && (collision & CollisionFlags.Below) != 0)
             {
                 grounded = true;
                 lastGroundedTime = Time.time;
-                gravity = -0.15f;
+                verticalVelocity = -0.15f;
             }
         }
 
@@ -186,26 +186,26 @@ namespace SeldeTor
         {
             float displacement = 0;
             float remaining = dt;
-            if (gravity > 0)
+            if (verticalVelocity > 0)
             {
-                float segment = Mathf.Max(0.01f, riseGravity);
-                float ascent = Mathf.Min(remaining, gravity / segment);
-                // v(t)=gravity - segment*t saturates exactly at the jump apex before fall gravity.
-                displacement += gravity * ascent - 0.5f * segment * ascent * ascent;
-                gravity = Mathf.Max(0, gravity - segment * ascent);
-                remaining -= ascent;
+                float gravityAccel = Mathf.Max(0.01f, riseGravity);
+                float riseTime = Mathf.Min(remaining, verticalVelocity / gravityAccel);
+                // v(t)=verticalVelocity - gravityAccel*t saturates exactly at the jump apex before fall gravity.
+                displacement += verticalVelocity * riseTime - 0.5f * gravityAccel * riseTime * riseTime;
+                verticalVelocity = Mathf.Max(0, verticalVelocity - gravityAccel * riseTime);
+                remaining -= riseTime;
             }
             if (remaining > 0)
             {
-                float segment = Mathf.Max(0.01f, fallGravity);
+                float gravityAccel = Mathf.Max(0.01f, fallGravity);
                 float terminal = Mathf.Max(0.01f, terminalFallSpeed);
                 // Time left before terminal speed; from the apex with 8.4 and 4 that is about
                 // 0.476 s.
-                float accelerating = Mathf.Clamp((gravity + terminal) / segment, 0, remaining);
+                float accelTime = Mathf.Clamp((verticalVelocity + terminal) / gravityAccel, 0, remaining);
                 // Solve |v| = terminal exactly instead of accepting overshoot on the boundary frame.
-                displacement += gravity * accelerating - 0.5f * segment * accelerating * accelerating
-                    - terminal * (remaining - accelerating);
-                gravity = Mathf.Max(-terminal, gravity - segment * accelerating);
+                displacement += verticalVelocity * accelTime - 0.5f * gravityAccel * accelTime * accelTime
+                    - terminal * (remaining - accelTime);
+                verticalVelocity = Mathf.Max(-terminal, verticalVelocity - gravityAccel * accelTime);
             }
             return displacement;
         }
@@ -283,7 +283,7 @@ namespace SeldeTor
                 || !FreeCapsule(raised)) return false;
             // From here TickMantle owns the body until progress reaches 1.
             mantleStart = transform.position; mantleEnd = top; mantleProgress = 0; Mode = PlayerMovementMode.Mantling;
-            velocity = Vector3.zero; gravity = 0; ClearJumpState();
+            velocity = Vector3.zero; verticalVelocity = 0; ClearJumpState();
             return true;
         }
 
@@ -298,7 +298,7 @@ namespace SeldeTor
             Vector3 target = mantleProgress < 0.5f ? Vector3.Lerp(mantleStart, raised, mantleProgress * 2f)
                 : Vector3.Lerp(raised, mantleEnd, (mantleProgress - 0.5f) * 2f);
             controller.Move(target - transform.position);
-            if (mantleProgress >= 1f) { Mode = PlayerMovementMode.Walking; gravity = -0.15f; ClearJumpState(); }
+            if (mantleProgress >= 1f) { Mode = PlayerMovementMode.Walking; verticalVelocity = -0.15f; ClearJumpState(); }
         }
 
         // External transports (car, climbing) own the body while active; locomotion yields.
@@ -306,7 +306,7 @@ namespace SeldeTor
         {
             // Only a walking player can enter a transport, and only into a non-walking mode.
             if (Mode != PlayerMovementMode.Walking || mode == PlayerMovementMode.Walking) return false;
-            Mode = mode; velocity = Vector3.zero; gravity = 0; ClearJumpState();
+            Mode = mode; velocity = Vector3.zero; verticalVelocity = 0; ClearJumpState();
             if (mode == PlayerMovementMode.Car)
             {
                 controller.height = standingHeight;
@@ -329,7 +329,7 @@ namespace SeldeTor
         }
         public void EndTransport()
         {
-            controller.enabled = true; Mode = PlayerMovementMode.Walking; velocity = Vector3.zero; gravity = -0.15f;
+            controller.enabled = true; Mode = PlayerMovementMode.Walking; velocity = Vector3.zero; verticalVelocity = -0.15f;
             ClearJumpState();
         }
         // Releasing a wall grip consumes the interaction, so the same key cannot trigger another
@@ -340,7 +340,7 @@ namespace SeldeTor
             if (input.InteractPressed) ConsumeInteraction();
             EndTransport();
             if (!jump) return;
-            gravity = Mathf.Sqrt(2f * riseGravity * jumpHeight);
+            verticalVelocity = Mathf.Sqrt(2f * riseGravity * jumpHeight);
             // Vertical parts of outward are dropped; the push is half walk speed away from the
             // grip.
             velocity = (Vector3.ProjectOnPlane(outward, Vector3.up).normalized) * (walkSpeed * 0.5f);
@@ -371,7 +371,7 @@ namespace SeldeTor
             transform.position = position;
             controller.enabled = true;
             velocity = Vector3.zero;
-            gravity = 0;
+            verticalVelocity = 0;
             ClearJumpState();
             Physics.SyncTransforms();
         }
@@ -392,7 +392,7 @@ namespace SeldeTor
             transform.position = position;
             controller.enabled = true;
             velocity = Vector3.zero;
-            gravity = 0;
+            verticalVelocity = 0;
             ClearJumpState();
             Physics.SyncTransforms();
         }

@@ -192,13 +192,13 @@ namespace SeldeTor
 
         private Rigidbody body;
         private Vector3 spawn;
-        private Quaternion rotation;
+        private Quaternion spawnRotation;
         private float speed;
-        private float stunned;
+        private float stunRemaining;
         private int exitedFrame = -1;
         public bool Driving { get; private set; }
         public bool Moving => Driving && Mathf.Abs(speed) > 0.12f;
-        public bool Stunned => stunned > 0;
+        public bool Stunned => stunRemaining > 0;
         public float Speed => speed;
         public Vector3 Position => transform.position;
         public bool SafeToExit => true;
@@ -212,7 +212,7 @@ namespace SeldeTor
         {
             body = GetComponent<Rigidbody>();
             spawn = transform.position;
-            rotation = transform.rotation;
+            spawnRotation = transform.rotation;
         }
 
         protected override void Activate()
@@ -231,7 +231,7 @@ namespace SeldeTor
             if (!session.IsRunning || !Driving)
                 return;
             // The stun only counts down while someone is driving.
-            stunned = Mathf.Max(0, stunned - Time.deltaTime);
+            stunRemaining = Mathf.Max(0, stunRemaining - Time.deltaTime);
             if (input.InteractPressed)
                 TryExit();
             if (!Driving)
@@ -281,9 +281,9 @@ namespace SeldeTor
         {
             // A paw only works while the car is not already stunned. Repeated paws neither extend
             // the 2 s stop nor repeat the announcement.
-            if (stunned <= 0)
+            if (stunRemaining <= 0)
             {
-                stunned = 2;
+                stunRemaining = 2;
                 speed = 0;
                 if (session.Director)
                     session.Director.Announce("КОТ ОСТАНОВИЛ МАШИНКУ ЛАПОЙ — МОЖНО ВЫСКОЧИТЬ!", 2);
@@ -329,13 +329,13 @@ namespace SeldeTor
                         Vector3 seePoint = seat.position;
                         Vector3 bodyTarget = candidate + Vector3.up * (crouched ? .0275f : .05f);
                         Vector3 toBody = bodyTarget - seePoint;
-                        bool towerVisible = true;
+                        bool bodyVisible = true;
                         foreach (var hit in Physics.RaycastAll(seePoint, toBody.normalized,
                             toBody.magnitude, SolidMask, QueryTriggerInteraction.Ignore))
                             if (!hit.transform.IsChildOf(transform)
                                 && !hit.transform.IsChildOf(session.Player.transform))
-                            { towerVisible = false; break; }
-                        if (!towerVisible)
+                            { bodyVisible = false; break; }
+                        if (!bodyVisible)
                             continue;
                         float playerHeight = crouched ? .055f : .1f;
                         // The radius is shrunk by .001 so that surfaces merely touching the
@@ -384,12 +384,12 @@ namespace SeldeTor
         public override void ResetLevelObject()
         {
             Driving = false;
-            speed = stunned = 0;
+            speed = stunRemaining = 0;
             body.position = spawn;
-            body.rotation = rotation;
+            body.rotation = spawnRotation;
             // Both the body and the transform are set, so the reset pose holds right away rather
             // than after the next physics sync.
-            transform.SetPositionAndRotation(spawn, rotation);
+            transform.SetPositionAndRotation(spawn, spawnRotation);
         }
     }
 

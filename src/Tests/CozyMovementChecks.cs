@@ -587,7 +587,7 @@ namespace SeldeTor.Tests
             end = Time.time + 1f;
             // Waits until the player is within 4 cm of the floor and the controller's gravity
             // field is negative, capped at 1 s.
-            while ((player.transform.position.y > floor + 0.04f || Field<float>(player, "gravity") >= 0f) && Time.time < end)
+            while ((player.transform.position.y > floor + 0.04f || Field<float>(player, "verticalVelocity") >= 0f) && Time.time < end)
             {
                 yield return null;
             }
