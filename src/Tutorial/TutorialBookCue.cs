@@ -65,7 +65,7 @@ namespace SeldeTor.Tutorial
             marker.transform.SetParent(transform, false);
             ring = Line("Exact accepted floor circle", true);
             arrow = Line("Downward floor target arrow", false);
-            ring.positionCount = 64; arrow.positionCount = 5;
+            ring.positionCount = circle.Length; arrow.positionCount = 5;
             LineRenderer centre = Line("Precise floor aiming centre", false);
             centre.positionCount = 5;
             // A single strip draws both bars: across, back through the centre, then along z.
@@ -114,7 +114,7 @@ namespace SeldeTor.Tutorial
         private void LateUpdate()
         {
             if (!director) { return; }
-            bool instructionEvent = director.cards.Showing &&
+            bool bookHintShowing = director.cards.Showing &&
                 director.cards.CurrentId == TutorialCardId.BookHint;
             // Show the cue either inside the book explanation or in the
             // bounded book phase; never after an actual book-contact success.
@@ -122,7 +122,7 @@ namespace SeldeTor.Tutorial
                 director.FirstDistractionSucceeded &&
                 !director.bookAction.mechanism.Committed &&
                 !director.bookAction.RealContact &&
-                (instructionEvent || director.Step == TutorialStep.AwaitBook);
+                (bookHintShowing || director.Step == TutorialStep.AwaitBook);
             // Objects are built only the first time the cue is shown.
             if (show && !marker) { Build(); }
             if (!marker) { return; }

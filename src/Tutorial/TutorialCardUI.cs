@@ -390,15 +390,15 @@ namespace SeldeTor.Tutorial
             // Widths are in canvas units at the 1280x720 reference. Example: a 1280-unit canvas
             // leaves 1248 available, so a normal card is 820 wide and an overview is 940. The
             // width never goes below 320.
-            float concise = Mathf.Max(320, Mathf.Min(availableWidth, overview ? 940 : 820));
-            float bodyHeight = heading.gameObject.activeSelf ? 30 : 0;
+            float panelWidth = Mathf.Max(320, Mathf.Min(availableWidth, overview ? 940 : 820));
+            float headingHeight = heading.gameObject.activeSelf ? 30 : 0;
             // Height is 24 top + 30 heading + text + 20 + 44 buttons + 20 bottom, with a minimum
             // of 220. Example: 100 units of text with a heading gives 238.
-            float h = overview ? 450 : Mathf.Max(220, 24 + bodyHeight + TextHeight(body.text, concise - 64, 21) + 20 + 44 + 20);
-            panelSize = new Vector2(concise, Mathf.Min(canvasRect.rect.height - 32, h));
+            float h = overview ? 450 : Mathf.Max(220, 24 + headingHeight + TextHeight(body.text, panelWidth - 64, 21) + 20 + 44 + 20);
+            panelSize = new Vector2(panelWidth, Mathf.Min(canvasRect.rect.height - 32, h));
             // Reference units are scaled to screen pixels. Normal cards sit 16 units above the
             // bottom edge; overviews are centred.
-            SetPanel(new Rect((Screen.width - concise * canvas.scaleFactor) * .5f, overview ? (Screen.height - panelSize.y * canvas.scaleFactor) * .5f : 16 * canvas.scaleFactor, concise * canvas.scaleFactor, panelSize.y * canvas.scaleFactor));
+            SetPanel(new Rect((Screen.width - panelWidth * canvas.scaleFactor) * .5f, overview ? (Screen.height - panelSize.y * canvas.scaleFactor) * .5f : 16 * canvas.scaleFactor, panelWidth * canvas.scaleFactor, panelSize.y * canvas.scaleFactor));
             LayoutContents(overview);
             // These values are what NeedsLayout compares against to decide whether to measure
             // again.
@@ -410,33 +410,33 @@ namespace SeldeTor.Tutorial
         private bool NeedsLayout() { if (width != Screen.width || height != Screen.height || measuredBody != body.text || measuredHeading != heading.text || !ReferenceEquals(measuredFont, body.font)) return true; for (int i = 0; i < 5; i++) if (measuredRows[i] != rowTexts[i].text) return true; return false; }
         private void LayoutContents(bool overview)
         {
-            float half = panelSize.x, height = panelSize.y;
+            float panelWidth = panelSize.x, panelHeight = panelSize.y;
             float hHeight = heading.gameObject.activeSelf ? 30 : 0;
-            Center(heading.rectTransform, new Vector2(0, height * .5f - 24 - hHeight * .5f), new Vector2(half - 64, hHeight));
+            Center(heading.rectTransform, new Vector2(0, panelHeight * .5f - 24 - hHeight * .5f), new Vector2(panelWidth - 64, hHeight));
             heading.fontSize = 22;
             // The bottom 84 units are kept free for the buttons; the body fills the space between
             // the heading and that strip.
-            float supportTop = -panelSize.y * .5f + 84f;
+            float buttonStripTop = -panelSize.y * .5f + 84f;
             float headingBottom = panelSize.y * .5f - 24 - hHeight;
-            Center(body.rectTransform, new Vector2(0, (headingBottom + supportTop) * .5f), new Vector2(half - 64, Mathf.Max(60, headingBottom - supportTop)));
+            Center(body.rectTransform, new Vector2(0, (headingBottom + buttonStripTop) * .5f), new Vector2(panelWidth - 64, Mathf.Max(60, headingBottom - buttonStripTop)));
             body.fontSize = 21;
-            Center((RectTransform)table.transform, new Vector2(0, 0), new Vector2(half - 64, 310));
+            Center((RectTransform)table.transform, new Vector2(0, 0), new Vector2(panelWidth - 64, 310));
             // Rows sit at 124, 62, 0, -62 and -124, centred in the 310-unit table.
-            const int ovalTop = 124, rowSpacing = 62;
+            const int topRowY = 124, rowSpacing = 62;
             for (int i = 0; i < 5; i++)
             {
                 RectTransform row = (RectTransform)rowIcons[i].transform.parent;
-                float rowWidth = half - 72;
-                Center(row, new Vector2(0, ovalTop - i * rowSpacing), new Vector2(rowWidth, 60));
+                float rowWidth = panelWidth - 72;
+                Center(row, new Vector2(0, topRowY - i * rowSpacing), new Vector2(rowWidth, 60));
                 Center(rowIcons[i].rectTransform, new Vector2(-rowWidth * .5f + 30, 0), new Vector2(56, 56));
                 Center(rowTexts[i].rectTransform, new Vector2(34, 0), new Vector2(Mathf.Min(720, rowWidth - 84), 56));
                 rowTexts[i].fontSize = 18;
             }
             float bottomY = -panelSize.y * .5f + 40f;
-            float controlInset = Mathf.Min(195, half * .26f);
-            Center((RectTransform)backButton.transform, new Vector2(-controlInset, bottomY), new Vector2(Mathf.Min(145, half * .22f), 44));
-            Center((RectTransform)button.transform, new Vector2(0, bottomY), new Vector2(Mathf.Min(200, half * .3f), 44));
-            Center((RectTransform)menuButton.transform, new Vector2(controlInset, bottomY), new Vector2(Mathf.Min(145, half * .22f), 44));
+            float controlInset = Mathf.Min(195, panelWidth * .26f);
+            Center((RectTransform)backButton.transform, new Vector2(-controlInset, bottomY), new Vector2(Mathf.Min(145, panelWidth * .22f), 44));
+            Center((RectTransform)button.transform, new Vector2(0, bottomY), new Vector2(Mathf.Min(200, panelWidth * .3f), 44));
+            Center((RectTransform)menuButton.transform, new Vector2(controlInset, bottomY), new Vector2(Mathf.Min(145, panelWidth * .22f), 44));
             foreach (var oval in panel.GetComponentsInChildren<TutorialOvalGraphic>(true)) { oval.pixelScale = Mathf.Max(.01f, canvas.scaleFactor); oval.SetVerticesDirty(); }
             button.interactable = backButton.interactable = menuButton.interactable = !closing;
         }
@@ -518,7 +518,7 @@ namespace SeldeTor.Tutorial
                 return true;
             }
             bool any = false;
-            Vector2 a = new(float.MaxValue, float.MaxValue), b = new(float.MinValue, float.MinValue);
+            Vector2 min = new(float.MaxValue, float.MaxValue), max = new(float.MinValue, float.MinValue);
             if (target.renderers != null)
             {
                 foreach (Renderer renderer in target.renderers)
@@ -531,25 +531,24 @@ namespace SeldeTor.Tutorial
                         // Any bounds corner at or behind the near plane rejects the whole target,
                         // because projection behind the camera gives mirrored positions.
                         if (p.z <= camera.nearClipPlane) return false;
-                        a = Vector2.Min(a, p); b = Vector2.Max(b, p); any = true;
+                        min = Vector2.Min(min, p); max = Vector2.Max(max, p); any = true;
                     }
                 }
             }
-            if (!any || b.x < 0 || a.x > Screen.width || b.y < 0 || a.y > Screen.height) return false;
-            result = Clamp(Rect.MinMaxRect(a.x, a.y, b.x, b.y));
+            if (!any || max.x < 0 || min.x > Screen.width || max.y < 0 || min.y > Screen.height) return false;
+            result = Clamp(Rect.MinMaxRect(min.x, min.y, max.x, max.y));
             return result.width > 0 && result.height > 0;
         }
         private void PositionArrow(Rect target)
         {
-            float gap = arrowGapPixels;
             // Sides are tried in the order below, above, left, right (screen y grows upward). The
             // first arrow box that stays 4 px inside the screen and clear of the panel wins.
-            Vector2[] originP = { new(target.center.x, target.yMin), new(target.center.x, target.yMax), new(target.xMin, target.center.y), new(target.xMax, target.center.y) };
-            Vector2[] directionP = { Vector2.down, Vector2.up, Vector2.left, Vector2.right };
+            Vector2[] origins = { new(target.center.x, target.yMin), new(target.center.x, target.yMax), new(target.xMin, target.center.y), new(target.xMax, target.center.y) };
+            Vector2[] directions = { Vector2.down, Vector2.up, Vector2.left, Vector2.right };
             float[] angles = { 0, 180, -90, 90 };
             for (int i = 0; i < 4; i++)
             {
-                Vector2 p = originP[i] + directionP[i] * gap;
+                Vector2 p = origins[i] + directions[i] * arrowGapPixels;
                 Rect bounds = i < 2 ? new Rect(p.x - 28, i == 0 ? p.y - 88 : p.y, 56, 88) : new Rect(i == 2 ? p.x - 88 : p.x, p.y - 28, 88, 56);
                 if (bounds.xMin < 4 || bounds.yMin < 4 || bounds.xMax > Screen.width - 4 || bounds.yMax > Screen.height - 4 || Overlaps(bounds, PanelScreenRect, 4)) continue;
                 arrow.gameObject.SetActive(true);
@@ -559,7 +558,7 @@ namespace SeldeTor.Tutorial
                 // The arrow is 52x82 screen pixels, converted to canvas units.
                 arrow.sizeDelta = new Vector2(52, 82) / canvas.scaleFactor;
                 arrow.localRotation = Quaternion.Euler(0, 0, angles[i]);
-                ArrowTargetScreen = originP[i];
+                ArrowTargetScreen = origins[i];
                 ArrowTipScreen = RectTransformUtility.WorldToScreenPoint(null, arrow.position);
                 return;
             }

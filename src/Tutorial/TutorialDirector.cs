@@ -92,7 +92,7 @@ namespace SeldeTor.Tutorial
             if (h) h.SetTutorialTimerPreview(id == TutorialCardId.Timer);
             // HUD cards focus a screen rect and return before any world target is chosen.
             if (id == TutorialCardId.Timer) { if (h) cards.SetFocusRect(h.TimerTarget); return; }
-            if (id == TutorialCardId.Health) { var act = FindAnyObjectByType<GameHUD>(); if (act) cards.SetFocusRect(act.HealthTarget); return; }
+            if (id == TutorialCardId.Health) { var hud = FindAnyObjectByType<GameHUD>(); if (hud) cards.SetFocusRect(hud.HealthTarget); return; }
             if (id == TutorialCardId.Intro || id == TutorialCardId.Danger) focusRenderers = session.Garland.Bulbs;
             else if (id == TutorialCardId.Laser || id == TutorialCardId.Success || id == TutorialCardId.Hide) focusPoint = session.Cat.GetComponent<SeldeTor.Presentation.CatAnimationBridge>().AttentionTarget;
             else if (id == TutorialCardId.BookHint) { var cue = GetComponent<TutorialBookCue>(); cue.PrepareFocus(); focusRenderers = new[] { cue.Ring }; }

@@ -25,7 +25,7 @@ namespace SeldeTor.Tutorial
             }
             // Ring i spans i/px to (i+1)/px outside the card, so at px 1 the glow reaches 8 units.
             // Alpha falls quadratically from 0.06 at the card edge to 0 at the outer edge.
-            if(glow)for(int i=7;i>=0;i--){float a=8f/px*(i+1)/8f,k=8f/px*i/8f;Ring(vh,Outline(Expand(r,k)),Outline(Expand(r,a)),new Color(1,1,1,.06f*Mathf.Pow(1-i/8f,2)),new Color(1,1,1,.06f*Mathf.Pow(1-(i+1)/8f,2)));}
+            if(glow)for(int i=7;i>=0;i--){float outer=8f/px*(i+1)/8f,inner=8f/px*i/8f;Ring(vh,Outline(Expand(r,inner)),Outline(Expand(r,outer)),new Color(1,1,1,.06f*Mathf.Pow(1-i/8f,2)),new Color(1,1,1,.06f*Mathf.Pow(1-(i+1)/8f,2)));}
             Polygon(vh,Outline(r),new Color(.74f,.77f,.8f,1));
             // The fill is inset by 1/px over the grey base, leaving a one-pixel border.
             Polygon(vh,Outline(Expand(r,-1f/px)),color);

@@ -11,8 +11,8 @@ namespace SeldeTor.Tutorial
         float feather;
         public Rect Hole { get; private set; }
         public float Opacity { get; private set; }
-        public void SetVisual(Rect hole, bool visible, float opacity, float featherLocal)
-        { Hole = hole; hasHole = visible; Opacity = Mathf.Clamp01(opacity); feather = Mathf.Max(.1f, featherLocal); SetVerticesDirty(); }
+        public void SetVisual(Rect hole, bool showHole, float opacity, float featherLocal)
+        { Hole = hole; hasHole = showHole; Opacity = Mathf.Clamp01(opacity); feather = Mathf.Max(.1f, featherLocal); SetVerticesDirty(); }
         protected override void OnPopulateMesh(VertexHelper vh)
         {
             // A fully transparent overlay emits no geometry at all.
