@@ -189,8 +189,8 @@ namespace SeldeTor.Presentation
             if (!preparing) return;
             // A .9 Hz sway: 22 degrees at the root, with the middle joint at 12 degrees lagging
             // .65 rad behind.
-            float phase = Mathf.Sin(Time.time * Mathf.PI * 2f * .9f);
-            lastTailRootOffset = Quaternion.AngleAxis(22f * phase, Vector3.forward);
+            float sway = Mathf.Sin(Time.time * Mathf.PI * 2f * .9f);
+            lastTailRootOffset = Quaternion.AngleAxis(22f * sway, Vector3.forward);
             lastTailMiddleOffset = Quaternion.AngleAxis(12f * Mathf.Sin(Time.time * Mathf.PI * 2f * .9f - .65f), Vector3.forward);
             if (tailRoot) tailRoot.localRotation *= lastTailRootOffset;
             if (tailMiddle) tailMiddle.localRotation *= lastTailMiddleOffset;
@@ -250,14 +250,14 @@ namespace SeldeTor.Presentation
                 // afterwards.
                 var frontFootPosition = foreFoot.position;
                 var rightFootPosition = rightFoot ? rightFoot.position : Vector3.zero;
-                var spoon = new[] { head, neck, spineUpper, spineLower };
-                var owthornTarget = attack.ContactTarget;
+                var spineChain = new[] { head, neck, spineUpper, spineLower };
+                var mouthTarget = attack.ContactTarget;
                 // Ten passes from head down to spineLower, each turning one bone at most 16
                 // degrees toward carrying the mouth onto the target.
                 for (int iteration = 0; iteration < 10; iteration++)
-                    foreach (var bone in spoon)
+                    foreach (var bone in spineChain)
                     {
-                        var from = mouth.position - bone.position; var to = owthornTarget - bone.position;
+                        var from = mouth.position - bone.position; var to = mouthTarget - bone.position;
                         // Skips a bone when the mouth or the target sits on its pivot, where no
                         // direction is defined.
                         if (from.sqrMagnitude < .000001f || to.sqrMagnitude < .000001f) continue;

@@ -150,29 +150,29 @@ namespace SeldeTor.Presentation
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot() { if (System.Linq.Enumerable.Contains(Environment.GetCommandLineArgs(), "--cozy-smoke")) new GameObject("Explicit Cozy standalone checks").AddComponent<CozyStandaloneSmoke>(); }
         private IEnumerator Start() {
-            string[] a = Environment.GetCommandLineArgs(); int at = Array.IndexOf(a, "--cozy-smoke-report");
+            string[] args = Environment.GetCommandLineArgs(); int at = Array.IndexOf(args, "--cozy-smoke-report");
             // The report path is the argument after "--cozy-smoke-report", or cozy-smoke.json
             // under persistentDataPath.
-            output = at >= 0 && at + 1 < a.Length ? a[at + 1] : System.IO.Path.Combine(Application.persistentDataPath, "cozy-smoke.json");
+            output = at >= 0 && at + 1 < args.Length ? args[at + 1] : System.IO.Path.Combine(Application.persistentDataPath, "cozy-smoke.json");
             report.utc = DateTime.UtcNow.ToString("O"); report.scope = "Actual Windows standalone startup, serialized menu commands, original comic queue, gameplay, navigation path, autonomous first leap/contact and pause/reset. Public commands rather than mouse input. Headless: no visual/audio/display-mode certification. Runtime listener starts after scene load; inspect player log separately for earlier initialization messages.";
             Application.logMessageReceived += Log;
             // Waits two frames so scene objects have run their own startup before being checked.
             yield return null; yield return null;
-            GameSession session = FindAnyObjectByType<GameSession>(); CozyMenuController m = FindAnyObjectByType<CozyMenuController>(); ComicSequenceController comic=FindAnyObjectByType<ComicSequenceController>(); RoomComicFlow flow=FindAnyObjectByType<RoomComicFlow>();
-            Check("Main menu first; timer stopped; intro closed", session && m && comic && flow && session.State == SessionState.Menu && session.Remaining==300 && m.CurrentPage == CozyMenuController.Page.Main && !comic.IsShowing && m.PreviewCamera.enabled);
+            GameSession session = FindAnyObjectByType<GameSession>(); CozyMenuController menu = FindAnyObjectByType<CozyMenuController>(); ComicSequenceController comic=FindAnyObjectByType<ComicSequenceController>(); RoomComicFlow flow=FindAnyObjectByType<RoomComicFlow>();
+            Check("Main menu first; timer stopped; intro closed", session && menu && comic && flow && session.State == SessionState.Menu && session.Remaining==300 && menu.CurrentPage == CozyMenuController.Page.Main && !comic.IsShowing && menu.PreviewCamera.enabled);
             // Without these objects the later checks would throw, so the report is written right
             // away with what has been recorded.
-            if (!session || !m || !comic || !flow) { Finish(); yield break; }
-            PawMenuMusic menuMusic = m.GetComponent<PawMenuMusic>();
+            if (!session || !menu || !comic || !flow) { Finish(); yield break; }
+            PawMenuMusic menuMusic = menu.GetComponent<PawMenuMusic>();
             Check("Menu uses the supplied game clip while world audio is paused", menuMusic && menuMusic.PlayingInMenu && menuMusic.Source.ignoreListenerPause && menuMusic.Source.clip == FindAnyObjectByType<RoomTurntable>().music.clip && AudioListener.pause);
-            m.Execute(CozyMenuController.Command.Play); yield return null;
-            Check("Only real level selectable", m.CurrentPage == CozyMenuController.Page.Levels);
-            m.Execute(CozyMenuController.Command.EnterLivingRoom); yield return null;
+            menu.Execute(CozyMenuController.Command.Play); yield return null;
+            Check("Only real level selectable", menu.CurrentPage == CozyMenuController.Page.Levels);
+            menu.Execute(CozyMenuController.Command.EnterLivingRoom); yield return null;
             Check("Level entry opens supplied intro with gameplay blocked", comic.IsShowing && flow.IsBlocking && !session.IsRunning);
             // Advances the comic nine times, then waits up to 20 real seconds for it to close.
             for(int i=0;i<9;i++)comic.Advance(); float until=Time.realtimeSinceStartup+20; while(comic.IsShowing&&Time.realtimeSinceStartup<until)yield return null; yield return null;
-            RoomTurntable t = FindAnyObjectByType<RoomTurntable>(); RoomCatnipJar jar=FindAnyObjectByType<RoomCatnipJar>();
-            Check("Intro completion starts 300-second gameplay and supplied record", session.IsRunning && session.Remaining>295 && t && t.Playing && t.music.isPlaying && t.vinyl.isPlaying && t.music.clip.length>152);
+            RoomTurntable turntable = FindAnyObjectByType<RoomTurntable>(); RoomCatnipJar jar=FindAnyObjectByType<RoomCatnipJar>();
+            Check("Intro completion starts 300-second gameplay and supplied record", session.IsRunning && session.Remaining>295 && turntable && turntable.Playing && turntable.music.isPlaying && turntable.vinyl.isPlaying && turntable.music.clip.length>152);
             Check("Gameplay stops the separate menu source", menuMusic && !menuMusic.PlayingInMenu && !menuMusic.Source.isPlaying);
             Check("Real rig, physical jar and staged garland wired", session.Cat.GetComponentInChildren<Animator>().avatar.isValid && jar && jar.body && jar.lid && session.Cat.GetComponent<CatGarlandAttack>() && session.Garland.BreakSequence && session.Garland.Bulbs.Length==25);
             UnityEngine.AI.NavMeshAgent agent=session.Cat.Movement.Agent; var path=new UnityEngine.AI.NavMeshPath();
@@ -186,11 +186,11 @@ namespace SeldeTor.Presentation
             float time = session.Remaining;
             // Real-time wait, because scaled time may be frozen while paused.
             yield return new WaitForSecondsRealtime(.15f);
-            Check("Pause freezes timer and opens new menu", session.State == SessionState.Paused && session.Remaining == time && m.CurrentPage == CozyMenuController.Page.Pause);
+            Check("Pause freezes timer and opens new menu", session.State == SessionState.Paused && session.Remaining == time && menu.CurrentPage == CozyMenuController.Page.Pause);
             Check("Pause restarts menu music without unpausing world sounds", menuMusic && menuMusic.PlayingInMenu && AudioListener.pause);
-            m.Execute(CozyMenuController.Command.MainMenu);
+            menu.Execute(CozyMenuController.Command.MainMenu);
             yield return null;
-            Check("Return to main resets round", session.State == SessionState.Menu && session.Remaining == 300 && m.CurrentPage == CozyMenuController.Page.Main);
+            Check("Return to main resets round", session.State == SessionState.Menu && session.Remaining == 300 && menu.CurrentPage == CozyMenuController.Page.Main);
             session.Restart(); yield return null;
             Check("Retry resets physical objects and garland", session.IsRunning && session.Garland.Health == 3 && !jar.Opened && !jar.Pushed && session.Player.Mode == PlayerMovementMode.Walking);
             Finish();
@@ -199,7 +199,7 @@ namespace SeldeTor.Presentation
         /// <summary>
         /// Only errors, exceptions and asserts count. Warnings do not fail the run.
         /// </summary>
-        private void Log(string t, string stack, LogType type) { if (type == LogType.Exception || type == LogType.Error || type == LogType.Assert) report.errors.Add(t + "\n" + stack); }
+        private void Log(string text, string stack, LogType type) { if (type == LogType.Exception || type == LogType.Error || type == LogType.Assert) report.errors.Add(text + "\n" + stack); }
         /// <summary>
         /// The exit code is 0 only when no error was logged and every check passed. A missing
         /// report directory is created first.
@@ -387,7 +387,7 @@ namespace SeldeTor.Presentation
             Vector2 c = rectTransform.rect.center;
             // Ring fractions go up to 0.5 of the smaller side, so the outermost ring just fits the
             // rect. Example: 36 × 36 gives an outer radius of 18.
-            float radius = Mathf.Min(rectTransform.rect.width, rectTransform.rect.height);
+            float side = Mathf.Min(rectTransform.rect.width, rectTransform.rect.height);
             Color bright = color, soft = lit ? Color.Lerp(bright, Color.white, .72f) : new Color(.25f,.28f,.31f,.6f);
             // The first ring has radius 0, so its 48 vertices all sit at the centre and make a
             // filled disc with the next ring.
@@ -402,7 +402,7 @@ namespace SeldeTor.Presentation
                 for (int seg = 0; seg < 48; seg++)
                 {
                     float a = seg * Mathf.PI * 2f / 48f;
-                    vh.AddVert(c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * radius * radii[ring], colours[ring], Vector2.zero);
+                    vh.AddVert(c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * side * radii[ring], colours[ring], Vector2.zero);
                 }
             }
             for (int ring = 0; ring < radii.Length - 1; ring++)

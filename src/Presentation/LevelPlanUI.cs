@@ -65,11 +65,11 @@ namespace SeldeTor.Presentation {
             Image map = Image("Room layout", surface.transform, GameLocalization.CurrentLanguage == 1 && englishPlan ? englishPlan : plan);
             mapImage = map; map.preserveAspect = true; map.raycastTarget = false;
             Stretch(map.rectTransform, new Vector2(.04f, .17f), new Vector2(.96f, .98f));
-            Image paw = Image("Start paw", surface.transform, this.paw); if (pawInk) paw.material = pawInk;
+            Image pawImage = Image("Start paw", surface.transform, paw); if (pawInk) pawImage.material = pawInk;
             // The paw is anchored to a single point 8.5% up from the bottom centre and sized in
             // 1920x1080 reference pixels.
-            RectTransform pr = paw.rectTransform; pr.anchorMin = pr.anchorMax = new Vector2(.5f, .085f); pr.sizeDelta = new Vector2(184, 150);
-            Button button = paw.gameObject.AddComponent<Button>(); button.targetGraphic = paw;
+            RectTransform pr = pawImage.rectTransform; pr.anchorMin = pr.anchorMax = new Vector2(.5f, .085f); pr.sizeDelta = new Vector2(184, 150);
+            Button button = pawImage.gameObject.AddComponent<Button>(); button.targetGraphic = pawImage;
             Text label = new GameObject("Label", typeof(RectTransform), typeof(Text)).GetComponent<Text>();
             label.transform.SetParent(pr, false); Stretch(label.rectTransform, new Vector2(.08f, .12f), new Vector2(.92f, .68f)); label.font = font;
             label.fontSize = 28; label.text = "Начать"; label.alignment = TextAnchor.MiddleCenter; label.color = new Color(.93f, .95f, .92f); label.raycastTarget = false;

@@ -84,8 +84,8 @@ namespace SeldeTor.Presentation{
   void TickPacket(float dt){
    // The packet stays open once depleted and opens fully in 0.4 s. AnimationActive is true only
    // mid-motion.
-   bool active=distraction&&(distraction.IsDepleted||distraction.IsActive);open=Mathf.MoveTowards(open,active?1:0,dt*2.5f);float z=Mathf.SmoothStep(0,1,open);
-   if(sealLeft)sealLeft.localRotation=leftHome*Quaternion.Euler(0,0,-75*z);if(sealRight)sealRight.localRotation=rightHome*Quaternion.Euler(0,0,75*z);AnimationProgress=z;AnimationActive=open>0&&open<1;if(active&&!wasActive){ActivationCount++;clock=0;}wasActive=active;
+   bool active=distraction&&(distraction.IsDepleted||distraction.IsActive);open=Mathf.MoveTowards(open,active?1:0,dt*2.5f);float openEased=Mathf.SmoothStep(0,1,open);
+   if(sealLeft)sealLeft.localRotation=leftHome*Quaternion.Euler(0,0,-75*openEased);if(sealRight)sealRight.localRotation=rightHome*Quaternion.Euler(0,0,75*openEased);AnimationProgress=openEased;AnimationActive=open>0&&open<1;if(active&&!wasActive){ActivationCount++;clock=0;}wasActive=active;
   }
   /// <summary>
   /// This assumes the rotation is purely about local X: 90° gives q = (sin45, 0, 0, cos45), so 2 ×
@@ -130,11 +130,11 @@ namespace SeldeTor.Presentation{
    art.position=trolleySource.position;var delta=Vector3.ProjectOnPlane(trolleySource.position-lastTrolley,Vector3.up);if(riding&&delta.sqrMagnitude>1e-6f)art.rotation=Quaternion.LookRotation(delta);
    // The grip settles over 0.3 s after mounting and drops back linearly over 0.3 s after
    // dismounting.
-   float z=riding?Mathf.SmoothStep(0,1,Mathf.Clamp01(clock/.30f)):Mathf.Clamp01(1-landing/.30f);
+   float gripBlend=riding?Mathf.SmoothStep(0,1,Mathf.Clamp01(clock/.30f)):Mathf.Clamp01(1-landing/.30f);
    // The landing bounce is 4 mm at 28 rad/s, damped by exp(-14t).
-   if(grip){grip.localPosition=gripHome+Vector3.down*((1-z)*.020f+(riding?0:Mathf.Sin(landing*28)*Mathf.Exp(-landing*14)*.004f));grip.localRotation=gripRotation*Quaternion.Euler(0,0,riding?Mathf.Sin(clock*8)*1.5f:0);}
-   for(int i=0;i<hands.Length;i++)if(hands[i]){hands[i].gameObject.SetActive(z>.01f);hands[i].localPosition=handHomes[i]+Vector3.down*((1-z)*.035f);}
-   AnimationActive=riding||landing<.3f;AnimationProgress=z;lastTrolley=trolleySource.position;wasRiding=riding;
+   if(grip){grip.localPosition=gripHome+Vector3.down*((1-gripBlend)*.020f+(riding?0:Mathf.Sin(landing*28)*Mathf.Exp(-landing*14)*.004f));grip.localRotation=gripRotation*Quaternion.Euler(0,0,riding?Mathf.Sin(clock*8)*1.5f:0);}
+   for(int i=0;i<hands.Length;i++)if(hands[i]){hands[i].gameObject.SetActive(gripBlend>.01f);hands[i].localPosition=handHomes[i]+Vector3.down*((1-gripBlend)*.035f);}
+   AnimationActive=riding||landing<.3f;AnimationProgress=gripBlend;lastTrolley=trolleySource.position;wasRiding=riding;
   }
  }
 }

@@ -36,10 +36,10 @@ namespace SeldeTor.Presentation
         IEnumerator Start()
         {
             var args = Environment.GetCommandLineArgs();
-            int flag = Array.IndexOf(args, "--room-smoke-report");
+            int reportFlagIndex = Array.IndexOf(args, "--room-smoke-report");
             // The report goes to the argument after --room-smoke-report. Without one, or when the
             // flag is the last argument, it goes to room-smoke.json under persistentDataPath.
-            output = flag >= 0 && flag + 1 < args.Length ? args[flag + 1] : Path.Combine(Application.persistentDataPath, "room-smoke.json");
+            output = reportFlagIndex >= 0 && reportFlagIndex + 1 < args.Length ? args[reportFlagIndex + 1] : Path.Combine(Application.persistentDataPath, "room-smoke.json");
             report.utc = DateTime.UtcNow.ToString("O"); report.engine = Application.unityVersion;
             report.scope = "Actual standalone startup, UI button, bindings, pause/resume and reset. Headless mode; no visual quality, human traversal or audible mix certification.";
             // Subscribing before the first yields means startup errors are recorded too.
@@ -47,14 +47,14 @@ namespace SeldeTor.Presentation
             // Two frames let scene Start methods, including the intro, run first.
             yield return null; yield return null;
 
-            var s = FindAnyObjectByType<GameSession>();
+            var session = FindAnyObjectByType<GameSession>();
             var hud = FindAnyObjectByType<GameHUD>();
             var record = FindAnyObjectByType<RoomTurntable>();
             var jar = FindAnyObjectByType<RoomCatnipJar>();
             Check("Standalone starts in the saved 300-second room",
-                s && s.State == SessionState.Menu && s.Duration == 300f && s.Player && s.Cat && s.Garland && s.Distractions.Length == 5, "Scene/session references after Start");
+                session && session.State == SessionState.Menu && session.Duration == 300f && session.Player && session.Cat && session.Garland && session.Distractions.Length == 5, "Scene/session references after Start");
             // Stops early and still writes the report when a core object is missing.
-            if (!s || !hud || !record || !jar) { Finish(); yield break; }
+            if (!session || !hud || !record || !jar) { Finish(); yield break; }
 
             var comic = FindAnyObjectByType<ComicSequenceController>();
             var comicFlow = FindAnyObjectByType<RoomComicFlow>();
@@ -66,9 +66,9 @@ namespace SeldeTor.Presentation
                 float deadline = Time.realtimeSinceStartup + 15f;
                 while (comic.IsShowing && Time.realtimeSinceStartup < deadline) yield return null;
             }
-            Check("Comic finishes at Ready without starting the timer", comic && !comic.IsShowing && s.State == SessionState.Menu && s.Remaining == 300f && hud.GetComponent<Canvas>().enabled,
+            Check("Comic finishes at Ready without starting the timer", comic && !comic.IsShowing && session.State == SessionState.Menu && session.Remaining == 300f && hud.GetComponent<Canvas>().enabled,
                 "Queued public advances verify built art and unscaled sequence; real clicks checked separately in Editor"); 
-            Check("First-person camera, grey cat rig and four furniture grips", Camera.main && Camera.main.transform.parent == s.Player.transform && !Camera.main.orthographic && s.Cat.GetComponentInChildren<Animator>().avatar.isValid && FindObjectsByType<RoomSurfaceClimb>(FindObjectsSortMode.None).Length == 4,
+            Check("First-person camera, grey cat rig and four furniture grips", Camera.main && Camera.main.transform.parent == session.Player.transform && !Camera.main.orthographic && session.Cat.GetComponentInChildren<Animator>().avatar.isValid && FindObjectsByType<RoomSurfaceClimb>(FindObjectsSortMode.None).Length == 4,
                 "Actual player components");
 
             var texts = hud.GetComponentsInChildren<Text>(true);
@@ -80,21 +80,21 @@ namespace SeldeTor.Presentation
             button.onClick.Invoke();
             // Real-time waits so a changed timeScale cannot stall the check.
             yield return null; yield return new WaitForSecondsRealtime(.15f);
-            Check("Actual primary UI button starts the room and record", s.IsRunning && record.Playing && record.music.isPlaying && record.vinyl.isPlaying && record.music.clip.length > 152f && record.music.clip.length < 153f,
+            Check("Actual primary UI button starts the room and record", session.IsRunning && record.Playing && record.music.isPlaying && record.vinyl.isPlaying && record.music.clip.length > 152f && record.music.clip.length < 153f,
                 "Primary button listener and two supplied audio sources");
             Check("Jar physics and door/switch bindings survive the build", jar.body && jar.lid && jar.body != jar.lid && jar.body.isKinematic && jar.lid.isKinematic && FindAnyObjectByType<RoomDoor>() && FindAnyObjectByType<GarlandModeSwitch>(), "Closed physical jar; real household controllers");
 
-            s.TogglePause();
-            float time = s.Remaining;
+            session.TogglePause();
+            float time = session.Remaining;
             yield return new WaitForSecondsRealtime(.2f);
             // Pause passes only if Remaining is exactly unchanged after 0.2 s of real time.
-            bool paused = s.State == SessionState.Paused && s.Remaining == time;
-            s.TogglePause();
+            bool paused = session.State == SessionState.Paused && session.Remaining == time;
+            session.TogglePause();
             yield return null;
-            Check("Pause/resume survives standalone", paused && s.IsRunning, "Session timer frozen then resumed");
+            Check("Pause/resume survives standalone", paused && session.IsRunning, "Session timer frozen then resumed");
 
-            s.Restart(); yield return null;
-            Check("Restart restores the room", s.IsRunning && s.Remaining > 299f && s.Garland.Health == 3 && !jar.Opened && !jar.Pushed && record.Playing && s.Player.Mode == SeldeTor.PlayerMovementMode.Walking, "Actual reset path");
+            session.Restart(); yield return null;
+            Check("Restart restores the room", session.IsRunning && session.Remaining > 299f && session.Garland.Health == 3 && !jar.Opened && !jar.Pushed && record.Playing && session.Player.Mode == SeldeTor.PlayerMovementMode.Walking, "Actual reset path");
             Finish();
         }
 
