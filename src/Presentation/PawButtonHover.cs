@@ -130,7 +130,7 @@ namespace SeldeTor.Presentation {
 
         public void Fit() {
             if (!caption) return;
-            Vector2 size = ((Graphic)caption).rectTransform.rect.size;
+            Vector2 size = caption.rectTransform.rect.size;
             // Refits only when text, font or rect size change; editing maximumSize or minimumSize
             // alone does not trigger a refit.
             if (lastText == caption.text && lastFont == caption.font && lastSize == size) return;

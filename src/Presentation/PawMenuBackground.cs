@@ -60,9 +60,9 @@ namespace SeldeTor.Presentation {
             // Phase runs 0 to 3, one colour step per third of the cycle. Example: cycle 12, time 4
             // gives group 0 phase 1 (the second colour) and group 1 phase 2.
             float phase = Mathf.Repeat(time / Mathf.Max(1, cycleTime) * 3 + index, 3);
-            int color = Mathf.FloorToInt(phase);
-            int next = (color + 1) % 3; float blend = Mathf.SmoothStep(0, 1, phase - color);
-            Color.RGBToHSV(NativeColors[color], out float h1, out float s1, out float v1);
+            int colorIndex = Mathf.FloorToInt(phase);
+            int next = (colorIndex + 1) % 3; float blend = Mathf.SmoothStep(0, 1, phase - colorIndex);
+            Color.RGBToHSV(NativeColors[colorIndex], out float h1, out float s1, out float v1);
             Color.RGBToHSV(NativeColors[next], out float h2, out float s2, out float v2);
             // Hue is blended along the shorter way round the hue circle, then wrapped back into
             // 0..1.

@@ -19,8 +19,8 @@ namespace SeldeTor.Presentation {
         public AudioSource Source => music;
         public bool PlayingInMenu => menuContext && music && music.isPlaying;
 
-        public void Configure(GameSession s, CozyMenuController m, CozySettings p, RoomTurntable record, AudioSource source) {
-            session = s; menu = m; settings = p; turntable = record; music = source;
+        public void Configure(GameSession s, CozyMenuController m, CozySettings p, RoomTurntable recordPlayer, AudioSource source) {
+            session = s; menu = m; settings = p; turntable = recordPlayer; music = source;
         }
 
         private void Awake() {

@@ -67,9 +67,9 @@ namespace SeldeTor.Presentation
             // The door animates only while running or after Won.
             if (!session.IsRunning && session.State != SessionState.Won) return;
             // After Won it uses unscaled time, so the swing continues even if timeScale is zero.
-            float time = session.State == SessionState.Won ? Time.unscaledDeltaTime : Time.deltaTime;
+            float dt = session.State == SessionState.Won ? Time.unscaledDeltaTime : Time.deltaTime;
             // Moves 62 degrees per second toward -96, so a full swing takes about 1.55 s.
-            angle = Mathf.MoveTowards(angle, Open ? -96f : 0f, time * 62f);
+            angle = Mathf.MoveTowards(angle, Open ? -96f : 0f, dt * 62f);
             hinge.rotation = Quaternion.AngleAxis(angle, Vector3.up) * closed;
         }
 

@@ -21,7 +21,7 @@ namespace SeldeTor.Presentation
             // centred on the segment.
             Vector2 n = new Vector2(-direction.y, direction.x).normalized * (width * .5f);
             var v = new UIVertex[4];
-            for (int i = 0; i < 4; ++i) { v[i] = UIVertex.simpleVert; v[i].color = (Color32)tint; }
+            for (int i = 0; i < 4; ++i) { v[i] = UIVertex.simpleVert; v[i].color = tint; }
             v[0].position = a - n; v[1].position = a + n; v[2].position = b + n; v[3].position = b - n;
             vh.AddUIVertexQuad(v);
         }
@@ -49,7 +49,7 @@ namespace SeldeTor.Presentation
         void Diamond(VertexHelper vh, Vector2 p, float radius, Color tint)
         {
             var v = new UIVertex[4];
-            for (int i = 0; i < 4; ++i) { v[i] = UIVertex.simpleVert; v[i].color = (Color32)tint; }
+            for (int i = 0; i < 4; ++i) { v[i] = UIVertex.simpleVert; v[i].color = tint; }
             // The horizontal points sit at 0.58 of the radius, giving a tall diamond.
             v[0].position = p + Vector2.up * radius; v[1].position = p + Vector2.right * radius * .58f;
             v[2].position = p + Vector2.down * radius; v[3].position = p + Vector2.left * radius * .58f;
@@ -87,10 +87,10 @@ namespace SeldeTor.Presentation
                 return;
             }
             // The HUD ornament is anchored 88 units below the top of the rect.
-            Vector2 center = new Vector2(c.x, r.yMax - 88f);
+            Vector2 anchor = new Vector2(c.x, r.yMax - 88f);
             foreach (float side in new[] { -1f, 1f })
-                Curve(vh, center + new Vector2(side * 31f, 0f), center + new Vector2(side * 88f, -7f), center + new Vector2(side * 138f, 0f), Fade(tint, .52f));
-            Diamond(vh, center, 3f, Fade(tint, .65f));
+                Curve(vh, anchor + new Vector2(side * 31f, 0f), anchor + new Vector2(side * 88f, -7f), anchor + new Vector2(side * 138f, 0f), Fade(tint, .52f));
+            Diamond(vh, anchor, 3f, Fade(tint, .65f));
             Stem(vh, new Vector2(r.xMin + 35f, r.yMax - 104f), new Vector2(r.xMin + 168f, r.yMax - 104f), Fade(tint, .30f));
         }
     }
